@@ -22,54 +22,54 @@ public sealed class TranslationOverlayItem
     private readonly bool _isAlert;
 
     /// <summary>
-    /// When both calculatedLeft and calculatedTop are given, they are used as is. Otherwise the
+    /// When both posLeft and posTop are given, they are used as is. Otherwise the
     /// label is centred on the ROI and placed above it, or below if it doesn't fit. With
-    /// forceExactWidth and a maxWidth, the width is exactly maxWidth.
+    /// autoWidth and a posW, the width is exactly posW.
     /// </summary>
     public TranslationOverlayItem(
         string text,
         Rect bounds,
         Rect roi,
-        double? calculatedLeft = null,
-        double? calculatedTop = null,
-        double? maxWidth = null,
-        double? maxHeight = null,
-        bool forceExactWidth = false,
-        double? explicitWidth = null,
-        double? explicitHeight = null,
-        double? explicitFontSize = null,
+        double? posLeft = null,
+        double? posTop = null,
+        double? posW = null,
+        double? posH = null,
+        bool autoWidth = false,
+        double? preferredWidth = null,
+        double? preferredHeight = null,
+        double? fixedFontSizePx = null,
         string? displayText = null,
-        string? lensForeground = null,
+        string? borderColorHex = null,
         bool isAlert = false)
     {
         Text = text;
         _displayText = displayText ?? text;
         Bounds = bounds;
         _roi = roi;
-        _forceExactWidth = forceExactWidth;
-        _explicitWidth = explicitWidth;
-        _explicitHeight = explicitHeight;
-        _lensForeground = string.IsNullOrWhiteSpace(lensForeground) ? "#00FF00" : lensForeground;
+        _forceExactWidth = autoWidth;
+        _explicitWidth = preferredWidth;
+        _explicitHeight = preferredHeight;
+        _lensForeground = string.IsNullOrWhiteSpace(borderColorHex) ? "#00FF00" : borderColorHex;
         _isAlert = isAlert;
 
-        _fontSize = explicitFontSize ?? 14;
+        _fontSize = fixedFontSizePx ?? 14;
 
-        if (forceExactWidth && maxWidth is not null)
+        if (autoWidth && posW is not null)
         {
-            _calculatedWidth = maxWidth.Value;
+            _calculatedWidth = posW.Value;
         }
         else
         {
-            _calculatedWidth = CalculateWidthFromText(maxWidth ?? double.MaxValue);
+            _calculatedWidth = CalculateWidthFromText(posW ?? double.MaxValue);
         }
 
         // Height depends on _calculatedWidth, so width must be computed first.
-        _calculatedHeight = CalculateHeightFromText(maxHeight ?? double.MaxValue);
+        _calculatedHeight = CalculateHeightFromText(posH ?? double.MaxValue);
 
-        if (calculatedLeft is not null && calculatedTop is not null)
+        if (posLeft is not null && posTop is not null)
         {
-            _calculatedLeft = calculatedLeft.Value;
-            _calculatedTop = calculatedTop.Value;
+            _calculatedLeft = posLeft.Value;
+            _calculatedTop = posTop.Value;
         }
         else
         {

@@ -72,7 +72,7 @@ public class CalibrationService
             System.Drawing.Bitmap? bitmap = null;
             OcrScanResult ocrResult;
             IReadOnlyList<OcrRegion> ocrRegions;
-            CalibrationWordSegmenter.WordLevelSegmentResult wordSegmentResult = null;
+            WordLevelSegmentResult wordSegmentResult = null;
 
             try
             {

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Solraro.App.Services.CaptureProviders;
 using Solraro.App.Services.Configuration;
 using Solraro.App.Services.Logging;
 using Solraro.App.Services.Ocr;

@@ -36,11 +36,11 @@ public sealed partial class FullScreenLensService : IDisposable
         results.Add(new TranslatedRegion(
             OriginalText: aggregatedRegion.Text.Trim(),
             TranslatedText: string.Empty,
-            ScreenBounds: screenBounds,
-            RoiBounds: roi,
+            Bounds: screenBounds,
+            Roi: roi,
             FontSize: 11.0,
-            TranslatedDisplayText: "⚠ Testo fuori lente — allarga con Ctrl +",
-            IsWarning: true));
+            DisplayText: "⚠ Testo fuori lente — allarga con Ctrl +",
+            IsAlert: true));
     }
 
     /// <summary>
@@ -116,11 +116,11 @@ public sealed partial class FullScreenLensService : IDisposable
                 roi,
                 roiRightEdge,
                 scaleFactorLens,
-                k: 4.0,
+                padding: 4.0,
                 hasCapLens,
                 leftCapLens,
                 usePriorityMultiLineRewrap,
-                preferredLineCount: unit.OriginalRowCount);
+                originalRowCount: unit.OriginalRowCount);
 
             // ALLINEAMENTO BASELINE (identico al pipeline standard)
             // L'etichetta cresce verso l'alto ancorata alla baseline (bottom) del box OCR originale.
@@ -172,11 +172,11 @@ public sealed partial class FullScreenLensService : IDisposable
                 roi,
                 roiRightEdge,
                 scaleFactorLens,
-                k: 4.0,
+                padding: 4.0,
                 hasCapLens,
                 leftCapLens,
                 usePriorityMultiLineRewrap,
-                preferredLineCount: unit.OriginalRowCount);
+                originalRowCount: unit.OriginalRowCount);
 
             // ALLINEAMENTO BASELINE
             // L'etichetta cresce verso l'alto ancorata alla baseline (bottom) del box OCR originale

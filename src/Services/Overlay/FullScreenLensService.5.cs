@@ -214,7 +214,7 @@ namespace Solraro.App.Services.Overlay
                             4.0,
                             isColliding,
                             currentCollisionCap,
-                            originalHasMultipleRows: originalHasMultipleRows,
+                            isMergedLabel: originalHasMultipleRows,
                             originalRowCount: originalRowCount);
 
                     // La label tradotta si allinea al bordo inferiore del group originale,

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
-using BergamotTranslatorSharp;
 using Solraro.App.Services;
 using Solraro.App.Services.Ocr;
 using Solraro.App.Services.Translation;
@@ -95,7 +94,7 @@ public sealed partial class FullScreenLensService : IDisposable
         }
 
         // T6: Postprocess preserves newlines
-        var t6 = PostprocessTranslatedUnit("Hello\nworld", preserveMultiline: true);
+        var t6 = PostprocessTranslatedUnit("Hello\nworld", preserveNewlines: true);
         const string expected6 = "Hello\nworld";
         if (t6 == expected6)
         {
@@ -108,7 +107,7 @@ public sealed partial class FullScreenLensService : IDisposable
         }
 
         // T7: Postprocess collapses newlines when not preserving
-        var t7 = PostprocessTranslatedUnit("Hello\nworld", preserveMultiline: false);
+        var t7 = PostprocessTranslatedUnit("Hello\nworld", preserveNewlines: false);
         const string expected7 = "Hello world";
         if (t7 == expected7)
         {
@@ -281,11 +280,11 @@ public sealed partial class FullScreenLensService : IDisposable
     /// <summary>
     /// Maps each row of a merged group back to the original rows it came from, in group order. The
     /// map is keyed by region reference, so it only finds regions that are the same instances
-    /// stored in the batch state.
+    /// stored in the map.
     /// </summary>
-    private static IReadOnlyList<OcrRegion> ReconstructOriginalRowsFromGroup(
+    private static IReadOnlyList<OcrRegion> FlattenOriginalRows(
         IReadOnlyList<IReadOnlyList<OcrRegion>> group,
-        ref BatchState state)
+        ref Dictionary<OcrRegion, IReadOnlyList<OcrRegion>> rowToOriginalMap)
     {
         var originalRows = new List<OcrRegion>();
         foreach (var row in group)
@@ -293,7 +292,7 @@ public sealed partial class FullScreenLensService : IDisposable
             var firstRegion = row.FirstOrDefault();
             // Only the first region of each grouped row is used as the lookup key into
             // rowToOriginalMap; rows whose first region was never recorded add nothing.
-            if (firstRegion != null && state.rowToOriginalMap.TryGetValue(firstRegion, out var mappedOriginalRows))
+            if (firstRegion != null && rowToOriginalMap.TryGetValue(firstRegion, out var mappedOriginalRows))
             {
                 originalRows.AddRange(mappedOriginalRows);
             }
@@ -310,12 +309,12 @@ public sealed partial class FullScreenLensService : IDisposable
     }
 
     /// <summary>
-    /// Same mapping as ReconstructOriginalRowsFromGroup, but the batch state keys rows by a
-    /// formatted position string rather than by region reference.
+    /// Same mapping as the overload above, but the map keys rows by a formatted position string
+    /// rather than by region reference.
     /// </summary>
-    private static IReadOnlyList<OcrRegion> ReconstructOriginalRegionsFromGroup(
+    private static IReadOnlyList<OcrRegion> FlattenOriginalRows(
         IReadOnlyList<IReadOnlyList<OcrRegion>> group,
-        ref RegionBatchState state)
+        ref Dictionary<string, IReadOnlyList<OcrRegion>> rowToOriginalMap)
     {
         var regions = new List<OcrRegion>();
         foreach (var row in group)
@@ -328,7 +327,7 @@ public sealed partial class FullScreenLensService : IDisposable
                 // 0.05 or more yields a different key. Example: Left 12.34, Top 56.78 gives key
                 // "12.3_56.8".
                 var key = $"{firstRegion.Bounds.Left:F1}_{firstRegion.Bounds.Top:F1}";
-                if (state.rowToOriginalMap.TryGetValue(key, out var mappedRegions))
+                if (rowToOriginalMap.TryGetValue(key, out var mappedRegions))
                 {
                     regions.AddRange(mappedRegions);
                 }
@@ -380,15 +379,6 @@ public sealed partial class FullScreenLensService : IDisposable
         public Rect Bbox { get; set; }
         public string Text { get; set; } = string.Empty;
     }
-
-    private sealed partial record TranslationResult(
-        IReadOnlyList<TranslatedRegion> Regions,
-        int HttpRequests,
-        long TranslationMs,
-        long PrepareTextMs,
-        long TranslateCallMs,
-        long PostprocessMs,
-        long RenderMs);
 
     /// <summary>
     /// Disposing stops monitoring; nothing else is released here.

@@ -7,17 +7,14 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Solraro.App.Models;
 using Solraro.App.Services.Capture;
 using Solraro.App.Services.Ocr;
 using Solraro.App.Services.Translation;
-using Solraro.App.Services.Input;
 using Solraro.App.Services.Logging;
 using DrawingBitmap = System.Drawing.Bitmap;
 using MediaBrushes = System.Windows.Media.Brushes;
 using MediaColor = System.Windows.Media.Color;
 using WpfBitmap = System.Windows.Media.Imaging.BitmapSource;
-using WpfBoldTypeface = System.Windows.Media.FontWeights;
 using WpfBrush = System.Windows.Media.Brush;
 using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
 using WpfDrawingContext = System.Windows.Media.DrawingContext;
@@ -186,8 +183,8 @@ public sealed partial class FullScreenLensService : IDisposable
                             i + 1,
                             r.Text ?? string.Empty,
                             r.Confidence,
-                            IsDebugCandidate: true,
-                            IsFinalRegion: false));
+                            ShowIndexLabel: true,
+                            IsRadarPassPreview: false));
                         fileLogger.WriteLine("DebugOcrBoxes",
                             $"box {i + 1}: text='{r.Text}' left={r.Bounds.Left:F1} top={r.Bounds.Top:F1} right={r.Bounds.Right:F1} bottom={r.Bounds.Bottom:F1} score={r.Confidence:F3}");
                     }

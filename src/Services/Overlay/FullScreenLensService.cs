@@ -561,7 +561,7 @@ namespace Solraro.App.Services.Overlay
                 // swCursor is reused here to time OCR. It was Reset after the cursor wait, so this
                 // reading covers OCR only.
                 swCursor.Start();
-                var ocrResult = await _ocrService.RecognizeLensAsync(frame, maxRegions, cancellationToken, keepHeightFilter: true)
+                var ocrResult = await _ocrService.RecognizeLensAsync(frame, maxRegions, cancellationToken, highQuality: true)
                     .ConfigureAwait(false);
                 swCursor.Stop();
                 logger.WriteLine(
@@ -572,7 +572,7 @@ namespace Solraro.App.Services.Overlay
                 // mapped back to the cropped frame's pixel space before translation and placement.
                 var regionsInCaptureSpace = OcrRegionCoordinateMapper.ScaleToSource(ocrResult);
                 var pipeline = await ProcessOcrRegionsToTranslatedAsync(
-                        forLens: true,
+                        usePrimaryLensPipeline: true,
                         lensRoi,
                         regionsInCaptureSpace,
                         frame.Width,

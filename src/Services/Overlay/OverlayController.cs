@@ -96,7 +96,7 @@ public sealed class OverlayController : IDisposable
                 lensRestoreOverlayAfterCapture,
                 lensClearLabelsBeforeCapture,
                 useHorizontalLens: false,
-                deliverResultsViaScanCycleEvents: false);
+                continuousScan: false);
             // Each lens event is re-raised with this controller as sender and EventArgs.Empty,
             // dropping the inner event args.
             _fullScreenLensService.LensTurnOffRequested += (_, _) => LensTurnOffRequested?.Invoke(this, EventArgs.Empty);
@@ -120,7 +120,7 @@ public sealed class OverlayController : IDisposable
                 lensRestoreOverlayAfterCapture,
                 null,
                 useHorizontalLens: true,
-                deliverResultsViaScanCycleEvents: false);
+                continuousScan: false);
             _horizontalFullScreenLensService.LensTurnOffRequested += (_, _) => HorizontalLensTurnOffRequested?.Invoke(this, EventArgs.Empty);
             _horizontalFullScreenLensService.LensResultsUpdated += (_, regions) => HorizontalFullScreenLensResults?.Invoke(this, regions);
         }

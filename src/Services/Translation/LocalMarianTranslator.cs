@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BergamotTranslatorSharp;
 using Solraro.App.Services.Logging;
-using SolraroGlossary = Solraro.App.Services.Glossary.GlossaryService;
+using SolraroGlossary = Solraro.App.Services.Translation.GlossaryService;
 
 namespace Solraro.App.Services.Translation
 {

@@ -533,11 +533,11 @@ namespace Solraro.App.Windows.Roi
                 {
                     var roiRect = await _roiSelectionService.SelectRoiAsync(
                         existingRois,
-                        smallModeOnly: false,
-                        existingRoi: roiVm.IsVoiceRoi ? (roiVm.VoiceRoiDefined ? roiVm.Roi : null) : roiVm.Roi,
-                        lensRoi: roiVm.IsVoiceRoi ? null : voiceRoi,
-                        isLensOrVoiceMode: true,
-                        restrictLensToVisibleCanvas: false);
+                        isInventory: false,
+                        roiToEdit: roiVm.IsVoiceRoi ? (roiVm.VoiceRoiDefined ? roiVm.Roi : null) : roiVm.Roi,
+                        voiceRoi: roiVm.IsVoiceRoi ? null : voiceRoi,
+                        allowResize: true,
+                        applyAreaConstraints: false);
                     if (roiRect.HasValue)
                     {
                         try

@@ -18,7 +18,7 @@ public partial class TranscriptionWindow : Window
 
     public void Reload(TranscriptSource source)
     {
-        TitleTextBlock.Text = source == TranscriptSource.Lenti
+        TitleTextBlock.Text = source == TranscriptSource.Lens
             ? "Trascrizione — Lenti"
             : "Trascrizione — Voce";
 
