@@ -169,7 +169,7 @@ public sealed class OverlayController : IDisposable
         var regions = await _fullScreenLensService.RunFullScreenLensAsync(cancellationToken).ConfigureAwait(false);
         // The vertical lens raises results here only when it does not already deliver them through
         // scan-cycle events, which avoids a duplicate raise. It is built with
-        // deliverResultsViaScanCycleEvents false, so this currently always raises.
+        // continuousScan false, so this currently always raises.
         if (!_fullScreenLensService.DeliversResultsViaScanCycleEvents)
         {
             FullScreenLensResults?.Invoke(this, regions);
@@ -179,7 +179,7 @@ public sealed class OverlayController : IDisposable
     public async Task RunHorizontalFullScreenLensAsync(CancellationToken cancellationToken = default)
     {
         var regions = await _horizontalFullScreenLensService.RunFullScreenLensAsync(cancellationToken).ConfigureAwait(false);
-        // The horizontal lens is also built with deliverResultsViaScanCycleEvents false, so it
+        // The horizontal lens is also built with continuousScan false, so it
         // raises unconditionally without checking.
         HorizontalFullScreenLensResults?.Invoke(this, regions);
     }

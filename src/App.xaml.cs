@@ -1,0 +1,574 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Threading;
+using Solraro.App.Services.Calibration;
+using Solraro.App.Services.Capture;
+using Solraro.App.Services.Configuration;
+using Solraro.App.Services.Display;
+using Solraro.App.Services.Hotkeys;
+using Solraro.App.Services.License;
+using Solraro.App.Services.Logging;
+using Solraro.App.Services.Ocr;
+using Solraro.App.Services.Overlay;
+using Solraro.App.Services.Roi;
+using Solraro.App.Services.State;
+using Solraro.App.Services.Transcription;
+using Solraro.App.Services.Translation;
+using Solraro.App.Services.Tts;
+using Solraro.App.Services.Update;
+using Solraro.App.Tray;
+using Solraro.App.ViewModels;
+using Solraro.App.Windows;
+
+namespace Solraro.App;
+
+/// <summary>
+/// Start of the program: licence gate, then one shared instance of each service, the main panel,
+/// the tray icon, the global hotkeys and the background update checks.
+/// </summary>
+public partial class App : Application
+{
+    private const int WM_HOTKEY = 0x0312;
+    private const int HotkeyIdVerticalLens = 0x5301;
+    private const int HotkeyIdHorizontalLens = 0x5302;
+    private const int HotkeyIdVoice = 0x5303;
+    private const uint MOD_ALT = 0x1;
+    private const uint MOD_CONTROL = 0x2;
+    private const uint MOD_SHIFT = 0x4;
+    private const uint MOD_WIN = 0x8;
+    private const uint MOD_NOREPEAT = 0x4000;
+    private const int VK_XBUTTON1 = 0x05;
+    private const int VK_XBUTTON2 = 0x06;
+    private const int HotkeyRegistrationResumeDelayMs = 400;
+
+    private AppConfigurationService? _config;
+    private IScreenBoundsProvider? _screenBoundsProvider;
+    private RoiConfigurationService? _roiConfig;
+    private RoiSelectionService? _roiSelection;
+    private OverlayStateService? _stateService;
+    private ScreenCaptureService? _captureService;
+    private RapidOcrService? _ocrService;
+    private WindowsTtsService? _ttsService;
+    private GoogleTranslateService? _googleTranslator;
+    private Ct2MarianTranslator? _marianTranslator;
+    private OverlayController? _controller;
+    private MainViewModel? _mainViewModel;
+    private MainWindow? _mainWindow;
+    private TrayIconService? _trayIcon;
+    private KeyboardFallbackService? _keyboardFallback;
+    private UpdateService? _updateService;
+    private SettingsWindow? _settingsWindow;
+    private HwndSource? _hotkeySource;
+    private DispatcherTimer? _mouseHotkeyTimer;
+    private bool _mouseWasDown1;
+    private bool _mouseWasDown2;
+    private bool _hotkeyRegistrationMode;
+    private DispatcherTimer? _hotkeyResumeTimer;
+    private bool _verticalLensShown;
+    private bool _horizontalLensShown;
+    private bool _exiting;
+
+    public TranscriptionStore TranscriptionStore { get; } = new();
+
+    public bool IsUpdateAvailable { get; private set; }
+
+    public string? RemoteVersion { get; private set; }
+
+    /// <summary>Raised from any thread with (available, remoteVersion).</summary>
+    public event Action<bool, string?>? UpdateStatusChanged;
+
+    private async void App_Startup(object sender, StartupEventArgs e)
+    {
+        var splash = new SplashWindow();
+        splash.Show();
+        try
+        {
+            if (!await PassLicenseGateAsync(splash))
+            {
+                Shutdown();
+                return;
+            }
+
+            BuildServicesAndPanel();
+            StartBackgroundUpdateChecks();
+        }
+        catch (Exception ex)
+        {
+            FileLogger.Instance.WriteLine("App", $"Errore all'avvio: {ex}");
+            MessageBox.Show("Errore all'avvio: " + ex.Message, "Solraro", MessageBoxButton.OK, MessageBoxImage.Error);
+            Shutdown();
+        }
+        finally
+        {
+            splash.Close();
+        }
+    }
+
+    /// <summary>
+    /// Only Valid passes. Anything else opens the licence window; closing it without a valid
+    /// licence ends in a message and the caller shuts down.
+    /// </summary>
+    private static async Task<bool> PassLicenseGateAsync(Window splash)
+    {
+        var licenseService = new LicenseService();
+        // ValidateLocal blocks on HTTP, so it runs off the UI thread.
+        var status = await Task.Run(licenseService.ValidateLocal);
+        FileLogger.Instance.WriteLine("App", $"Licenza: {status}");
+        if (status == LicenseStatus.Valid)
+            return true;
+
+        splash.Hide();
+        var window = new LicenseWindow(licenseService, status);
+        if (window.ShowDialog() == true && window.Status == LicenseStatus.Valid)
+        {
+            splash.Show();
+            return true;
+        }
+
+        MessageBox.Show(LicenseWindow.DescribeStatus(window.Status == LicenseStatus.Valid ? status : window.Status) +
+                        "\n\nSolraro verrà chiuso.", "Solraro", MessageBoxButton.OK, MessageBoxImage.Warning);
+        return false;
+    }
+
+    private void BuildServicesAndPanel()
+    {
+        _config = new AppConfigurationService();
+        _screenBoundsProvider = new DefaultScreenBoundsProvider();
+        _roiConfig = new RoiConfigurationService(_screenBoundsProvider);
+        _roiSelection = new RoiSelectionService(_screenBoundsProvider);
+        _stateService = new OverlayStateService();
+        _captureService = new ScreenCaptureService(_screenBoundsProvider);
+        _ocrService = new RapidOcrService(_config);
+        _ttsService = new WindowsTtsService();
+        _googleTranslator = new GoogleTranslateService();
+        _marianTranslator = new Ct2MarianTranslator();
+        var verticalRouter = new LensTranslationRouterService(_config, _googleTranslator, _marianTranslator, LensTranslationRouterChannel.Vertical);
+        var horizontalRouter = verticalRouter.CreateForChannel(LensTranslationRouterChannel.Horizontal);
+        var voiceRouter = verticalRouter.CreateForChannel(LensTranslationRouterChannel.Voice);
+
+        _controller = new OverlayController(
+            _captureService,
+            _ocrService,
+            verticalRouter,
+            _ttsService,
+            _stateService,
+            _roiConfig,
+            _config,
+            _screenBoundsProvider,
+            lensTranslationService: verticalRouter,
+            horizontalLensTranslationService: horizontalRouter,
+            voiceTranslationService: voiceRouter,
+            lensHideOverlayForCapture: HideWindowsForCaptureAsync,
+            lensShowOverlayAfterCapture: RestoreWindowsAfterCaptureAsync);
+        _controller.FullScreenLensResults += (_, _) => _verticalLensShown = true;
+        _controller.HorizontalFullScreenLensResults += (_, _) => _horizontalLensShown = true;
+        _controller.LensTurnOffRequested += (_, _) => _verticalLensShown = false;
+        _controller.HorizontalLensTurnOffRequested += (_, _) => _horizontalLensShown = false;
+
+        _mainViewModel = new MainViewModel(
+            _stateService,
+            _roiConfig,
+            _roiSelection,
+            OpenSettings,
+            () => _mainWindow?.ToggleHotkeysInfoPopup(),
+            () => _controller.TriggerManualScanAsync(),
+            () => _controller.RunFullScreenLensAsync(),
+            SelectRoiAsync,
+            ExitApplication);
+
+        _mainWindow = new MainWindow(_mainViewModel, _config, _screenBoundsProvider);
+        MainWindow = _mainWindow;
+        if (_config.MainWindowLeft is double left && _config.MainWindowTop is double top)
+        {
+            _mainWindow.WindowStartupLocation = WindowStartupLocation.Manual;
+            _mainWindow.Left = left;
+            _mainWindow.Top = top;
+        }
+
+        _mainWindow.MasterWindowMonitorChanged += (_, _) => _roiConfig.LoadRoiPresetsForMonitor(_screenBoundsProvider.GetMonitorId());
+        _mainWindow.SourceInitializedReady += (_, _) => OnMainWindowSourceInitialized();
+        _mainWindow.ShowOverlay();
+
+        _trayIcon = new TrayIconService();
+        _trayIcon.ShowRequested += (_, _) => _mainWindow.ShowOverlay();
+        _trayIcon.UpdateRequested += async (_, _) => await TriggerUpdateAsync();
+        _trayIcon.ExitRequested += (_, _) => ExitApplication();
+    }
+
+    private void OnMainWindowSourceInitialized()
+    {
+        var handle = new WindowInteropHelper(_mainWindow!).Handle;
+        _hotkeySource = HwndSource.FromHwnd(handle);
+        _hotkeySource?.AddHook(HotkeyWndProc);
+        ReregisterGenericHotkeysFromConfig();
+
+        _mouseHotkeyTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
+        _mouseHotkeyTimer.Tick += MouseHotkeyTimer_Tick;
+        _mouseHotkeyTimer.Start();
+
+        _keyboardFallback = new KeyboardFallbackService(() => handle, () => Dispatcher.BeginInvoke(RunVerticalLensHotkey));
+        _keyboardFallback.Start();
+    }
+
+    private async Task HideWindowsForCaptureAsync()
+    {
+        await Dispatcher.InvokeAsync(() =>
+        {
+            _panelHiddenForCapture = _mainWindow?.IsVisible == true;
+            if (_panelHiddenForCapture)
+                _mainWindow!.Hide();
+        });
+        // Lets the desktop compositor drop the hidden window before the screen is grabbed.
+        await Task.Delay(50).ConfigureAwait(false);
+    }
+
+    private bool _panelHiddenForCapture;
+
+    private Task RestoreWindowsAfterCaptureAsync() => Dispatcher.InvokeAsync(() =>
+    {
+        if (_panelHiddenForCapture && !_exiting)
+            _mainWindow?.Show();
+        _panelHiddenForCapture = false;
+    }).Task;
+
+    private void OpenSettings()
+    {
+        if (_settingsWindow == null)
+        {
+            _settingsWindow = new SettingsWindow(_roiConfig!, _roiSelection!, _config!, RecalibrateAsync);
+            _settingsWindow.Closed += (_, _) => _settingsWindow = null;
+        }
+
+        _settingsWindow.ShowNonBlocking(_mainWindow!);
+    }
+
+    private async Task<bool> RecalibrateAsync()
+    {
+        var profile = await new CalibrationService(_captureService!, _ocrService!, _screenBoundsProvider!).CalibrateAsync();
+        profile.Save();
+        CalibratedThresholdsService.Instance.SetProfile(profile);
+        return !profile.FallbackUsed;
+    }
+
+    private async Task SelectRoiAsync()
+    {
+        var roi = await _roiSelection!.SelectRoiAsync(_roiConfig!.GetRois().ToList());
+        if (roi.HasValue)
+            _roiConfig.AddRoi(roi.Value);
+    }
+
+    public void ClearAdaptiveRoiSessionOverrides()
+    {
+        _roiConfig?.ClearSessionLensRoiOverride();
+        _roiConfig?.ClearSessionLensHorizontalRoiOverride();
+    }
+
+    // --- Updates ---
+
+    private void StartBackgroundUpdateChecks()
+    {
+        _updateService = new UpdateService(_config!);
+        var config = _config!;
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                var available = await _updateService.CheckForUpdatesAsync().ConfigureAwait(false);
+                SetUpdateStatus(available, _updateService.RemoteVersion);
+                if (available)
+                {
+                    var version = _updateService.RemoteVersion;
+                    await Dispatcher.InvokeAsync(() =>
+                    {
+                        var toast = new UpdateToastWindow();
+                        toast.Show();
+                        toast.ShowUpdateAvailable(version);
+                    });
+                }
+            }
+            catch (Exception ex)
+            {
+                FileLogger.Instance.WriteLine("App", $"Controllo aggiornamenti fallito: {ex.Message}");
+            }
+
+            try
+            {
+                await new GlossaryUpdateService(config).UpdateCommonGlossaryOnStartupAsync().ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                FileLogger.Instance.WriteLine("App", $"Aggiornamento glossario fallito: {ex.Message}");
+            }
+        });
+    }
+
+    private void SetUpdateStatus(bool available, string? remoteVersion)
+    {
+        IsUpdateAvailable = available;
+        RemoteVersion = string.IsNullOrWhiteSpace(remoteVersion) ? null : remoteVersion;
+        UpdateStatusChanged?.Invoke(IsUpdateAvailable, RemoteVersion);
+    }
+
+    /// <summary>
+    /// Checks the manifest; when a newer version exists, downloads the installer (its SHA-256 is
+    /// checked by UpdateService), launches it and shuts the program down.
+    /// </summary>
+    public async Task TriggerUpdateAsync(Action<string>? statusCallback = null, IProgress<(long Received, long Total)>? progress = null)
+    {
+        var updateService = _updateService ??= new UpdateService(_config ?? new AppConfigurationService());
+        statusCallback?.Invoke("Controllo aggiornamenti in corso...");
+        var available = await updateService.CheckForUpdatesAsync().ConfigureAwait(false);
+        SetUpdateStatus(available, updateService.RemoteVersion);
+        if (!available)
+        {
+            statusCallback?.Invoke("Nessun aggiornamento disponibile.");
+            return;
+        }
+
+        statusCallback?.Invoke($"Download della versione {updateService.RemoteVersion}...");
+        var installerPath = await updateService.DownloadInstallerAsync(default, progress).ConfigureAwait(false);
+        if (installerPath == null)
+        {
+            statusCallback?.Invoke("Download non riuscito o file non valido.");
+            return;
+        }
+
+        statusCallback?.Invoke("Avvio dell'installazione...");
+        if (!updateService.LaunchInstaller(installerPath))
+        {
+            statusCallback?.Invoke("Impossibile avviare l'installazione.");
+            return;
+        }
+
+        await Dispatcher.InvokeAsync(ExitApplication);
+    }
+
+    // --- Global hotkeys ---
+
+    /// <summary>
+    /// Registers the three configured hotkeys on the main panel's handle (once it exists);
+    /// Mouse4 / Mouse5 are not registered but polled.
+    /// </summary>
+    public void ReregisterGenericHotkeysFromConfig()
+    {
+        if (_hotkeySource == null || _config == null)
+            return;
+
+        var hwnd = _hotkeySource.Handle;
+        UnregisterGenericHotkeys();
+        if (_hotkeyRegistrationMode)
+            return;
+
+        foreach (var (id, modifier, key) in GetConfiguredHotkeys())
+        {
+            var vk = KeyToVirtualKey(key);
+            if (vk == 0)
+                continue;
+            if (!RegisterHotKey(hwnd, id, ModifierToFlags(modifier) | MOD_NOREPEAT, vk))
+                FileLogger.Instance.WriteLine("App", $"Registrazione hotkey fallita: {AppConfigurationService.FormatHotkey(modifier, key)}");
+        }
+    }
+
+    public void BeginHotkeyRegistrationMode()
+    {
+        _hotkeyResumeTimer?.Stop();
+        _hotkeyRegistrationMode = true;
+        UnregisterGenericHotkeys();
+    }
+
+    /// <summary>
+    /// Resumes the hotkeys after a short delay, so the key just recorded does not fire.
+    /// </summary>
+    public void ScheduleEndHotkeyRegistrationMode(string? key = null)
+    {
+        FileLogger.Instance.WriteLine("App", $"Fine registrazione hotkey (tasto={key ?? "-"})");
+        _hotkeyResumeTimer?.Stop();
+        _hotkeyResumeTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(HotkeyRegistrationResumeDelayMs) };
+        _hotkeyResumeTimer.Tick += (_, _) =>
+        {
+            _hotkeyResumeTimer?.Stop();
+            _hotkeyRegistrationMode = false;
+            ReregisterGenericHotkeysFromConfig();
+        };
+        _hotkeyResumeTimer.Start();
+    }
+
+    private IEnumerable<(int Id, string Modifier, string Key)> GetConfiguredHotkeys()
+    {
+        var config = _config!;
+        yield return (HotkeyIdVerticalLens, config.OverlayLensVerticalHotkeyModifier, config.OverlayLensVerticalHotkeyKey);
+        yield return (HotkeyIdHorizontalLens, config.OverlayLensHorizontalHotkeyModifier, config.OverlayLensHorizontalHotkeyKey);
+        yield return (HotkeyIdVoice, config.OverlayVoiceHotkeyModifier, config.OverlayVoiceHotkeyKey);
+    }
+
+    private void UnregisterGenericHotkeys()
+    {
+        if (_hotkeySource == null)
+            return;
+        UnregisterHotKey(_hotkeySource.Handle, HotkeyIdVerticalLens);
+        UnregisterHotKey(_hotkeySource.Handle, HotkeyIdHorizontalLens);
+        UnregisterHotKey(_hotkeySource.Handle, HotkeyIdVoice);
+    }
+
+    private IntPtr HotkeyWndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+    {
+        if (msg == WM_HOTKEY && !_hotkeyRegistrationMode)
+        {
+            handled = RunHotkeyAction(wParam.ToInt32());
+        }
+
+        return IntPtr.Zero;
+    }
+
+    private void MouseHotkeyTimer_Tick(object? sender, EventArgs e)
+    {
+        var down1 = (GetAsyncKeyState(VK_XBUTTON1) & 0x8000) != 0;
+        var down2 = (GetAsyncKeyState(VK_XBUTTON2) & 0x8000) != 0;
+        var edges = MouseButtonPollEdges.Evaluate(down1, down2, _mouseWasDown1, _mouseWasDown2, _hotkeyRegistrationMode);
+        _mouseWasDown1 = edges.WasDown1;
+        _mouseWasDown2 = edges.WasDown2;
+        if (!edges.FireXButton1 && !edges.FireXButton2 || _config == null)
+            return;
+
+        foreach (var (id, modifier, key) in GetConfiguredHotkeys())
+        {
+            var fired = (edges.FireXButton1 && key == "Mouse4") || (edges.FireXButton2 && key == "Mouse5");
+            if (fired && ModifiersHeld(modifier))
+                RunHotkeyAction(id);
+        }
+    }
+
+    private bool RunHotkeyAction(int id)
+    {
+        switch (id)
+        {
+            case HotkeyIdVerticalLens:
+                RunVerticalLensHotkey();
+                return true;
+            case HotkeyIdHorizontalLens:
+                if (_horizontalLensShown)
+                {
+                    _controller?.StopHorizontalLensMonitoring();
+                    _horizontalLensShown = false;
+                }
+                else
+                {
+                    _ = RunSafeAsync(() => _controller!.RunHorizontalFullScreenLensAsync());
+                }
+                return true;
+            case HotkeyIdVoice:
+                _stateService?.SetVoiceEnabled(!_stateService.CurrentState.IsVoiceEnabled);
+                return true;
+            default:
+                return false;
+        }
+    }
+
+    private void RunVerticalLensHotkey()
+    {
+        if (_verticalLensShown)
+        {
+            _controller?.StopLensMonitoring();
+            _verticalLensShown = false;
+        }
+        else
+        {
+            _ = RunSafeAsync(() => _controller!.RunFullScreenLensAsync());
+        }
+    }
+
+    private static async Task RunSafeAsync(Func<Task> action)
+    {
+        try
+        {
+            await action();
+        }
+        catch (Exception ex)
+        {
+            FileLogger.Instance.WriteLine("App", $"Errore hotkey: {ex}");
+        }
+    }
+
+    /// <summary>Modifier names as the ROI page writes them (GetModifierString).</summary>
+    private static uint ModifierToFlags(string modifier) => modifier switch
+    {
+        "Ctrl" => MOD_CONTROL,
+        "Alt" => MOD_ALT,
+        "Shift" => MOD_SHIFT,
+        "Win" => MOD_WIN,
+        "AltGr" => MOD_CONTROL | MOD_ALT,
+        "CtrlShift" => MOD_CONTROL | MOD_SHIFT,
+        _ => 0
+    };
+
+    private static bool ModifiersHeld(string modifier)
+    {
+        var flags = ModifierToFlags(modifier);
+        static bool Down(int vk) => (GetAsyncKeyState(vk) & 0x8000) != 0;
+        return ((flags & MOD_CONTROL) != 0) == Down(0x11)
+            && ((flags & MOD_ALT) != 0) == Down(0x12)
+            && ((flags & MOD_SHIFT) != 0) == Down(0x10)
+            && ((flags & MOD_WIN) != 0) == (Down(0x5B) || Down(0x5C));
+    }
+
+    /// <summary>Keys as AppConfigurationService.NormalizeFunctionKey writes them; 0 for none.</summary>
+    private static uint KeyToVirtualKey(string key)
+    {
+        if (key.Length >= 2 && key[0] == 'F' && int.TryParse(key.AsSpan(1), out var f) && f is >= 1 and <= 12)
+            return (uint)(0x70 + f - 1);
+        if (key.Length == 7 && key.StartsWith("NUMPAD", StringComparison.Ordinal) && char.IsDigit(key[6]))
+            return (uint)(0x60 + key[6] - '0');
+        if (key.Length == 1 && char.IsAsciiLetterOrDigit(key[0]))
+            return char.ToUpperInvariant(key[0]);
+        return key switch
+        {
+            "SPACE" => 0x20,
+            "ENTER" => 0x0D,
+            "TAB" => 0x09,
+            _ => 0
+        };
+    }
+
+    // --- Exit ---
+
+    private void ExitApplication()
+    {
+        if (_exiting)
+            return;
+        _exiting = true;
+
+        void Safe(Action action)
+        {
+            try { action(); }
+            catch (Exception ex) { FileLogger.Instance.WriteLine("App", $"Errore in chiusura: {ex.Message}"); }
+        }
+
+        Safe(() => _mouseHotkeyTimer?.Stop());
+        Safe(UnregisterGenericHotkeys);
+        Safe(() => _hotkeySource?.RemoveHook(HotkeyWndProc));
+        Safe(() => _keyboardFallback?.Dispose());
+        Safe(() => _controller?.Dispose());
+        Safe(() => _mainViewModel?.Dispose());
+        Safe(() => _trayIcon?.Dispose());
+        Safe(() => _marianTranslator?.Dispose());
+        Safe(() => _googleTranslator?.Dispose());
+        Safe(() => _ttsService?.Dispose());
+        Safe(() => _ocrService?.Dispose());
+        Safe(() => _roiConfig?.Dispose());
+        Shutdown();
+    }
+
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern bool RegisterHotKey(IntPtr hWnd, int id, uint fsModifiers, uint vk);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern bool UnregisterHotKey(IntPtr hWnd, int id);
+
+    [DllImport("user32.dll")]
+    private static extern short GetAsyncKeyState(int vKey);
+}
