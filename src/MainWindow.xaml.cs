@@ -788,6 +788,8 @@ namespace Solraro.App
             HotkeysInfoPopup.IsOpen = false;
         }
 
+        private void CloseButton_Click(object sender, RoutedEventArgs e) => HideOverlay();
+
         private void HotkeysFlyoutClose_Click(object sender, RoutedEventArgs e)
         {
             HotkeysInfoPopup.IsOpen = false;
