@@ -37,6 +37,17 @@ public partial class App : Application
     private const int HotkeyIdVerticalLens = 0x5301;
     private const int HotkeyIdHorizontalLens = 0x5302;
     private const int HotkeyIdVoice = 0x5303;
+    private const int HotkeyIdLensGrow = 0x5304;
+    private const int HotkeyIdLensGrowNumpad = 0x5305;
+    private const int HotkeyIdLensShrink = 0x5306;
+    private const int HotkeyIdLensShrinkNumpad = 0x5307;
+    private const uint VK_OEM_PLUS = 0xBB;
+    private const uint VK_ADD = 0x6B;
+    private const uint VK_OEM_MINUS = 0xBD;
+    private const uint VK_SUBTRACT = 0x6D;
+    /// <summary>Area limits of a resized lens, as fractions of the monitor area.</summary>
+    private const double LensResizeMinAreaPercent = 0.02;
+    private const double LensResizeMaxAreaPercent = 1.0;
     private const uint MOD_ALT = 0x1;
     private const uint MOD_CONTROL = 0x2;
     private const uint MOD_SHIFT = 0x4;
@@ -69,8 +80,12 @@ public partial class App : Application
     private bool _mouseWasDown2;
     private bool _hotkeyRegistrationMode;
     private DispatcherTimer? _hotkeyResumeTimer;
-    private bool _verticalLensShown;
-    private bool _horizontalLensShown;
+    private TranslationOverlayViewModel? _overlayViewModel;
+    private TranslationOverlayWindow? _overlayWindow;
+    private HashSet<(string OriginalText, string TranslatedText)> _lastSubtitleLines = new();
+    private bool _lensResizeHotkeysRegistered;
+    private Rect? _lensResizeBaseline;
+    private int _lensResizeSteps;
     private bool _exiting;
 
     public TranscriptionStore TranscriptionStore { get; } = new();
@@ -165,10 +180,7 @@ public partial class App : Application
             voiceTranslationService: voiceRouter,
             lensHideOverlayForCapture: HideWindowsForCaptureAsync,
             lensShowOverlayAfterCapture: RestoreWindowsAfterCaptureAsync);
-        _controller.FullScreenLensResults += (_, _) => _verticalLensShown = true;
-        _controller.HorizontalFullScreenLensResults += (_, _) => _horizontalLensShown = true;
-        _controller.LensTurnOffRequested += (_, _) => _verticalLensShown = false;
-        _controller.HorizontalLensTurnOffRequested += (_, _) => _horizontalLensShown = false;
+        BuildOverlay();
 
         _mainViewModel = new MainViewModel(
             _stateService,
@@ -190,7 +202,11 @@ public partial class App : Application
             _mainWindow.Top = top;
         }
 
-        _mainWindow.MasterWindowMonitorChanged += (_, _) => _roiConfig.LoadRoiPresetsForMonitor(_screenBoundsProvider.GetMonitorId());
+        _mainWindow.MasterWindowMonitorChanged += (_, _) =>
+        {
+            _roiConfig.LoadRoiPresetsForMonitor(_screenBoundsProvider.GetMonitorId());
+            _overlayWindow?.CoverMonitor();
+        };
         _mainWindow.SourceInitializedReady += (_, _) => OnMainWindowSourceInitialized();
         _mainWindow.ShowOverlay();
 
@@ -198,6 +214,90 @@ public partial class App : Application
         _trayIcon.ShowRequested += (_, _) => _mainWindow.ShowOverlay();
         _trayIcon.UpdateRequested += async (_, _) => await TriggerUpdateAsync();
         _trayIcon.ExitRequested += (_, _) => ExitApplication();
+    }
+
+    /// <summary>
+    /// Creates the translation overlay and joins the controller's events to it; the controller
+    /// raises them from worker threads, so each handler runs on the dispatcher.
+    /// </summary>
+    private void BuildOverlay()
+    {
+        var controller = _controller!;
+        var vm = _overlayViewModel = new TranslationOverlayViewModel(_screenBoundsProvider, _roiConfig, _config);
+        _overlayWindow = new TranslationOverlayWindow(vm, _screenBoundsProvider!);
+        _overlayWindow.Show();
+
+        void OnUi(Action action) => Dispatcher.BeginInvoke(action);
+
+        controller.SubtitleUpdated += (_, e) => OnUi(() =>
+        {
+            vm.SetSubtitle(e.Texts, e.CurrentIndex, e.Bounds, e.Roi);
+            var lines = e.Texts ?? Array.Empty<(string OriginalText, string TranslatedText)>();
+            AddTranscriptBlock(TranscriptSource.Voice, lines.Where(l => !_lastSubtitleLines.Contains(l)));
+            _lastSubtitleLines = lines.ToHashSet();
+        });
+        controller.FullScreenLensResults += (_, regions) => OnUi(() =>
+        {
+            vm.SetFullScreenLensRegions(regions);
+            vm.SetLensSessionActive(true);
+            vm.SetLensRoiAnchored(true);
+            vm.UpdateLensFollowFrameFromScreenRect(controller.LastVerticalLensScanCaptureRect);
+            vm.UpdateLensRuntimeInfoFromScreenRect(controller.LastVerticalLensScanCaptureRect);
+            AddLensTranscriptBlock(regions);
+            UpdateLensResizeHotkeys();
+        });
+        controller.HorizontalFullScreenLensResults += (_, regions) => OnUi(() =>
+        {
+            vm.SetFullScreenLensRegions(regions, isHorizontalLens: true);
+            vm.SetHorizontalLensSessionActive(true);
+            AddLensTranscriptBlock(regions);
+            UpdateLensResizeHotkeys();
+        });
+        controller.VerticalLensScanCycleStarting += (_, _) => OnUi(vm.ClearFullScreenLensLabelsForCapture);
+        controller.DebugOcrBoxesAvailable += (_, e) => OnUi(() => vm.SetDebugOcrBoxes(e.Boxes, e.CaptureRoiScreenPx));
+        controller.LensTurnOffRequested += (_, _) => OnUi(() => CloseLens(vertical: true));
+        controller.HorizontalLensTurnOffRequested += (_, _) => OnUi(() => CloseLens(vertical: false));
+        vm.LensCloseRequested += () => OnUi(() => CloseLens(vertical: !vm.IsHorizontalLensSessionActive || vm.IsLensSessionActive));
+        _stateService!.StateChanged += (_, state) => OnUi(() => ApplyVoiceState(state.IsVoiceEnabled));
+        ApplyVoiceState(_stateService.CurrentState.IsVoiceEnabled);
+    }
+
+    private void ApplyVoiceState(bool voiceEnabled)
+    {
+        var vm = _overlayViewModel!;
+        vm.SetVoiceSessionActive(voiceEnabled);
+        if (voiceEnabled && _roiConfig!.GetVoiceRoi() is Rect voiceRoi)
+            vm.UpdateVoiceRoiHighlightFromScreenRect(voiceRoi);
+        else
+            vm.ClearVoiceRoiHighlight();
+    }
+
+    /// <summary>Stops a lens's monitoring and tears its session down on the overlay.</summary>
+    private void CloseLens(bool vertical)
+    {
+        if (vertical)
+            _controller?.StopLensMonitoring();
+        else
+            _controller?.StopHorizontalLensMonitoring();
+
+        var vm = _overlayViewModel!;
+        vm.ClearFullScreenLensRegions();
+        vm.SetLensRoiAnchored(false);
+        _lensResizeBaseline = null;
+        _lensResizeSteps = 0;
+        UpdateLensResizeHotkeys();
+    }
+
+    private void AddLensTranscriptBlock(IReadOnlyList<TranslatedRegion> regions) =>
+        AddTranscriptBlock(TranscriptSource.Lens, regions
+            .Where(r => !r.IsAlert)
+            .Select(r => (r.OriginalText, r.TranslatedText)));
+
+    private void AddTranscriptBlock(TranscriptSource source, IEnumerable<(string Original, string Translated)> lines)
+    {
+        var block = lines.Where(l => !string.IsNullOrWhiteSpace(l.Original) || !string.IsNullOrWhiteSpace(l.Translated)).ToList();
+        if (block.Count > 0)
+            TranscriptionStore.AddBlock(source, DateTime.Now, block);
     }
 
     private void OnMainWindowSourceInitialized()
@@ -222,6 +322,8 @@ public partial class App : Application
             _panelHiddenForCapture = _mainWindow?.IsVisible == true;
             if (_panelHiddenForCapture)
                 _mainWindow!.Hide();
+            _overlayViewModel?.SetLensCloseAffordanceSuppressedForCapture(true);
+            _overlayWindow?.Hide();
         });
         // Lets the desktop compositor drop the hidden window before the screen is grabbed.
         await Task.Delay(50).ConfigureAwait(false);
@@ -231,9 +333,13 @@ public partial class App : Application
 
     private Task RestoreWindowsAfterCaptureAsync() => Dispatcher.InvokeAsync(() =>
     {
-        if (_panelHiddenForCapture && !_exiting)
+        if (_exiting)
+            return;
+        if (_panelHiddenForCapture)
             _mainWindow?.Show();
         _panelHiddenForCapture = false;
+        _overlayWindow?.Show();
+        _overlayViewModel?.SetLensCloseAffordanceSuppressedForCapture(false);
     }).Task;
 
     private void OpenSettings()
@@ -379,6 +485,7 @@ public partial class App : Application
         _hotkeyResumeTimer?.Stop();
         _hotkeyRegistrationMode = true;
         UnregisterGenericHotkeys();
+        UpdateLensResizeHotkeys();
     }
 
     /// <summary>
@@ -394,6 +501,7 @@ public partial class App : Application
             _hotkeyResumeTimer?.Stop();
             _hotkeyRegistrationMode = false;
             ReregisterGenericHotkeysFromConfig();
+            UpdateLensResizeHotkeys();
         };
         _hotkeyResumeTimer.Start();
     }
@@ -451,10 +559,9 @@ public partial class App : Application
                 RunVerticalLensHotkey();
                 return true;
             case HotkeyIdHorizontalLens:
-                if (_horizontalLensShown)
+                if (_overlayViewModel?.IsHorizontalLensSessionActive == true)
                 {
-                    _controller?.StopHorizontalLensMonitoring();
-                    _horizontalLensShown = false;
+                    CloseLens(vertical: false);
                 }
                 else
                 {
@@ -464,6 +571,14 @@ public partial class App : Application
             case HotkeyIdVoice:
                 _stateService?.SetVoiceEnabled(!_stateService.CurrentState.IsVoiceEnabled);
                 return true;
+            case HotkeyIdLensGrow:
+            case HotkeyIdLensGrowNumpad:
+                ResizeActiveLens(+1);
+                return true;
+            case HotkeyIdLensShrink:
+            case HotkeyIdLensShrinkNumpad:
+                ResizeActiveLens(-1);
+                return true;
             default:
                 return false;
         }
@@ -471,14 +586,80 @@ public partial class App : Application
 
     private void RunVerticalLensHotkey()
     {
-        if (_verticalLensShown)
+        if (_overlayViewModel?.IsLensSessionActive == true)
         {
-            _controller?.StopLensMonitoring();
-            _verticalLensShown = false;
+            CloseLens(vertical: true);
         }
         else
         {
             _ = RunSafeAsync(() => _controller!.RunFullScreenLensAsync());
+        }
+    }
+
+    /// <summary>
+    /// Ctrl+Plus / Ctrl+Minus are registered only while a lens session is shown.
+    /// </summary>
+    private void UpdateLensResizeHotkeys()
+    {
+        if (_hotkeySource == null)
+            return;
+        var hwnd = _hotkeySource.Handle;
+        var wanted = _overlayViewModel?.HasAnyLensSessionActive == true && !_hotkeyRegistrationMode && !_exiting;
+        if (wanted == _lensResizeHotkeysRegistered)
+            return;
+
+        _lensResizeHotkeysRegistered = wanted;
+        if (wanted)
+        {
+            RegisterHotKey(hwnd, HotkeyIdLensGrow, MOD_CONTROL | MOD_NOREPEAT, VK_OEM_PLUS);
+            RegisterHotKey(hwnd, HotkeyIdLensGrowNumpad, MOD_CONTROL | MOD_NOREPEAT, VK_ADD);
+            RegisterHotKey(hwnd, HotkeyIdLensShrink, MOD_CONTROL | MOD_NOREPEAT, VK_OEM_MINUS);
+            RegisterHotKey(hwnd, HotkeyIdLensShrinkNumpad, MOD_CONTROL | MOD_NOREPEAT, VK_SUBTRACT);
+        }
+        else
+        {
+            UnregisterHotKey(hwnd, HotkeyIdLensGrow);
+            UnregisterHotKey(hwnd, HotkeyIdLensGrowNumpad);
+            UnregisterHotKey(hwnd, HotkeyIdLensShrink);
+            UnregisterHotKey(hwnd, HotkeyIdLensShrinkNumpad);
+        }
+    }
+
+    /// <summary>
+    /// Resizes the active lens about its centre by LensResizeStepFactor per step, stores it as the
+    /// session override of that lens's ROI and scans again.
+    /// </summary>
+    private void ResizeActiveLens(int direction)
+    {
+        var vm = _overlayViewModel;
+        if (vm == null || _controller == null || _config == null || !vm.HasAnyLensSessionActive)
+            return;
+
+        var vertical = vm.IsLensSessionActive;
+        var current = vertical ? _controller.GetEffectiveLensCaptureRect() : _controller.GetEffectiveHorizontalLensCaptureRect();
+        var baseline = _lensResizeBaseline ??= current;
+        var b = _screenBoundsProvider!.GetBounds();
+        var bounds = new Rect(b.Left, b.Top, b.Width, b.Height);
+        var stepFactor = _config.LensResizeStepFactor;
+        if (!LensWheelStepGate.WouldStepChangeDimensions(current.Width, current.Height, baseline.Width, baseline.Height,
+                _lensResizeSteps, direction, stepFactor, bounds.Width, bounds.Height, LensResizeMinAreaPercent, LensResizeMaxAreaPercent))
+            return;
+
+        _lensResizeSteps += direction;
+        var (width, height) = LensWheelStepGate.ComputeClampedTargetDimensions(baseline.Width, baseline.Height,
+            _lensResizeSteps, stepFactor, bounds.Width, bounds.Height, LensResizeMinAreaPercent, LensResizeMaxAreaPercent);
+        var resized = LensResizeGeometry.ComputeCenterClampedSessionRect(
+            current.Left + current.Width / 2, current.Top + current.Height / 2, width, height, bounds);
+
+        if (vertical)
+        {
+            _roiConfig!.SetSessionLensRoiOverride(resized);
+            _ = RunSafeAsync(() => _controller.RunFullScreenLensAsync());
+        }
+        else
+        {
+            _roiConfig!.SetSessionLensHorizontalRoiOverride(resized);
+            _ = RunSafeAsync(() => _controller.RunHorizontalFullScreenLensAsync());
         }
     }
 
@@ -550,9 +731,11 @@ public partial class App : Application
 
         Safe(() => _mouseHotkeyTimer?.Stop());
         Safe(UnregisterGenericHotkeys);
+        Safe(UpdateLensResizeHotkeys);
         Safe(() => _hotkeySource?.RemoveHook(HotkeyWndProc));
         Safe(() => _keyboardFallback?.Dispose());
         Safe(() => _controller?.Dispose());
+        Safe(() => _overlayWindow?.Close());
         Safe(() => _mainViewModel?.Dispose());
         Safe(() => _trayIcon?.Dispose());
         Safe(() => _marianTranslator?.Dispose());
