@@ -64,8 +64,9 @@ namespace Solraro.App.Windows
                 if (System.Windows.Application.Current is App app)
                 {
                     // The application raises this event from any thread; OnUpdateStatusChanged
-                    // moves the work onto the UI thread.
-                    app.UpdateStatusChanged += OnUpdateStatusChanged;
+                    // moves the work onto the UI thread. The tab control unloads unselected tabs,
+                    // so the page subscribes on every Loaded and rereads the state it missed.
+                    this.Loaded += (_, _) => { app.UpdateStatusChanged += OnUpdateStatusChanged; UpdateUpdateAvailability(app.IsUpdateAvailable, app.RemoteVersion); };
                     // Inizializza con lo stato corrente
                     UpdateUpdateAvailability(app.IsUpdateAvailable, app.RemoteVersion);
                     // Repeats work that UpdateUpdateAvailability already did, so the available

@@ -143,9 +143,9 @@ namespace Solraro.App.Windows
                 return;
             }
 
-            // Marking these keys as handled here, in the preview phase, stops any child control
-            // from receiving them.
-            if (e.Key == Key.Enter || e.Key == Key.Escape)
+            // Enter in a text box is left to the box, which commits its value (Advanced page).
+            // Otherwise these keys are marked handled here, in the preview phase, and close the window.
+            if ((e.Key == Key.Enter && e.OriginalSource is not TextBox) || e.Key == Key.Escape)
             {
                 e.Handled = true;
                 Close();

@@ -106,6 +106,8 @@ public static class CalibrationWordSegmenter
         using var gray = new Mat();
         if (crop.Channels() == 3)
             Cv2.CvtColor(crop, gray, ColorConversionCodes.BGR2GRAY);
+        else if (crop.Channels() == 4)
+            Cv2.CvtColor(crop, gray, ColorConversionCodes.BGRA2GRAY);
         else
             crop.CopyTo(gray);
 

@@ -454,7 +454,7 @@ namespace Solraro.App.Services.Overlay
 
             // 1. Calculate text width at TARGET FONT SIZE FIRST. 
             double fontSize = targetFontSize;
-            double textWidth = EstimateTextWidth(text, fontSize);
+            double textWidth = MeasureRequiredWidth(text, fontSize);
             
             // If it fits at our target size, return immediately without shrinking the font
             if (textWidth <= labelSuperOgWidth)
@@ -487,7 +487,7 @@ namespace Solraro.App.Services.Overlay
                 }
                 else
                 {
-                    width = EstimateTextWidth(renderText, fs);
+                    width = MeasureRequiredWidth(renderText, fs);
                 }
 
                 if (width <= labelSuperOgWidth)
@@ -512,7 +512,7 @@ namespace Solraro.App.Services.Overlay
             }
             else
             {
-                textWidth = EstimateTextWidth(renderText, fontSize);
+                textWidth = MeasureRequiredWidth(renderText, fontSize);
             }
             
             // This is the last resort: 12 px, and the width is clamped to capRight even though the
@@ -565,7 +565,7 @@ namespace Solraro.App.Services.Overlay
                 }
                 var candidate = string.Join(" ", kept);
 
-                // Mechanical uppercase spacing (ALLCAPS@OCR reading, not nominal/mechanical splitting)
+                // Mechanical uppercase spacing (words glued by OCR reading, not nominal/mechanical splitting)
                 var processedLine = ApplyMechanicalUppercaseSpacing(candidate);
 
                 resultLines.Add(processedLine);
@@ -580,7 +580,7 @@ namespace Solraro.App.Services.Overlay
             return result;
         }
 
-        // Mechanical uppercase spacing for ALLCAPS sequences from OCR (reading concern, not nominal/mechanical splitting)
+        // Mechanical uppercase spacing for words glued by OCR (reading concern, not nominal/mechanical splitting)
         private static string ApplyMechanicalUppercaseSpacing(string input)
         {
             if (string.IsNullOrWhiteSpace(input))
@@ -588,7 +588,7 @@ namespace Solraro.App.Services.Overlay
                 return input ?? string.Empty;
             }
 
-            // Normalize casing boundaries (e.g., SPEEDAGAINST -> SPEED AGAINST)
+            // Normalize casing boundaries (e.g., helloWorld -> hello World)
             var spaced = RegexUppercaseSplit.Replace(input, " $1");
             spaced = spaced.TrimStart();
 

@@ -250,9 +250,11 @@ public sealed partial class FullScreenLensService : IDisposable
     private static readonly Regex RegexNormalizeNewline = new(@"\r\n|\r", RegexOptions.Compiled);
     private static readonly Regex RegexCollapseWhitespace = new(@"[ \t]+", RegexOptions.Compiled);
     /// <summary>
-    /// Matches each ASCII capital letter singly; letters outside A-Z are not matched.
+    /// Matches an ASCII capital right after two lowercase letters, the boundary OCR leaves when it
+    /// glues two words ("helloWorld"); all-caps tokens ("HP|MP", "NEW") and "iPhone" are not
+    /// matched.
     /// </summary>
-    private static readonly Regex RegexUppercaseSplit = new(@"([A-Z])", RegexOptions.Compiled);
+    private static readonly Regex RegexUppercaseSplit = new(@"(?<=[a-z]{2})([A-Z])", RegexOptions.Compiled);
     /// <summary>
     /// The group keeps the punctuation mark while the whitespace after it is consumed, so a split
     /// point falls right after the mark.

@@ -24,7 +24,7 @@ internal static class VoiceTextComparisonGate
     /// Compara texto anterior com atual aplicando tolerância geral:
     /// - Igual ou só diferença de whitespace → Equal
     /// - Atual começa com anterior (prefixo palavra a palavra) → Growing
-    /// - Até MaxWordDifferenceForStable palavras diferentes na mesma posição → Equal
+    /// - Até MaxWordDifferenceForStable palavras diferentes na mesma posição, com ao menos uma igual → Equal
     /// - Contagem de palavras diferente com mesmo prefixo → Growing ou Different por proporção
     /// </summary>
     internal static string CompareTexts(string previousText, string currentText)
@@ -85,11 +85,11 @@ internal static class VoiceTextComparisonGate
 
         // Comparar só a mesma quantidade de palavras (caso normal após Growing)
         if (prevWords.Length == currWords.Length &&
-            CountPositionalWordDifferences(prevWords, currWords) <= MaxWordDifferenceForStable)
+            CountPositionalWordDifferences(prevWords, currWords) <= Math.Min(MaxWordDifferenceForStable, prevWords.Length - 1))
         {
             // Same word count with up to 3 differing words is treated as OCR jitter, not a new
-            // line, whatever the text length. So a 3-word line with every word changed still
-            // counts as Equal.
+            // line, as long as at least one word stays in place: a line with every word changed
+            // ("Hello." → "Goodbye.") is Different.
             return "Equal";
         }
 

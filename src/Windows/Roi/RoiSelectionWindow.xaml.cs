@@ -988,14 +988,19 @@ namespace Solraro.App.Windows.Roi
         /// </summary>
         private void Window_KeyDown(object sender, KeyEventArgs e)
         {
-            // Escape confirms like Enter; with no valid selection both keys do nothing and
-            // SelectionCancelled is never raised here.
+            // Escape confirms like Enter; with no valid selection Enter does nothing and Escape
+            // cancels the selection and closes the window.
             if (e.Key == Key.Escape || e.Key == Key.Enter)
             {
                 Rect? currentSelection = GetCurrentSelectionRect();
                 if (currentSelection.HasValue && currentSelection.Value.Width >= ResizeThreshold && currentSelection.Value.Height >= ResizeThreshold)
                 {
                     ConfirmSelection(currentSelection.Value);
+                }
+                else if (e.Key == Key.Escape)
+                {
+                    SelectionCancelled?.Invoke(this, EventArgs.Empty);
+                    Close();
                 }
             }
         }
