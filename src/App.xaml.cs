@@ -180,7 +180,6 @@ public partial class App : Application
             voiceTranslationService: voiceRouter,
             lensHideOverlayForCapture: HideWindowsForCaptureAsync,
             lensShowOverlayAfterCapture: RestoreWindowsAfterCaptureAsync);
-        BuildOverlay();
 
         _mainViewModel = new MainViewModel(
             _stateService,
@@ -209,6 +208,7 @@ public partial class App : Application
         };
         _mainWindow.SourceInitializedReady += (_, _) => OnMainWindowSourceInitialized();
         _mainWindow.ShowOverlay();
+        BuildOverlay();
 
         _trayIcon = new TrayIconService();
         _trayIcon.ShowRequested += (_, _) => _mainWindow.ShowOverlay();
