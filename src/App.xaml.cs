@@ -232,7 +232,11 @@ public partial class App : Application
         controller.SubtitleUpdated += (_, e) => OnUi(() =>
         {
             vm.SetSubtitle(e.Texts, e.CurrentIndex, e.Bounds, e.Roi);
-            var lines = e.Texts ?? Array.Empty<(string OriginalText, string TranslatedText)>();
+            var lines = (e.Texts ?? Array.Empty<(string OriginalText, string TranslatedText)>()).ToList();
+            // A line still being read comes last with its text on both sides; only confirmed
+            // lines are recorded.
+            if (lines.Count > 0 && lines[^1].OriginalText == lines[^1].TranslatedText)
+                lines.RemoveAt(lines.Count - 1);
             AddTranscriptBlock(TranscriptSource.Voice, lines.Where(l => !_lastSubtitleLines.Contains(l)));
             _lastSubtitleLines = lines.ToHashSet();
         });
@@ -259,6 +263,7 @@ public partial class App : Application
         controller.HorizontalLensTurnOffRequested += (_, _) => OnUi(() => CloseLens(vertical: false));
         vm.LensCloseRequested += () => OnUi(() => CloseLens(vertical: !vm.IsHorizontalLensSessionActive || vm.IsLensSessionActive));
         _stateService!.StateChanged += (_, state) => OnUi(() => ApplyVoiceState(state.IsVoiceEnabled));
+        _roiConfig!.VoiceRoiChanged += (_, _) => OnUi(() => ApplyVoiceState(_stateService.CurrentState.IsVoiceEnabled));
         ApplyVoiceState(_stateService.CurrentState.IsVoiceEnabled);
     }
 
