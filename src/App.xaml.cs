@@ -87,6 +87,7 @@ public partial class App : Application
     private Rect? _lensResizeBaseline;
     private int _lensResizeSteps;
     private bool _exiting;
+    private bool _panelHiddenForCapture;
 
     public TranscriptionStore TranscriptionStore { get; } = new();
 
@@ -316,7 +317,7 @@ public partial class App : Application
         _mouseHotkeyTimer.Tick += MouseHotkeyTimer_Tick;
         _mouseHotkeyTimer.Start();
 
-        _keyboardFallback = new KeyboardFallbackService(() => handle, () => Dispatcher.BeginInvoke(RunVerticalLensHotkey));
+        _keyboardFallback = new KeyboardFallbackService(() => handle, () => Dispatcher.BeginInvoke(() => ToggleLens(vertical: true)));
         _keyboardFallback.Start();
     }
 
@@ -333,8 +334,6 @@ public partial class App : Application
         // Lets the desktop compositor drop the hidden window before the screen is grabbed.
         await Task.Delay(50).ConfigureAwait(false);
     }
-
-    private bool _panelHiddenForCapture;
 
     private Task RestoreWindowsAfterCaptureAsync() => Dispatcher.InvokeAsync(() =>
     {
@@ -561,17 +560,10 @@ public partial class App : Application
         switch (id)
         {
             case HotkeyIdVerticalLens:
-                RunVerticalLensHotkey();
+                ToggleLens(vertical: true);
                 return true;
             case HotkeyIdHorizontalLens:
-                if (_overlayViewModel?.IsHorizontalLensSessionActive == true)
-                {
-                    CloseLens(vertical: false);
-                }
-                else
-                {
-                    _ = RunSafeAsync(() => _controller!.RunHorizontalFullScreenLensAsync());
-                }
+                ToggleLens(vertical: false);
                 return true;
             case HotkeyIdVoice:
                 _stateService?.SetVoiceEnabled(!_stateService.CurrentState.IsVoiceEnabled);
@@ -589,17 +581,19 @@ public partial class App : Application
         }
     }
 
-    private void RunVerticalLensHotkey()
+    /// <summary>Closes the lens when its session is shown, else runs it.</summary>
+    private void ToggleLens(bool vertical)
     {
-        if (_overlayViewModel?.IsLensSessionActive == true)
-        {
-            CloseLens(vertical: true);
-        }
+        var shown = vertical ? _overlayViewModel?.IsLensSessionActive : _overlayViewModel?.IsHorizontalLensSessionActive;
+        if (shown == true)
+            CloseLens(vertical);
         else
-        {
-            _ = RunSafeAsync(() => _controller!.RunFullScreenLensAsync());
-        }
+            RunLens(vertical);
     }
+
+    private void RunLens(bool vertical) => _ = RunSafeAsync(() => vertical
+        ? _controller!.RunFullScreenLensAsync()
+        : _controller!.RunHorizontalFullScreenLensAsync());
 
     /// <summary>
     /// Ctrl+Plus / Ctrl+Minus are registered only while a lens session is shown.
@@ -657,15 +651,10 @@ public partial class App : Application
             current.Left + current.Width / 2, current.Top + current.Height / 2, width, height, bounds);
 
         if (vertical)
-        {
             _roiConfig!.SetSessionLensRoiOverride(resized);
-            _ = RunSafeAsync(() => _controller.RunFullScreenLensAsync());
-        }
         else
-        {
             _roiConfig!.SetSessionLensHorizontalRoiOverride(resized);
-            _ = RunSafeAsync(() => _controller.RunHorizontalFullScreenLensAsync());
-        }
+        RunLens(vertical);
     }
 
     private static async Task RunSafeAsync(Func<Task> action)

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Solraro.App.Services.Configuration;
 using Solraro.App.Services.Translation;
 using Xunit;
