@@ -5,20 +5,30 @@ using System.Windows.Media;
 namespace Solraro.App.Windows.Calibration;
 
 /// <summary>
-/// Topmost window with a text test pattern (lines of words at a known font size, dark on white)
-/// that CalibrationService captures and reads to measure how text looks on this monitor.
+/// Topmost window with a text test pattern (a grid of short words at a known font size, dark on
+/// white) that CalibrationService captures and reads to measure how text looks on this monitor.
 /// </summary>
 public sealed class CalibrationOverlayWindow : Window
 {
     public const double PatternFontSizeDip = 24;
 
-    private static readonly string[] PatternLines =
+    /// <summary>
+    /// The OCR returns one region per run of text, and the profile needs at least 8 regions and
+    /// word gaps on the same line; so 16 short words, four a row, each row apart from the next.
+    /// </summary>
+    private static readonly string[][] PatternRows =
     {
-        "The quick brown fox jumps over the lazy dog",
-        "Calibration text for screen reading test",
-        "Sphinx of black quartz judge my vow",
-        "Pack my box with five dozen liquor jugs"
+        new[] { "Alba", "Bosco", "Cielo", "Dado" },
+        new[] { "Erba", "Fiume", "Gatto", "Isola" },
+        new[] { "Lago", "Mare", "Neve", "Oro" },
+        new[] { "Pane", "Rosa", "Sole", "Vento" }
     };
+
+    /// <summary>
+    /// Two font sizes between words: wide enough that the detector keeps them apart, and under the
+    /// 200 px word-gap limit up to a 400% display scale.
+    /// </summary>
+    private const double PatternWordGapDip = PatternFontSizeDip * 2;
 
     private readonly Border _pattern;
 
@@ -34,16 +44,22 @@ public sealed class CalibrationOverlayWindow : Window
         SizeToContent = SizeToContent.WidthAndHeight;
 
         var lines = new StackPanel();
-        foreach (var line in PatternLines)
+        foreach (var row in PatternRows)
         {
-            lines.Children.Add(new TextBlock
+            var line = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, PatternFontSizeDip * 0.5) };
+            foreach (var word in row)
             {
-                Text = line,
-                FontFamily = new FontFamily("Segoe UI"),
-                FontSize = PatternFontSizeDip,
-                Foreground = Brushes.Black,
-                Margin = new Thickness(0, 0, 0, PatternFontSizeDip * 0.5)
-            });
+                line.Children.Add(new TextBlock
+                {
+                    Text = word,
+                    FontFamily = new FontFamily("Segoe UI"),
+                    FontSize = PatternFontSizeDip,
+                    Foreground = Brushes.Black,
+                    Margin = new Thickness(line.Children.Count == 0 ? 0 : PatternWordGapDip, 0, 0, 0)
+                });
+            }
+
+            lines.Children.Add(line);
         }
 
         _pattern = new Border
