@@ -213,7 +213,7 @@ public partial class App : Application
 
         _trayIcon = new TrayIconService();
         _trayIcon.ShowRequested += (_, _) => _mainWindow.ShowOverlay();
-        _trayIcon.UpdateRequested += async (_, _) => await TriggerUpdateAsync();
+        _trayIcon.UpdateRequested += async (_, _) => await CheckForUpdatesFromTrayAsync();
         _trayIcon.ExitRequested += (_, _) => ExitApplication();
     }
 
@@ -360,9 +360,13 @@ public partial class App : Application
     private async Task<bool> RecalibrateAsync()
     {
         var profile = await new CalibrationService(_captureService!, _ocrService!, _screenBoundsProvider!).CalibrateAsync();
+        // A fallback profile means the calibration failed: the page says so, and nothing is kept.
+        if (profile.FallbackUsed)
+            return false;
+
         profile.Save();
         CalibratedThresholdsService.Instance.SetProfile(profile);
-        return !profile.FallbackUsed;
+        return true;
     }
 
     private async Task SelectRoiAsync()
@@ -393,12 +397,7 @@ public partial class App : Application
                 if (available)
                 {
                     var version = _updateService.RemoteVersion;
-                    await Dispatcher.InvokeAsync(() =>
-                    {
-                        var toast = new UpdateToastWindow();
-                        toast.Show();
-                        toast.ShowUpdateAvailable(version);
-                    });
+                    await Dispatcher.InvokeAsync(() => ShowUpdateToast(true, version));
                 }
             }
             catch (Exception ex)
@@ -415,6 +414,28 @@ public partial class App : Application
                 FileLogger.Instance.WriteLine("App", $"Aggiornamento glossario fallito: {ex.Message}");
             }
         });
+    }
+
+    /// <summary>
+    /// The tray's "Aggiorna": checks the manifest and always answers with the toast, either the
+    /// download offer of the start-up check or the up-to-date note that closes itself.
+    /// </summary>
+    private async Task CheckForUpdatesFromTrayAsync()
+    {
+        var updateService = _updateService ??= new UpdateService(_config!);
+        var available = await updateService.CheckForUpdatesAsync();
+        SetUpdateStatus(available, updateService.RemoteVersion);
+        ShowUpdateToast(available, updateService.RemoteVersion);
+    }
+
+    private static void ShowUpdateToast(bool available, string version)
+    {
+        var toast = new UpdateToastWindow();
+        toast.Show();
+        if (available)
+            toast.ShowUpdateAvailable(version);
+        else
+            toast.ShowUpToDate();
     }
 
     private void SetUpdateStatus(bool available, string? remoteVersion)
