@@ -88,6 +88,11 @@ public partial class App : Application
     private int _lensResizeSteps;
     private bool _exiting;
     private bool _panelHiddenForCapture;
+    private int _capturesInProgress;
+    // Set when a lens is started and cleared when the user closes it; its results show only
+    // while it is set.
+    private bool _verticalLensOpen;
+    private bool _horizontalLensOpen;
 
     public TranscriptionStore TranscriptionStore { get; } = new();
 
@@ -243,6 +248,8 @@ public partial class App : Application
         });
         controller.FullScreenLensResults += (_, regions) => OnUi(() =>
         {
+            if (!_verticalLensOpen)
+                return;
             vm.SetFullScreenLensRegions(regions);
             vm.SetLensSessionActive(true);
             vm.SetLensRoiAnchored(true);
@@ -253,8 +260,13 @@ public partial class App : Application
         });
         controller.HorizontalFullScreenLensResults += (_, regions) => OnUi(() =>
         {
+            if (!_horizontalLensOpen)
+                return;
             vm.SetFullScreenLensRegions(regions, isHorizontalLens: true);
             vm.SetHorizontalLensSessionActive(true);
+            vm.SetLensRoiAnchored(true);
+            vm.UpdateLensFollowFrameFromScreenRect(controller.LastHorizontalLensScanCaptureRect);
+            vm.UpdateLensRuntimeInfoFromScreenRect(controller.LastHorizontalLensScanCaptureRect);
             AddLensTranscriptBlock(regions);
             UpdateLensResizeHotkeys();
         });
@@ -282,9 +294,15 @@ public partial class App : Application
     private void CloseLens(bool vertical)
     {
         if (vertical)
+        {
+            _verticalLensOpen = false;
             _controller?.StopLensMonitoring();
+        }
         else
+        {
+            _horizontalLensOpen = false;
             _controller?.StopHorizontalLensMonitoring();
+        }
 
         var vm = _overlayViewModel!;
         vm.ClearFullScreenLensRegions();
@@ -325,6 +343,9 @@ public partial class App : Application
     {
         await Dispatcher.InvokeAsync(() =>
         {
+            // Overlapping captures: only the first one hides, and only the last restore shows.
+            if (_capturesInProgress++ > 0)
+                return;
             _panelHiddenForCapture = _mainWindow?.IsVisible == true;
             if (_panelHiddenForCapture)
                 _mainWindow!.Hide();
@@ -337,7 +358,7 @@ public partial class App : Application
 
     private Task RestoreWindowsAfterCaptureAsync() => Dispatcher.InvokeAsync(() =>
     {
-        if (_exiting)
+        if (--_capturesInProgress > 0 || _exiting)
             return;
         if (_panelHiddenForCapture)
             _mainWindow?.Show();
@@ -602,19 +623,25 @@ public partial class App : Application
         }
     }
 
-    /// <summary>Closes the lens when its session is shown, else runs it.</summary>
+    /// <summary>Closes the lens when it is open (shown or still scanning), else runs it.</summary>
     private void ToggleLens(bool vertical)
     {
-        var shown = vertical ? _overlayViewModel?.IsLensSessionActive : _overlayViewModel?.IsHorizontalLensSessionActive;
-        if (shown == true)
+        if (vertical ? _verticalLensOpen : _horizontalLensOpen)
             CloseLens(vertical);
         else
             RunLens(vertical);
     }
 
-    private void RunLens(bool vertical) => _ = RunSafeAsync(() => vertical
-        ? _controller!.RunFullScreenLensAsync()
-        : _controller!.RunHorizontalFullScreenLensAsync());
+    private void RunLens(bool vertical)
+    {
+        if (vertical)
+            _verticalLensOpen = true;
+        else
+            _horizontalLensOpen = true;
+        _ = RunSafeAsync(() => vertical
+            ? _controller!.RunFullScreenLensAsync()
+            : _controller!.RunHorizontalFullScreenLensAsync());
+    }
 
     /// <summary>
     /// Ctrl+Plus / Ctrl+Minus are registered only while a lens session is shown.
