@@ -214,6 +214,11 @@ public partial class App : Application
         };
         _mainWindow.SourceInitializedReady += (_, _) => OnMainWindowSourceInitialized();
         _mainWindow.ShowOverlay();
+        // The ROI service was built while the splash was the main window, so it holds the areas
+        // of the splash's monitor; the shown panel's monitor is the one that counts.
+        var panelMonitorId = _screenBoundsProvider.GetMonitorId();
+        if (panelMonitorId != _roiConfig.CurrentMonitorId)
+            _roiConfig.LoadRoiPresetsForMonitor(panelMonitorId);
         BuildOverlay();
 
         _trayIcon = new TrayIconService();
@@ -239,10 +244,6 @@ public partial class App : Application
         {
             vm.SetSubtitle(e.Texts, e.CurrentIndex, e.Bounds, e.Roi);
             var lines = (e.Texts ?? Array.Empty<(string OriginalText, string TranslatedText)>()).ToList();
-            // A line still being read comes last with its text on both sides; only confirmed
-            // lines are recorded.
-            if (lines.Count > 0 && lines[^1].OriginalText == lines[^1].TranslatedText)
-                lines.RemoveAt(lines.Count - 1);
             AddTranscriptBlock(TranscriptSource.Voice, lines.Where(l => !_lastSubtitleLines.Contains(l)));
             _lastSubtitleLines = lines.ToHashSet();
         });
@@ -393,8 +394,18 @@ public partial class App : Application
     private async Task SelectRoiAsync()
     {
         var roi = await _roiSelection!.SelectRoiAsync(_roiConfig!.GetRois().ToList());
-        if (roi.HasValue)
+        if (!roi.HasValue)
+            return;
+        try
+        {
             _roiConfig.AddRoi(roi.Value);
+        }
+        catch (InvalidOperationException ex)
+        {
+            // AddRoi refuses an area past its limit; uncaught, this would end the program.
+            FileLogger.Instance.WriteLine("App", $"Errore nel salvataggio area: {ex}");
+            MessageBox.Show("Errore nel salvataggio area: " + ex.Message, "Errore", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     public void ClearAdaptiveRoiSessionOverrides()

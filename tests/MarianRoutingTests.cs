@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using Solraro.App.Services.Configuration;
 using Solraro.App.Services.Translation;
 using Xunit;
@@ -131,6 +133,29 @@ public sealed class MarianRoutingTests
         finally
         {
             LensTranslationRouterService.OnlineFallbackUiChanged -= onChanged;
+        }
+    }
+
+    [Fact]
+    public async Task AnOnlineRequestThatTimesOutFallsBackLikeAnyOtherFailure()
+    {
+        // For this test only, the proxy is a port on this machine that takes the connection and
+        // never answers, so the request runs into GoogleTranslateService.RequestTimeout.
+        using var rig = new Rig(Google, Google, Google);
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var previous = HttpClient.DefaultProxy;
+        HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}");
+        try
+        {
+            var voice = rig.Router(LensTranslationRouterChannel.Voice);
+            Assert.Equal("hello world", await voice.TranslateAsync("hello   world", "en", "it", default));
+            Assert.True(LensTranslationRouterService.IsVoiceOnlineFallbackActive);
+        }
+        finally
+        {
+            HttpClient.DefaultProxy = previous;
+            silent.Stop();
         }
     }
 

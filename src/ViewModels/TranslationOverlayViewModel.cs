@@ -982,13 +982,19 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
             return;
         }
 
+        var keepScrolledIndex = _isSubtitleFocused && _subtitleTexts != null && _subtitleCurrentIndex < texts.Count;
         _subtitleTexts = texts.ToList();
         // roi è in pixel schermo: convertire in DIP relativi al monitor prima di usarlo come bounding box per il layout
         var roiDip = VoiceRoiScreenPxToMonitorRelativeDip(roi);
         _subtitleRoi = roiDip;
         
         // Se currentIndex è valido, usa quello, altrimenti usa il più recente (ultimo)
-        if (currentIndex >= 0 && currentIndex < _subtitleTexts.Count)
+        if (keepScrolledIndex)
+        {
+            // While the pointer is over the subtitle, the entry the user scrolled to stays, as
+            // long as it is still in the new list.
+        }
+        else if (currentIndex >= 0 && currentIndex < _subtitleTexts.Count)
         {
             _subtitleCurrentIndex = currentIndex;
         }

@@ -1069,11 +1069,13 @@ public sealed class SubtitleSentinel : IDisposable
             if (differentText && debounceExpired)
             {
                 var ttsEnabled = _configService.IsVoiceTtsEnabled;
-                var diagMsg = $"[SubtitleSentinel] Controllo TTS: IsVoiceTtsEnabled={ttsEnabled}, frase: '{confirmedText}'";
+                // The panel's "Audio" toggle.
+                var playbackActive = _stateService.CurrentState.IsPlaybackActive;
+                var diagMsg = $"[SubtitleSentinel] Controllo TTS: IsVoiceTtsEnabled={ttsEnabled}, IsPlaybackActive={playbackActive}, frase: '{confirmedText}'";
                 var logger = FileLogger.Instance;
                 logger.WriteLine("SubtitleSentinel", diagMsg);
 
-                if (ttsEnabled)
+                if (ttsEnabled && playbackActive)
                 {
                     var newPhraseMsg = $"[SubtitleSentinel] Nuova frase per TTS: '{confirmedText}' → '{translated}'";
                     logger.WriteLine("SubtitleSentinel", newPhraseMsg);
@@ -1091,7 +1093,7 @@ public sealed class SubtitleSentinel : IDisposable
                 }
                 else
                 {
-                    var disabledMsg = $"[SubtitleSentinel] TTS disabilitato nelle impostazioni (IsVoiceTtsEnabled=false), salto lettura: '{confirmedText}'";
+                    var disabledMsg = $"[SubtitleSentinel] TTS disabilitato (IsVoiceTtsEnabled={ttsEnabled}, IsPlaybackActive={playbackActive}), salto lettura: '{confirmedText}'";
                     logger.WriteLine("SubtitleSentinel", disabledMsg);
                 }
             }

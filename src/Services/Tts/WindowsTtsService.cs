@@ -54,12 +54,12 @@ public sealed class WindowsTtsService : ITtsService, IDisposable
         }, cancellationToken);
     }
 
+    /// <summary>
+    /// Takes no lock: SpeakAsync holds it for the whole line, and this must cut that line short.
+    /// </summary>
     public void StopAll()
     {
-        lock (_lock)
-        {
-            _synthesizer.SpeakAsyncCancelAll();
-        }
+        _synthesizer.SpeakAsyncCancelAll();
     }
 
     /// <summary>
