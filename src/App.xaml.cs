@@ -247,30 +247,26 @@ public partial class App : Application
             AddTranscriptBlock(TranscriptSource.Voice, lines.Where(l => !_lastSubtitleLines.Contains(l)));
             _lastSubtitleLines = lines.ToHashSet();
         });
-        controller.FullScreenLensResults += (_, regions) => OnUi(() =>
+        // Both lenses show their results the same way, in the frame of the area they captured; a
+        // lens the user closed shows nothing.
+        void ShowLensResults(bool vertical, IReadOnlyList<TranslatedRegion> regions)
         {
-            if (!_verticalLensOpen)
+            if (!(vertical ? _verticalLensOpen : _horizontalLensOpen))
                 return;
-            vm.SetFullScreenLensRegions(regions);
-            vm.SetLensSessionActive(true);
+            vm.SetFullScreenLensRegions(regions, isHorizontalLens: !vertical);
+            if (vertical)
+                vm.SetLensSessionActive(true);
+            else
+                vm.SetHorizontalLensSessionActive(true);
+            var captureRect = vertical ? controller.LastVerticalLensScanCaptureRect : controller.LastHorizontalLensScanCaptureRect;
             vm.SetLensRoiAnchored(true);
-            vm.UpdateLensFollowFrameFromScreenRect(controller.LastVerticalLensScanCaptureRect);
-            vm.UpdateLensRuntimeInfoFromScreenRect(controller.LastVerticalLensScanCaptureRect);
+            vm.UpdateLensFollowFrameFromScreenRect(captureRect);
+            vm.UpdateLensRuntimeInfoFromScreenRect(captureRect);
             AddLensTranscriptBlock(regions);
             UpdateLensResizeHotkeys();
-        });
-        controller.HorizontalFullScreenLensResults += (_, regions) => OnUi(() =>
-        {
-            if (!_horizontalLensOpen)
-                return;
-            vm.SetFullScreenLensRegions(regions, isHorizontalLens: true);
-            vm.SetHorizontalLensSessionActive(true);
-            vm.SetLensRoiAnchored(true);
-            vm.UpdateLensFollowFrameFromScreenRect(controller.LastHorizontalLensScanCaptureRect);
-            vm.UpdateLensRuntimeInfoFromScreenRect(controller.LastHorizontalLensScanCaptureRect);
-            AddLensTranscriptBlock(regions);
-            UpdateLensResizeHotkeys();
-        });
+        }
+        controller.FullScreenLensResults += (_, regions) => OnUi(() => ShowLensResults(true, regions));
+        controller.HorizontalFullScreenLensResults += (_, regions) => OnUi(() => ShowLensResults(false, regions));
         controller.VerticalLensScanCycleStarting += (_, _) => OnUi(vm.ClearFullScreenLensLabelsForCapture);
         controller.DebugOcrBoxesAvailable += (_, e) => OnUi(() => vm.SetDebugOcrBoxes(e.Boxes, e.CaptureRoiScreenPx));
         controller.LensTurnOffRequested += (_, _) => OnUi(() => CloseLens(vertical: true));
