@@ -22,6 +22,7 @@ public class SubtitleGateTests
     [InlineData("I will be there soon", "I will bee there soon today", "Growing")]         // grows despite jitter
     [InlineData("Hello there.", "Where are you going now?", "Different")]
     [InlineData("one two three four", "five six seven eight", "Different")]                // 4 of 4 words changed
+    [InlineData("Hello there.", "Goodbye now.", "Different")]                              // every word of a short line changed
     public void CompareTextsClassifiesConsecutiveFrames(string? previous, string current, string expected)
     {
         Assert.Equal(expected, Outcome(VoiceTextComparisonGate.CompareTexts(previous!, current)));

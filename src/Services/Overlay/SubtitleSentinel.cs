@@ -143,7 +143,10 @@ public sealed class SubtitleSentinel : IDisposable
             }
 
             _loopCts = new CancellationTokenSource();
-            _loopTask = Task.Run(() => RunLoopAsync(_loopCts.Token));
+            // The token is read here, inside the gate: StopLoop may clear the field before the
+            // loop starts, and the loop must keep the token of its own source.
+            var loopToken = _loopCts.Token;
+            _loopTask = Task.Run(() => RunLoopAsync(loopToken));
         }
     }
 
@@ -236,7 +239,7 @@ public sealed class SubtitleSentinel : IDisposable
             var processedText = PostProcessSubtitleText(ocrResults);
             logger.WriteLine("SubtitleSentinel", $"testo finale: \"{processedText}\" (len={processedText.Length})");
 
-            // OCR can take long enough for the close timer or a stop to reset the dialog;
+            // OCR can take long enough for a stop to reset the dialog;
             // continuing would revive cleared state with text from the old dialog.
             if (IsFrameGenerationStale(frameGeneration))
             {
@@ -320,10 +323,11 @@ public sealed class SubtitleSentinel : IDisposable
                             cutPointAction: "unchanged");
                     }
 
-                    // The text after the last sentence end becomes the new construction and the
-                    // new baseline for stability, so the counter restarts from zero for it.
+                    // The text after the last sentence end becomes the new construction. The
+                    // baseline is cleared, so below it counts as a first frame and becomes the new
+                    // baseline for stability, with the counter restarting from zero for it.
                     _textInConstruction = string.IsNullOrWhiteSpace(splitRemaining) ? null : splitRemaining;
-                    _previousFrameText = string.IsNullOrWhiteSpace(splitRemaining) ? null : splitRemaining;
+                    _previousFrameText = null;
                     _stabilityScanCount = 0;
                     normalizedText = splitRemaining;
 
@@ -688,8 +692,9 @@ public sealed class SubtitleSentinel : IDisposable
         if (!_stateService.CurrentState.IsVoiceEnabled)
             return;
 
-        // OCR bounds are relative to the captured frame; their union is moved by the ROI origin.
-        // The 8 px capture padding is not subtracted here.
+        // OCR bounds are relative to the captured frame; their union is moved by the frame's
+        // screen origin, 8 px before the ROI (less where the capture is clamped at the screen
+        // edge). With no regions the ROI itself, already in screen pixels, is used.
         var subtitleBounds = ocrResults.Count > 0
             ? new Rect(
                 ocrResults.Min(r => r.Bounds.Left),
@@ -698,11 +703,13 @@ public sealed class SubtitleSentinel : IDisposable
                 ocrResults.Max(r => r.Bounds.Bottom) - ocrResults.Min(r => r.Bounds.Top))
             : voiceRoi;
 
-        subtitleBounds = new Rect(
-            voiceRoi.Left + subtitleBounds.Left,
-            voiceRoi.Top + subtitleBounds.Top,
-            subtitleBounds.Width,
-            subtitleBounds.Height);
+        var screenBounds = _screenBoundsProvider.GetBounds();
+        if (ocrResults.Count > 0)
+            subtitleBounds = new Rect(
+                screenBounds.Left + Math.Max(0, voiceRoi.Left - screenBounds.Left - 8) + subtitleBounds.Left,
+                screenBounds.Top + Math.Max(0, voiceRoi.Top - screenBounds.Top - 8) + subtitleBounds.Top,
+                subtitleBounds.Width,
+                subtitleBounds.Height);
 
         List<(string Original, string Translated)> phraseList;
         int construction;
@@ -752,17 +759,27 @@ public sealed class SubtitleSentinel : IDisposable
         var timerCts = _dialogCloseTimerCts; // Cattura locale per evitare race condition
         var token = timerCts.Token;
 
-        // The timer runs on the thread pool, so ResetDialogState can run at the same time as a
-        // frame; the generation check in the frame is what keeps the two apart.
+        // The timer runs on the thread pool and takes the processing lock before its reset, so
+        // it waits for a frame in progress instead of clearing the dialog under it.
         Task.Run(async () =>
         {
             try
             {
                 await Task.Delay(delayMs, token).ConfigureAwait(false);
-                // The delay can finish just before a cancel; this check covers that gap.
-                if (!token.IsCancellationRequested)
+                // The reset waits for a frame in progress, so the two never write the dialog
+                // fields or stop this timer at the same time.
+                await _processingLock.WaitAsync(token).ConfigureAwait(false);
+                try
                 {
-                    ResetDialogState(voiceRoi, "DialogCloseTimer");
+                    // The delay can finish just before a cancel; this check covers that gap.
+                    if (!token.IsCancellationRequested)
+                    {
+                        ResetDialogState(voiceRoi, "DialogCloseTimer");
+                    }
+                }
+                finally
+                {
+                    _processingLock.Release();
                 }
             }
             catch (OperationCanceledException)
@@ -1079,7 +1096,7 @@ public sealed class SubtitleSentinel : IDisposable
                 {
                     var newPhraseMsg = $"[SubtitleSentinel] Nuova frase per TTS: '{confirmedText}' → '{translated}'";
                     logger.WriteLine("SubtitleSentinel", newPhraseMsg);
-                    await _ttsService.SpeakAsync(translated, "it-IT", cancellationToken).ConfigureAwait(false);
+                    await _ttsService.SpeakAsync(translated, targetLanguage, cancellationToken).ConfigureAwait(false);
                     if (IsFrameGenerationStale(frameGeneration))
                     {
                         AbandonStaleFrame(frameGeneration, "post-tts-confirm");
@@ -1216,7 +1233,9 @@ public sealed class SubtitleSentinel : IDisposable
         _roiConfigurationService.VoiceRoiChanged -= HandleVoiceRoiChanged;
         StopLoop();
         StopDialogCloseTimer();
-        // The lock is disposed while the old loop may still be stopping in the background.
-        _processingLock.Dispose();
+        // The lock is disposed only when no frame holds it; a frame still stopping in the
+        // background releases it in its finally, so it is left to that frame.
+        if (_processingLock.Wait(0))
+            _processingLock.Dispose();
     }
 }
