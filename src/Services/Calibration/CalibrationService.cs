@@ -101,6 +101,7 @@ public class CalibrationService
             catch (Exception ex)
             {
                 logger.WriteLine("CalibrationService", $"ERRORE OCR: {ex.Message}");
+                bitmap.Dispose();
                 var fallback = CreateFallbackProfile(screenBounds, monitorId);
                 logger.WriteLine("Calibration", $"fail | OCR | TextScaleRefPx={fallback.TextScaleRefPx:F2} | screenW={screenBounds.Width} | screenH={screenBounds.Height} | fallbackUsed=true");
                 return fallback;

@@ -259,11 +259,13 @@ public static class CalibrationWordSegmenter
     {
         if (boxes.Count < 2) return 0;
         var lefts = new List<double>();
-        var sorted = boxes.OrderBy(b => b.Left).ToList();
+        var sorted = boxes.OrderBy(b => b.Top).ThenBy(b => b.Left).ToList();
         for (int i = 0; i < sorted.Count - 1; i++)
         {
-            // Gap is the next box's left minus this box's right; overlapping boxes give negative
-            // gaps, which still enter the median.
+            // Boxes of one line share the crop top, so only neighbours with the same top are
+            // paired and gaps never span two lines. Gap is the next box's left minus this box's
+            // right; overlapping boxes give negative gaps, which still enter the median.
+            if (sorted[i + 1].Top != sorted[i].Top) continue;
             double gap = sorted[i + 1].Left - sorted[i].Right;
             lefts.Add(gap);
         }

@@ -43,8 +43,17 @@ public sealed class ScreenCaptureService : IScreenCaptureService
                     // Bounds are re-read on each attempt so a monitor change between retries is
                     // picked up.
                     var bitmap = new System.Drawing.Bitmap(bounds.Width, bounds.Height);
-                    using var graphics = System.Drawing.Graphics.FromImage(bitmap);
-                    graphics.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
+                    try
+                    {
+                        using var graphics = System.Drawing.Graphics.FromImage(bitmap);
+                        graphics.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
+                    }
+                    catch
+                    {
+                        // A failed attempt releases its bitmap before the retry or the final error.
+                        bitmap.Dispose();
+                        throw;
+                    }
                     return bitmap;
                 }
                 catch (Exception ex) when (i < maxRetries - 1)
@@ -78,8 +87,16 @@ public sealed class ScreenCaptureService : IScreenCaptureService
             int absY = monitorBounds.Top + y;
 
             var bitmap = new System.Drawing.Bitmap(width, height);
-            using var graphics = System.Drawing.Graphics.FromImage(bitmap);
-            graphics.CopyFromScreen(new Point(absX, absY), Point.Empty, new Size(width, height));
+            try
+            {
+                using var graphics = System.Drawing.Graphics.FromImage(bitmap);
+                graphics.CopyFromScreen(new Point(absX, absY), Point.Empty, new Size(width, height));
+            }
+            catch
+            {
+                bitmap.Dispose();
+                throw;
+            }
             return bitmap;
         }, cancellationToken);
     }

@@ -122,9 +122,9 @@ public class TextRegionGrouper
             return false;
         }
 
-        // A negative gap means the boxes overlap and always passes. Only the gap to the right is
-        // measured, because the candidate was sorted after the previous region.
-        var horizontalGap = b.Bounds.Left - a.Bounds.Right;
+        // A negative gap means the boxes overlap and always passes. The gap is measured on the side
+        // where the candidate lies: sorting by top can put a region after one to its right.
+        var horizontalGap = Math.Max(b.Bounds.Left - a.Bounds.Right, a.Bounds.Left - b.Bounds.Right);
         return horizontalGap <= HorizontalGapTolerance;
     }
 

@@ -392,9 +392,9 @@ public sealed partial class FullScreenLensService : IDisposable
         }
 
         // Translation unit count is set here only on the per-unit path; the batch path already
-        // recorded its count with the batch timing.
+        // recorded its count with the batch timing. Edge-clip alert regions are not units.
         if (batchTranslations == null)
-            LensPipelineProfiler.SetTranslationUnits(results.Count);
+            LensPipelineProfiler.SetTranslationUnits(results.Count - edgeClipDiscarded.Count);
 
         // The second value counts units sent to translation, edge-clipped groups excluded, not the
         // regions returned.

@@ -161,8 +161,7 @@ namespace Solraro.App.Services.Overlay
                 if (string.IsNullOrWhiteSpace(unitText)) continue;
 
                 // A failure in one group is logged and only that group is lost, so the remaining
-                // labels still appear. Because the catch covers Exception, cancellation is also
-                // only logged here and the loop keeps going.
+                // labels still appear. Cancellation is rethrown and ends the loop.
                 try
                 {
                     // Una sola chiamata di traduzione per group completo.
@@ -240,6 +239,10 @@ namespace Solraro.App.Services.Overlay
                         translated,
                         false));
                 }
+                catch (OperationCanceledException)
+                {
+                    throw;
+                }
                 catch (Exception ex)
                 {
                     logger.WriteLine($"[FULLSCREEN_BUG] TranslateAndPositionGroupsAsync error: {ex.Message}");
@@ -281,11 +284,11 @@ namespace Solraro.App.Services.Overlay
             double currentFont = baseFontSize;
             double currentWidth = EstimateTextWidth(text, currentFont);
             // The width estimate is 0.6 × font size per character. For example, 20 characters at
-            // 14 px come to 168 px. The font drops by 1 px per step, regardless of minFontSize,
-            // and can end at 1 px or a fractional size when the text still does not fit.
-            while (currentFont > 1.0 && currentWidth > availableWidth)
+            // 14 px come to 168 px. The font drops by 1 px per step and stops at minFontSize,
+            // even when the text still does not fit.
+            while (currentFont > minFontSize && currentWidth > availableWidth)
             {
-                currentFont -= 1.0;
+                currentFont = Math.Max(minFontSize, currentFont - 1.0);
                 currentWidth = EstimateTextWidth(text, currentFont);
             }
             return (currentFont, text);
@@ -536,7 +539,7 @@ namespace Solraro.App.Services.Overlay
             // Runs of newlines collapse to one, and blank and whitespace-only lines are removed. A
             // lone \r is not treated as a separator.
             return Regex.Replace(translated.Trim(), @"\n+", "\n")
-                .Split('\n', StringSplitOptions.RemoveEmptyEntries)
+                .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Select((l) => l.Trim())
                 .ToList();
         }

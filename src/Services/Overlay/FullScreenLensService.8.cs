@@ -98,20 +98,21 @@ public sealed partial class FullScreenLensService : IDisposable
         var fileLogger = FileLogger.Instance;
         WpfRect effectiveRoi = default;
 
-        CancellationTokenSource ocrAbort;
+        CancellationToken ocrAbort;
         // Cancelling and replacing the shared abort source under the lock means a newer lens OCR
-        // run aborts this one, and this run aborts any run still in flight.
+        // run aborts this one, and this run aborts any run still in flight. The token is read
+        // under the lock too, since a newer run disposes the source once it is replaced.
         lock (_lensOcrAbortLock)
         {
             _lensOcrAbortCts?.Cancel();
             _lensOcrAbortCts?.Dispose();
-            ocrAbort = new CancellationTokenSource();
-            _lensOcrAbortCts = ocrAbort;
+            _lensOcrAbortCts = new CancellationTokenSource();
+            ocrAbort = _lensOcrAbortCts.Token;
         }
 
         // Either the caller's token or a later replacement of the abort source cancels every
         // awaited step below.
-        using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, ocrAbort.Token);
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, ocrAbort);
         try
         {
             var ct = linked.Token;

@@ -377,19 +377,20 @@ namespace Solraro.App.Services.Overlay
         {
             var logger = FileLogger.Instance;
 
-            CancellationTokenSource ocrAbortCt;
+            CancellationToken ocrAbortCt;
             lock (_lensOcrAbortLock)
             {
                 // Any scan still running is aborted before this one begins, so at most one scan
-                // holds _lensOcrAbortCts. StopLensMonitoring cancels through that field.
+                // holds _lensOcrAbortCts. StopLensMonitoring cancels through that field. The token
+                // is read here, as a newer scan disposes the source once it is replaced.
                 _lensOcrAbortCts?.Cancel();
                 _lensOcrAbortCts?.Dispose();
-                ocrAbortCt = new CancellationTokenSource();
-                _lensOcrAbortCts = ocrAbortCt;
+                _lensOcrAbortCts = new CancellationTokenSource();
+                ocrAbortCt = _lensOcrAbortCts.Token;
             }
 
             // The loop stops when either the caller's token or StopLensMonitoring fires.
-            using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, ocrAbortCt.Token);
+            using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, ocrAbortCt);
             var token = linkedCts.Token;
 
             try
@@ -403,7 +404,7 @@ namespace Solraro.App.Services.Overlay
                     // screen is grabbed.
                     LensScanCycleStarting?.Invoke(this, EventArgs.Empty);
 
-                    LensPipelineProfiler.BeginScan("Vertical");
+                    LensPipelineProfiler.BeginScan(_useHorizontalLens ? "Horizontal" : "Vertical");
                     // Only the first cycle waits for the cursor to rest. Later cycles instead
                     // clear the previous labels before capturing, since in continuous mode the
                     // labels are kept through the capture exclusion.
@@ -457,18 +458,18 @@ namespace Solraro.App.Services.Overlay
         {
             var logger = FileLogger.Instance;
 
-            CancellationTokenSource ocrAbortCt;
+            CancellationToken ocrAbortCt;
             lock (_lensOcrAbortLock)
             {
                 // Same abort-source handover as the continuous loop, so a new one-shot scan aborts
                 // any previous scan still running.
                 _lensOcrAbortCts?.Cancel();
                 _lensOcrAbortCts?.Dispose();
-                ocrAbortCt = new CancellationTokenSource();
-                _lensOcrAbortCts = ocrAbortCt;
+                _lensOcrAbortCts = new CancellationTokenSource();
+                ocrAbortCt = _lensOcrAbortCts.Token;
             }
 
-            using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, ocrAbortCt.Token);
+            using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, ocrAbortCt);
             var token = linkedCts.Token;
 
             try
