@@ -47,6 +47,8 @@ namespace Solraro.App
         private System.Windows.Threading.DispatcherTimer? _topmostWatchdog;
         private HwndSource? _hwndSource;
         private bool _isOverlayExpanded;
+        /// <summary>Anchor and position of the last expand, while the panel stays expanded.</summary>
+        private (AnchorCorner Anchor, double Left, double Top)? _expandAnchor;
         private System.Windows.Threading.DispatcherTimer? _collapseDelayTimer;
         private System.Windows.Threading.DispatcherTimer? _hoverExpandTimer;
         private System.Windows.Threading.DispatcherTimer? _autoCollapseTimer;
@@ -397,14 +399,19 @@ namespace Solraro.App
             double targetWidth = _isOverlayExpanded ? ExpandedWidth : CollapsedWidth;
             double targetHeight = _isOverlayExpanded ? ExpandedHeight : CollapsedHeight;
             // Anchor is computed from the size before resize; the position shift must happen
-            // before Width/Height change or the fixed corner would be wrong.
+            // before Width/Height change or the fixed corner would be wrong. A collapse of a panel
+            // not moved since its expand reuses that anchor, since the shifted panel may sit in
+            // another quadrant than the pill did.
             double oldLeft = Left, oldTop = Top;
-            var anchor = GetAnchorCorner(Left, Top, Width, Height);
+            var anchor = !_isOverlayExpanded && _expandAnchor is { } expand && Math.Abs(expand.Left - Left) < 1 && Math.Abs(expand.Top - Top) < 1
+                ? expand.Anchor
+                : GetAnchorCorner(Left, Top, Width, Height);
             PositionDiagLogger.Write($"ApplyOverlayState expanded={_isOverlayExpanded} animate={animate} anchor={anchor} Before=({oldLeft:F2},{oldTop:F2}) Size=({Width:F2}x{Height:F2})");
             if (_isOverlayExpanded)
                 ApplyPositionForExpand(anchor);
             else
                 ApplyPositionForCollapse(anchor);
+            _expandAnchor = _isOverlayExpanded ? (anchor, Left, Top) : null;
             if (Math.Abs(Left - oldLeft) > 0.01 || Math.Abs(Top - oldTop) > 0.01)
                 PositionDiagLogger.Write($"ApplyOverlayState EXIT After=({Left:F2},{Top:F2}) Size=({Width:F2}x{Height:F2})");
 

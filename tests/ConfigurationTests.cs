@@ -29,6 +29,15 @@ public class ConfigurationTests
         Assert.Equal(123.5, reread.MainWindowTop);
     }
 
+    [Fact]
+    public void AutomaticSourceLanguageIsKeptByANewInstance()
+    {
+        using var appData = new AppDataFolder();
+        new AppConfigurationService().SourceLanguage = "auto";
+
+        Assert.Equal("auto", new AppConfigurationService().SourceLanguage);
+    }
+
     [Theory]
     [InlineData(99, 6)]
     [InlineData(0, 1)]

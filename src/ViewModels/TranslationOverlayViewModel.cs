@@ -27,7 +27,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
     private readonly AppConfigurationService? _appConfigurationService;
 
     // F.02 — Smart Micro-Throttling: stato precedente delle regioni
-    private List<(Rect Roi, string TranslatedText)>? _lastRegionsState = null;
+    private List<(Rect Roi, Rect Bounds, string TranslatedText)>? _lastRegionsState = null;
 
     private readonly List<TranslationOverlayItem> _fullScreenLensItems = new();
     private readonly object _fullScreenLensLock = new();
@@ -553,7 +553,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
 
         // F.02 — Smart Micro-Throttling: Verifica se lo stato è cambiato
         var currentState = regionsList
-            .Select(r => (Roi: r.Roi, TranslatedText: r.TranslatedText))
+            .Select(r => (Roi: r.Roi, Bounds: r.Bounds, TranslatedText: r.TranslatedText))
             .OrderBy(x => x.Roi.Top)
             .ThenBy(x => x.Roi.Left)
             .ToList();
@@ -657,6 +657,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
             return;
         }
 
+        var monitorPx = _screenBoundsProvider?.GetBounds() ?? Solraro.App.Services.Display.ScreenBoundsHelper.GetSafeScreenBounds();
         foreach (var box in boxes)
         {
             // Each box is scaled by the DPI of the monitor under its centre. For example, a 300 px
@@ -665,10 +666,10 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
                 (int)(box.BoundsScreenPx.Left + box.BoundsScreenPx.Width / 2.0),
                 (int)(box.BoundsScreenPx.Top + box.BoundsScreenPx.Height / 2.0)));
 
-            // Unlike the labels, box positions are not made relative to the overlay monitor. They
-            // are plain screen pixels divided by the scale.
-            var xDip = box.BoundsScreenPx.Left / dpi;
-            var yDip = box.BoundsScreenPx.Top / dpi;
+            // As for the labels, box positions are made relative to the overlay monitor before
+            // they are divided by the scale.
+            var xDip = (box.BoundsScreenPx.Left - monitorPx.Left) / dpi;
+            var yDip = (box.BoundsScreenPx.Top - monitorPx.Top) / dpi;
             // Width and height never fall below 1 DIP, so degenerate boxes stay visible.
             var widthDip = Math.Max(1.0, box.BoundsScreenPx.Width / dpi);
             var heightDip = Math.Max(1.0, box.BoundsScreenPx.Height / dpi);
@@ -690,6 +691,9 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
         }
         // The lens tracking list is emptied here without taking _fullScreenLensLock.
         _fullScreenLensItems.Clear();
+        // The region labels are gone, so the next SetRegions must rebuild them even when its
+        // regions are the same as before.
+        _lastRegionsState = null;
 
         RaisePropertyChanged(nameof(DebugOcrBoxes));
     }
@@ -705,14 +709,15 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
             return;
         }
 
+        var monitorPx = _screenBoundsProvider?.GetBounds() ?? Solraro.App.Services.Display.ScreenBoundsHelper.GetSafeScreenBounds();
         foreach (var box in boxes)
         {
             var dpi = GetDpiScaleForPoint(new System.Drawing.Point(
                 (int)(box.BoundsScreenPx.Left + box.BoundsScreenPx.Width / 2.0),
                 (int)(box.BoundsScreenPx.Top + box.BoundsScreenPx.Height / 2.0)));
 
-            var xDip = box.BoundsScreenPx.Left / dpi;
-            var yDip = box.BoundsScreenPx.Top / dpi;
+            var xDip = (box.BoundsScreenPx.Left - monitorPx.Left) / dpi;
+            var yDip = (box.BoundsScreenPx.Top - monitorPx.Top) / dpi;
             var widthDip = Math.Max(1.0, box.BoundsScreenPx.Width / dpi);
             var heightDip = Math.Max(1.0, box.BoundsScreenPx.Height / dpi);
 
@@ -743,11 +748,11 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
 
     /// <summary>
     /// F.02 — Smart Micro-Throttling: Verifica se due stati di regioni sono identici
-    /// Confronta Rect (con tolleranza di 0.1px) e stringhe translatedText
+    /// Confronta Rect di ROI e Bounds (con tolleranza di 0.1px) e stringhe translatedText
     /// </summary>
     private static bool AreRegionsIdentical(
-        List<(Rect Roi, string TranslatedText)>? oldState,
-        List<(Rect Roi, string TranslatedText)> newState)
+        List<(Rect Roi, Rect Bounds, string TranslatedText)>? oldState,
+        List<(Rect Roi, Rect Bounds, string TranslatedText)> newState)
     {
         // A null list and an empty list are treated as the same state.
         if ((oldState == null || oldState.Count == 0) && (newState == null || newState.Count == 0)) return true;
@@ -764,6 +769,15 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
                 Math.Abs(old.Roi.Top - new_.Roi.Top) > 0.1 ||
                 Math.Abs(old.Roi.Width - new_.Roi.Width) > 0.1 ||
                 Math.Abs(old.Roi.Height - new_.Roi.Height) > 0.1)
+            {
+                return false;
+            }
+
+            // Le etichette sono posizionate dai Bounds: testo spostato nello stesso ROI è un cambio
+            if (Math.Abs(old.Bounds.Left - new_.Bounds.Left) > 0.1 ||
+                Math.Abs(old.Bounds.Top - new_.Bounds.Top) > 0.1 ||
+                Math.Abs(old.Bounds.Width - new_.Bounds.Width) > 0.1 ||
+                Math.Abs(old.Bounds.Height - new_.Bounds.Height) > 0.1)
             {
                 return false;
             }

@@ -110,14 +110,6 @@ namespace Solraro.App.Windows
 
             // Determina selezione sorgente
             string currentSourceLang = _configService.SourceLanguage;
-            // A stored "auto" is replaced with "en" and saved, even though "auto" is still offered
-            // in the list, so a later choice of "auto" turns back into "en" the next time the page
-            // opens.
-            if (currentSourceLang == "auto")
-            {
-                _configService.SourceLanguage = "en";
-                currentSourceLang = "en";
-            }
             var selectedSource = sourceLanguages.FirstOrDefault(l => l.Code == currentSourceLang);
             if (selectedSource == null)
                 selectedSource = sourceLanguages.First(l => l.Code == "en");

@@ -920,8 +920,6 @@ namespace Solraro.App.Services.Configuration
                 
                 if (data != null)
                 {
-                    // "auto" is not accepted as a source language and is replaced by the default.
-                    if (data.SourceLanguage == "auto") data.SourceLanguage = DefaultSourceLanguage;
                     data.LensVerticalTranslationEngine = NormalizeTranslationEngine(data.LensVerticalTranslationEngine, DefaultLensVerticalTranslationEngine);
                     data.LensHorizontalTranslationEngine = NormalizeTranslationEngine(data.LensHorizontalTranslationEngine, DefaultLensHorizontalTranslationEngine);
                     data.VoiceTranslationEngine = NormalizeTranslationEngine(data.VoiceTranslationEngine, DefaultVoiceTranslationEngine);

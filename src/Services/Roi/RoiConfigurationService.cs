@@ -247,8 +247,8 @@ public sealed class RoiConfigurationService : IRoiConfigurationService, IDisposa
             }).ToArray();
 
             var data = new RoiConfigData();
-            // Re-reads the file to keep the sections of other monitors; only the current monitor's
-            // entry is replaced.
+            // Re-reads the file to keep the sections of other monitors and the top-level Rois
+            // array they fall back to; only the current monitor's entry is replaced.
             if (File.Exists(_configFilePath))
             {
                 try
@@ -256,12 +256,13 @@ public sealed class RoiConfigurationService : IRoiConfigurationService, IDisposa
                     var existing = JsonSerializer.Deserialize<RoiConfigData>(File.ReadAllText(_configFilePath));
                     if (existing?.Monitors != null)
                         data.Monitors = new Dictionary<string, MonitorRoisSection>(existing.Monitors);
+                    data.Rois = existing?.Rois;
                 }
-                catch { /* ignore */ }
+                // Only unparsable content is replaced; a file that cannot be read aborts the save,
+                // so the sections of other monitors are not lost.
+                catch (JsonException) { /* ignore */ }
             }
             data.Monitors ??= new Dictionary<string, MonitorRoisSection>();
-            // The top-level Rois array is never written, so once saved the file uses only the
-            // per-monitor layout.
             data.Monitors[_currentMonitorId] = new MonitorRoisSection { Rois = roiData };
 
             var json = JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = true });

@@ -412,12 +412,7 @@ namespace Solraro.App.Windows.Roi
                     double rectWidth = Math.Abs(currentPoint.X - _startPoint.X);
                     double rectHeight = Math.Abs(currentPoint.Y - _startPoint.Y);
 
-                    // Imposta una dimensione minima
-                    if (rectWidth < ResizeThreshold)
-                        rectWidth = ResizeThreshold;
-                    if (rectHeight < ResizeThreshold)
-                        rectHeight = ResizeThreshold;
-
+                    // Nessuna dimensione minima forzata: il rilascio scarta un'area sotto soglia
                     newRect = new Rect(rectX, rectY, rectWidth, rectHeight);
                     break;
 
@@ -443,8 +438,8 @@ namespace Solraro.App.Windows.Roi
                     return;
             }
 
-            // Valida dimensioni minime
-            if (newRect.Width < ResizeThreshold || newRect.Height < ResizeThreshold)
+            // Valida dimensioni minime (il disegno mostra anche un'area sotto soglia, che il rilascio scarta)
+            if (_interactionMode != InteractionMode.Drawing && (newRect.Width < ResizeThreshold || newRect.Height < ResizeThreshold))
                 return;
 
             // Applica vincoli area 27-45% se richiesto (solo per inventario)

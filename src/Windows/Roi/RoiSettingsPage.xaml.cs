@@ -657,8 +657,9 @@ namespace Solraro.App.Windows.Roi
             if (sender is not ComboBox combo || combo.Tag is not RoiViewModel vm || _appConfigurationService == null)
                 return;
             // Because of the TwoWay binding, this handler also runs when the template first sets
-            // SelectedItem. It then saves the same engine again and resets the fallback.
-            if (!vm.ShowsTranslationEngine)
+            // SelectedItem. Nothing was selected before then, so that is no user change: the engine
+            // is not saved again and the fallback is kept.
+            if (!vm.ShowsTranslationEngine || e.RemovedItems.Count == 0)
                 return;
             if (combo.SelectedItem is not string selected || string.IsNullOrWhiteSpace(selected))
                 return;
