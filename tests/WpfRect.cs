@@ -2,7 +2,8 @@ namespace System.Windows;
 
 /// <summary>
 /// Stands in for WPF's System.Windows.Rect (WindowsBase, Windows only), with only the members the
-/// linked OCR files use, so OcrRegion and TextRegionGrouper compile here.
+/// linked OCR and area files use, so OcrRegion, TextRegionGrouper and RoiConfigurationService
+/// compile here.
 /// </summary>
 public readonly struct Rect
 {
