@@ -100,14 +100,50 @@ public sealed class MarianRoutingTests
                 sidecar.WaitForExit();
             }
 
-            Assert.Equal(new[] { "a  b", "c" }, await router.TranslateRealBatchAsync(new[] { "a  b", "c" }, default));
-            Assert.Equal("d  e", await router.TranslateAsync("d  e", "it", default));
+            // A sidecar that died after a good start is started again at the next call.
+            Assert.Equal(new[] { "a b", "c" }, await router.TranslateRealBatchAsync(new[] { "a  b", "c" }, default));
+            Assert.Equal("d e", await router.TranslateAsync("d  e", "it", default));
         }
 
         // Ct2MarianTranslator accepts any model*.bin, but CTranslate2 loads only model.bin: the
         // sidecar reports the failed start and the text comes back as it was.
         using (var rig = new Rig(Marian, Marian, Marian, "model_int8.bin", "source.spm", "target.spm"))
             Assert.Equal("f  g", await rig.Router(LensTranslationRouterChannel.Vertical).TranslateAsync("f  g", "it", default));
+    }
+
+    [Fact]
+    public async Task ASidecarStartedAfterAFailedStartHasItsErrorOutputReadToo()
+    {
+        // Python's verbose mode writes more to stderr while it starts than a pipe holds.
+        Environment.SetEnvironmentVariable("PYTHONVERBOSE", "2");
+        try
+        {
+            using var rig = new Rig(Marian, Marian, Marian, "model_int8.bin", "source.spm", "target.spm");
+            var router = rig.Router(LensTranslationRouterChannel.Vertical);
+            Assert.Equal("f  g", await router.TranslateAsync("f  g", "it", default)); // no model.bin: failed start
+
+            File.WriteAllText(Path.Combine(rig.ModelDir, "model.bin"), "placeholder");
+            var translation = router.TranslateAsync("f  g", "it", default);
+            if (await Task.WhenAny(translation, Task.Delay(30000)) != translation)
+                using (var stalled = Process.GetProcessById(SidecarPid(rig.ModelDir)))
+                    stalled.Kill(); // a sidecar stalled on a full stderr pipe
+            Assert.Equal("f g", await translation);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PYTHONVERBOSE", null);
+        }
+    }
+
+    [Fact]
+    public async Task TextWithLineBreaksIsOneRequestWithOneReply()
+    {
+        using var rig = new Rig(Marian, Marian, Marian);
+        var router = rig.Router(LensTranslationRouterChannel.Vertical);
+
+        Assert.Equal("one two", await router.TranslateAsync("one\ntwo", "it", default));
+        Assert.Equal("<|u1|>a b<|u/1|>", await router.TranslateAsync("<|u1|>a\r\nb<|u/1|>", "it", default));
+        Assert.Equal("x y", await router.TranslateAsync("x  y", "it", default));
     }
 
     [Fact]
@@ -151,6 +187,12 @@ public sealed class MarianRoutingTests
             var voice = rig.Router(LensTranslationRouterChannel.Voice);
             Assert.Equal("hello world", await voice.TranslateAsync("hello   world", "en", "it", default));
             Assert.True(LensTranslationRouterService.IsVoiceOnlineFallbackActive);
+
+            // A batch whose chunk times out tries each phrase, then falls back as well.
+            var batch = await rig.Router(LensTranslationRouterChannel.Horizontal)
+                .TranslateGoogleBatchAsync(new[] { "hello   world" }, "en", "it", default);
+            Assert.Equal(new[] { "hello world" }, batch.Translations);
+            Assert.True(LensTranslationRouterService.IsHorizontalOnlineFallbackActive);
         }
         finally
         {

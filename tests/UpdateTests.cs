@@ -12,9 +12,9 @@ namespace Solraro.App.Tests;
 [Collection("AppData")]
 public class UpdateTests
 {
-    /// <summary>The version UpdateService compares with: this assembly's informational version.</summary>
+    /// <summary>The version UpdateService compares with: this assembly's informational version, without its "+" build metadata.</summary>
     private static readonly Version AppVersion = Version.Parse(
-        typeof(UpdateService).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()!.InformationalVersion);
+        typeof(UpdateService).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()!.InformationalVersion.Split('+')[0]);
 
     private static string Sha256(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
 

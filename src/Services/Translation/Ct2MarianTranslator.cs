@@ -127,18 +127,22 @@ namespace Solraro.App.Services.Translation
 
         private async Task EnsureInitializedAsync(CancellationToken cancellationToken)
         {
-            // Fast path without the lock once the process is ready. The second check inside the
-            // lock stops two callers from both starting a process.
-            if (_initialized) return;
+            // Fast path without the lock once the process is ready and still running. The second
+            // check inside the lock stops two callers from both starting a process.
+            if (_initialized && _process?.HasExited != true) return;
 
             await Task.Run(() =>
             {
                 lock (_lock)
                 {
-                    if (_initialized) return;
+                    if (_initialized && _process?.HasExited != true) return;
                     // After Dispose the process is never restarted, so every call falls back to
                     // the original text.
                     if (_disposed) return;
+                    // A process that has ended since its start (a crash, say) is cleared, and a new
+                    // one is started below.
+                    KillProcess();
+                    _initialized = false;
 
                     Log($"EnsureInitializedAsync: modello atteso in '{_modelDir}'");
 
@@ -272,9 +276,10 @@ namespace Solraro.App.Services.Translation
                         // uninitialized, so the next call retries from scratch.
                         if (ready != "READY")
                         {
-                            string? stderrOut = string.Empty;
-                            try { stderrOut = _stderr?.ReadToEnd() ?? string.Empty; } catch (Exception ex) { stderrOut = $"<errore lettura stderr: {ex}>"; }
-                            var errMsg = $"Processo Python non pronto (risposta: '{ready}'). modelDir='{_modelDir}'. stderr: {stderrOut}";
+                            // Stderr belongs to the background reader, which logs it line by line.
+                            // Reading it here too would wait for a child that keeps running and
+                            // compete with that reader.
+                            var errMsg = $"Processo Python non pronto (risposta: '{ready}'). modelDir='{_modelDir}'. stderr: vedi righe [Marian Python STDERR] nel log.";
                             Log($"Esito inizializzazione translator: {errMsg}");
                             WriteStartupErrorLog(errMsg);
                             KillProcess();
@@ -355,8 +360,8 @@ namespace Solraro.App.Services.Translation
                         var scanId = MarianCorrelation.GetCurrentScanId() ?? "none";
                         Log($"[SolraroMarianTiming] T4 TranslateSingle: scanId={scanId}; inputLen={preprocessed.Length}");
                         Log("marian input: \"" + preprocessed + "\"");
-                        // Text containing a newline would reach the script as more than one line
-                        // while only one reply is read.
+                        // SendLine turns line breaks into spaces, so the text reaches the script as
+                        // one line and gets the one reply read below.
                         SendLine(_stdin, preprocessed);
 
                         var response = ReadLine(_stdout);
@@ -366,8 +371,8 @@ namespace Solraro.App.Services.Translation
                         Log($"tempo elaborazione marian: {sw.ElapsedMilliseconds}ms");
                         Log("marian output raw: \"" + response + "\"");
 
-                        // A null reply means the child's stdout has ended. The translator stays
-                        // marked as initialized, and this path then returns the original text.
+                        // A null reply means the child's stdout has ended. This call returns the
+                        // original text, and the next one finds the process ended and starts a new one.
                         if (response == null)
                         {
                             Log("TranslateSingleAsync: output NULL dal processo Marian. Fallback al testo originale.");
@@ -627,7 +632,9 @@ namespace Solraro.App.Services.Translation
 
         private static void SendLine(StreamWriter writer, string line)
         {
-            writer.WriteLine(line);
+            // One request is one line: line breaks inside the text become spaces, as the script
+            // reads them anyway, so the child sees one request and sends one reply.
+            writer.WriteLine(line.Replace('\r', ' ').Replace('\n', ' '));
             writer.Flush();
         }
 
@@ -717,11 +724,13 @@ namespace Solraro.App.Services.Translation
             catch { }
             
             // The fields are cleared even if disposing or killing threw, so later calls see the
-            // process as unavailable.
+            // process as unavailable. The next process gets its own stderr reader.
+            _process?.Dispose();
             _stdin = null;
             _stdout = null;
             _stderr = null;
             _process = null;
+            _stderrReaderStarted = false;
         }
 
         private static void WriteStartupErrorLog(string message)
@@ -751,8 +760,8 @@ namespace Solraro.App.Services.Translation
                 return;
             }
 
-            // Only one stderr reader is ever started per instance, even if the process is
-            // restarted after a failed start.
+            // Only one stderr reader is started per process. KillProcess clears the flag, so a
+            // process started after a failed one is drained too.
             _stderrReaderStarted = true;
 
             // The task captures the reader in a local variable, so clearing the field does not

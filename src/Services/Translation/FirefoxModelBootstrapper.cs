@@ -192,8 +192,10 @@ namespace Solraro.App.Services.Translation
                             }
                             catch (Exception ex)
                             {
-                                // One failed file does not stop the migration. The check after the
-                                // loop decides whether the result is usable.
+                                // One failed file does not stop the migration. Its partial output
+                                // is removed, so the check after the loop does not take it for a
+                                // good file.
+                                File.Delete(baseFile);
                                 _logger.WriteLine("FirefoxModelBootstrapper", $"ERRORE decompressione durante migrazione {Path.GetFileName(gzFile)}: {ex.Message}");
                             }
                         }
@@ -468,13 +470,16 @@ namespace Solraro.App.Services.Translation
                     using (var gzipStream = new GZipStream(fileIn, CompressionMode.Decompress))
                     using (var fileOut = new FileStream(baseName, FileMode.Create, FileAccess.Write))
                     {
-                        gzipStream.CopyTo(fileOut);
+                        // A partial output is removed, so a later pass does not take it for a
+                        // decompressed file and delete the archive.
+                        try { gzipStream.CopyTo(fileOut); }
+                        catch { fileOut.Dispose(); File.Delete(baseName); throw; }
                         _logger.WriteLine("FirefoxModelBootstrapper", $"Decompresso: {Path.GetFileName(gzFile)} -> {Path.GetFileName(baseName)}");
-
-                        // Dopo la decompressione la copia .gz viene rimossa.
-                        File.Delete(gzFile);
-                        _logger.WriteLine("FirefoxModelBootstrapper", $"Rimosso file .gz: {Path.GetFileName(gzFile)}");
                     }
+
+                    // Dopo la decompressione, ad archivio chiuso, la copia .gz viene rimossa.
+                    File.Delete(gzFile);
+                    _logger.WriteLine("FirefoxModelBootstrapper", $"Rimosso file .gz: {Path.GetFileName(gzFile)}");
                 }
                 catch (Exception ex)
                 {

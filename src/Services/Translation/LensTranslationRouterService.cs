@@ -114,9 +114,9 @@ namespace Solraro.App.Services.Translation
             {
                 var (translated, success) = await googleService.TryTranslateSingleAsync(text, sourceLanguage, targetLanguage, cancellationToken)
                     .ConfigureAwait(false);
-                // A blank translation counts as a failure, so empty online output never reaches
-                // the subtitles.
-                if (success && !string.IsNullOrWhiteSpace(translated))
+                // A blank translation of a non-blank text counts as a failure, so empty online
+                // output never reaches the subtitles. Blank text has nothing to translate.
+                if (success && (!string.IsNullOrWhiteSpace(translated) || string.IsNullOrWhiteSpace(text)))
                 {
                     return translated;
                 }

@@ -147,16 +147,19 @@ namespace Solraro.App.Services.Translation
                     {
                         _translator = new BlockingService(_configPath);
                     }
-                    catch (DllNotFoundException)
+                    catch (DllNotFoundException ex)
                     {
+                        _logger.WriteLine(nameof(LocalMarianTranslator), $"ERRORE: libreria nativa Bergamot non trovata: {ex.Message}");
                         return;
                     }
-                    catch (BadImageFormatException)
+                    catch (BadImageFormatException ex)
                     {
+                        _logger.WriteLine(nameof(LocalMarianTranslator), $"ERRORE: libreria nativa Bergamot non valida: {ex.Message}");
                         return;
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        _logger.WriteLine(nameof(LocalMarianTranslator), $"ERRORE creazione motore Bergamot (config {_configPath}): {ex.Message}");
                         return;
                     }
 

@@ -77,8 +77,9 @@ public sealed class UpdateService
     }
 
     /// <summary>
-    /// The informational version wins when present. If it carries a suffix such as "1.2.0-beta",
-    /// Version.TryParse rejects it and IsRemoteNewer treats any parsable remote version as newer.
+    /// The informational version wins when present. Build metadata after "+" (the source revision
+    /// a build adds, say) is cut off. If it carries a suffix such as "1.2.0-beta", Version.TryParse
+    /// rejects it and IsRemoteNewer treats any parsable remote version as newer.
     /// </summary>
     private static string GetCurrentVersion()
     {
@@ -86,7 +87,7 @@ public sealed class UpdateService
         var infoVersion = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
         if (!string.IsNullOrWhiteSpace(infoVersion?.InformationalVersion))
         {
-            return infoVersion.InformationalVersion;
+            return infoVersion.InformationalVersion.Split('+')[0];
         }
 
         return assembly.GetName().Version?.ToString() ?? "0.0.0";
