@@ -660,19 +660,13 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
         var monitorPx = _screenBoundsProvider?.GetBounds() ?? Solraro.App.Services.Display.ScreenBoundsHelper.GetSafeScreenBounds();
         foreach (var box in boxes)
         {
-            // Each box is scaled by the DPI of the monitor under its centre. For example, a 300 px
-            // wide box at 1.5 scale becomes 200 DIP.
-            var dpi = GetDpiScaleForPoint(new System.Drawing.Point(
-                (int)(box.BoundsScreenPx.Left + box.BoundsScreenPx.Width / 2.0),
-                (int)(box.BoundsScreenPx.Top + box.BoundsScreenPx.Height / 2.0)));
-
-            // As for the labels, box positions are made relative to the overlay monitor before
-            // they are divided by the scale.
-            var xDip = (box.BoundsScreenPx.Left - monitorPx.Left) / dpi;
-            var yDip = (box.BoundsScreenPx.Top - monitorPx.Top) / dpi;
+            // As for the labels, each box is made relative to the overlay monitor and scaled by the
+            // DPI of the monitor under its centre. For example, a 300 px wide box at 1.5 scale
+            // becomes 200 DIP.
+            var (xDip, yDip, boxWidthDip, boxHeightDip) = ScreenPxToMonitorRelativeDip(box.BoundsScreenPx, monitorPx);
             // Width and height never fall below 1 DIP, so degenerate boxes stay visible.
-            var widthDip = Math.Max(1.0, box.BoundsScreenPx.Width / dpi);
-            var heightDip = Math.Max(1.0, box.BoundsScreenPx.Height / dpi);
+            var widthDip = Math.Max(1.0, boxWidthDip);
+            var heightDip = Math.Max(1.0, boxHeightDip);
 
             DebugOcrBoxes.Add(new DebugOcrBoxViewModel(
                 xDip,
@@ -712,14 +706,9 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
         var monitorPx = _screenBoundsProvider?.GetBounds() ?? Solraro.App.Services.Display.ScreenBoundsHelper.GetSafeScreenBounds();
         foreach (var box in boxes)
         {
-            var dpi = GetDpiScaleForPoint(new System.Drawing.Point(
-                (int)(box.BoundsScreenPx.Left + box.BoundsScreenPx.Width / 2.0),
-                (int)(box.BoundsScreenPx.Top + box.BoundsScreenPx.Height / 2.0)));
-
-            var xDip = (box.BoundsScreenPx.Left - monitorPx.Left) / dpi;
-            var yDip = (box.BoundsScreenPx.Top - monitorPx.Top) / dpi;
-            var widthDip = Math.Max(1.0, box.BoundsScreenPx.Width / dpi);
-            var heightDip = Math.Max(1.0, box.BoundsScreenPx.Height / dpi);
+            var (xDip, yDip, boxWidthDip, boxHeightDip) = ScreenPxToMonitorRelativeDip(box.BoundsScreenPx, monitorPx);
+            var widthDip = Math.Max(1.0, boxWidthDip);
+            var heightDip = Math.Max(1.0, boxHeightDip);
 
             DebugOcrBoxes.Add(new DebugOcrBoxViewModel(
                 xDip,
@@ -764,20 +753,9 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
             var old = oldState[i];
             var new_ = newState[i];
 
-            // Check Rect con tolleranza
-            if (Math.Abs(old.Roi.Left - new_.Roi.Left) > 0.1 ||
-                Math.Abs(old.Roi.Top - new_.Roi.Top) > 0.1 ||
-                Math.Abs(old.Roi.Width - new_.Roi.Width) > 0.1 ||
-                Math.Abs(old.Roi.Height - new_.Roi.Height) > 0.1)
-            {
-                return false;
-            }
-
-            // Le etichette sono posizionate dai Bounds: testo spostato nello stesso ROI è un cambio
-            if (Math.Abs(old.Bounds.Left - new_.Bounds.Left) > 0.1 ||
-                Math.Abs(old.Bounds.Top - new_.Bounds.Top) > 0.1 ||
-                Math.Abs(old.Bounds.Width - new_.Bounds.Width) > 0.1 ||
-                Math.Abs(old.Bounds.Height - new_.Bounds.Height) > 0.1)
+            // Check Rect con tolleranza; le etichette sono posizionate dai Bounds, quindi anche
+            // testo spostato nello stesso ROI è un cambio
+            if (Moved(old.Roi, new_.Roi) || Moved(old.Bounds, new_.Bounds))
             {
                 return false;
             }
@@ -790,6 +768,12 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
         }
 
         return true;
+
+        static bool Moved(Rect a, Rect b) =>
+            Math.Abs(a.Left - b.Left) > 0.1 ||
+            Math.Abs(a.Top - b.Top) > 0.1 ||
+            Math.Abs(a.Width - b.Width) > 0.1 ||
+            Math.Abs(a.Height - b.Height) > 0.1;
     }
 
     /// <summary>
