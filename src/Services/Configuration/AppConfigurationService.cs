@@ -173,13 +173,13 @@ namespace Solraro.App.Services.Configuration
             public int LensEdgeClipMarginPx { get; set; } = DefaultLensEdgeClipMarginPx;
             public bool LensEdgeClipVerticalEnabled { get; set; } = DefaultLensEdgeClipVerticalEnabled;
             [JsonPropertyName("SpecialRoiVerticalTolerance")]
-            public double LensOcrVerticalTolerance { get; set; } = 24.0;
+            public double LensOcrVerticalTolerance { get; set; } = DefaultLensOcrVerticalTolerance;
             [JsonPropertyName("SpecialRoiHorizontalGapTolerance")]
-            public double LensOcrHorizontalGapTolerance { get; set; } = 32.0;
+            public double LensOcrHorizontalGapTolerance { get; set; } = DefaultLensOcrHorizontalGapTolerance;
             [JsonPropertyName("SpecialRoiVerticalParagraphGap")]
-            public double LensOcrVerticalParagraphGap { get; set; } = 40.0;
+            public double LensOcrVerticalParagraphGap { get; set; } = DefaultLensOcrVerticalParagraphGap;
             [JsonPropertyName("SpecialRoiHorizontalAlignmentTolerance")]
-            public double LensOcrHorizontalAlignmentTolerance { get; set; } = 50.0;
+            public double LensOcrHorizontalAlignmentTolerance { get; set; } = DefaultLensOcrHorizontalAlignmentTolerance;
             [JsonPropertyName("SpecialRoiOcrWaitKBaseSeconds")]
             public int LensOcrWaitKBaseSeconds { get; set; } = DefaultLensOcrWaitKBaseSeconds;
             [JsonPropertyName("SpecialRoiOcrWaitKPerBboxSeconds")]
@@ -200,38 +200,38 @@ namespace Solraro.App.Services.Configuration
             [JsonPropertyName("GenericRoiHideOverlayDuringCapture")]
             public bool OverlayHideDuringCapture { get; set; } = DefaultOverlayHideDuringCapture;
             public int? RadarDetLimitSideLen { get; set; }
-            public double RadarMinBoxWidthPercent { get; set; } = 0.005;
-            public double RadarMinBoxHeightPercent { get; set; } = 0.005;
+            public double RadarMinBoxWidthPercent { get; set; } = DefaultRadarMinBoxWidthPercent;
+            public double RadarMinBoxHeightPercent { get; set; } = DefaultRadarMinBoxHeightPercent;
             [JsonPropertyName("K_radar_min_confidence")]
-            public double? KRadarMinConfidence { get; set; } = 0.3;
+            public double? KRadarMinConfidence { get; set; } = DefaultKRadarMinConfidence;
             [JsonPropertyName("K_radar_min_width")]
-            public double? KRadarMinWidth { get; set; } = 0.02;
+            public double? KRadarMinWidth { get; set; } = DefaultKRadarMinWidth;
             [JsonPropertyName("K_radar_min_height")]
-            public double? KRadarMinHeight { get; set; } = 0.01;
-            public int AutoRoiRadarReturnCycleCount { get; set; } = 3;
-            public double AutoRoiStableThreshold { get; set; } = 0.8;
-            public double AutoRoiChangedThreshold { get; set; } = 0.6;
-            public double RadarMarginSides { get; set; } = 0.0;
-            public double RadarMarginBottom { get; set; } = 0.15;
-            public double AdaptiveRoiExpansion { get; set; } = 0.05;
-            public double AdaptiveOwnershipThreshold { get; set; } = 0.6;
+            public double? KRadarMinHeight { get; set; } = DefaultKRadarMinHeight;
+            public int AutoRoiRadarReturnCycleCount { get; set; } = DefaultAutoRoiRadarReturnCycleCount;
+            public double AutoRoiStableThreshold { get; set; } = DefaultAutoRoiStableThreshold;
+            public double AutoRoiChangedThreshold { get; set; } = DefaultAutoRoiChangedThreshold;
+            public double RadarMarginSides { get; set; } = DefaultRadarMarginSides;
+            public double RadarMarginBottom { get; set; } = DefaultRadarMarginBottom;
+            public double AdaptiveRoiExpansion { get; set; } = DefaultAdaptiveRoiExpansion;
+            public double AdaptiveOwnershipThreshold { get; set; } = DefaultAdaptiveOwnershipThreshold;
             [JsonPropertyName("SpecialRoiRadarStripWidth")]
-            public double LensRadarStripWidth { get; set; } = 0.1;
+            public double LensRadarStripWidth { get; set; } = DefaultLensRadarStripWidth;
             [JsonPropertyName("SpecialRoiExpansionStep")]
-            public double LensRadarExpansionStep { get; set; } = 0.05;
+            public double LensRadarExpansionStep { get; set; } = DefaultLensRadarExpansionStep;
             [JsonPropertyName("SpecialRoiConflictTolerance")]
-            public double LensRadarConflictTolerance { get; set; } = 0.01;
+            public double LensRadarConflictTolerance { get; set; } = DefaultLensRadarConflictTolerance;
             [JsonPropertyName("SpecialRoiPaddingMargin")]
-            public double LensRadarPaddingMargin { get; set; } = 0.02;
-            public double RadarMinConfidence { get; set; } = 0.7;
-            public double RadarMinHeightRatio { get; set; } = 0.5;
-            public int RadarMinAlphaChars { get; set; } = 2;
-            public double MarginTolerance { get; set; } = 0.3;
-            public double ForeignOverlapThreshold { get; set; } = 0.3;
-            public bool EnableGlossaryFeedLog { get; set; } = false;
-            public string GlossaryFeedLogFolder { get; set; } = @"C:\SolraroLog\GlossaryFeed\incoming\";
-            public string AppUpdateManifestUrl { get; set; } = @"http://203.0.113.10/updates/manifest.json";
-            public string GlossaryManifestUrl { get; set; } = @"http://203.0.113.10/updates/glossary_manifest.json";
+            public double LensRadarPaddingMargin { get; set; } = DefaultLensRadarPaddingMargin;
+            public double RadarMinConfidence { get; set; } = DefaultRadarMinConfidence;
+            public double RadarMinHeightRatio { get; set; } = DefaultRadarMinHeightRatio;
+            public int RadarMinAlphaChars { get; set; } = DefaultRadarMinAlphaChars;
+            public double MarginTolerance { get; set; } = DefaultMarginTolerance;
+            public double ForeignOverlapThreshold { get; set; } = DefaultForeignOverlapThreshold;
+            public bool EnableGlossaryFeedLog { get; set; } = DefaultEnableGlossaryFeedLog;
+            public string GlossaryFeedLogFolder { get; set; } = DefaultGlossaryFeedLogFolder;
+            public string AppUpdateManifestUrl { get; set; } = DefaultAppUpdateManifestUrl;
+            public string GlossaryManifestUrl { get; set; } = DefaultGlossaryManifestUrl;
         }
 
         private readonly string _configFilePath;
@@ -621,19 +621,19 @@ namespace Solraro.App.Services.Configuration
         {
             // The stored value may be null, which happens only if the file held null. In that case
             // the default is returned.
-            get { lock (_lock) return _config.KRadarMinConfidence ?? 0.30; }
+            get { lock (_lock) return _config.KRadarMinConfidence ?? DefaultKRadarMinConfidence; }
             set { lock (_lock) { _config.KRadarMinConfidence = Math.Max(0.0, Math.Min(1.0, value)); SaveConfig(); } }
         }
 
         public double KRadarMinWidth
         {
-            get { lock (_lock) return _config.KRadarMinWidth ?? 0.02; }
+            get { lock (_lock) return _config.KRadarMinWidth ?? DefaultKRadarMinWidth; }
             set { lock (_lock) { _config.KRadarMinWidth = Math.Max(0.001, Math.Min(0.05, value)); SaveConfig(); } }
         }
 
         public double KRadarMinHeight
         {
-            get { lock (_lock) return _config.KRadarMinHeight ?? 0.01; }
+            get { lock (_lock) return _config.KRadarMinHeight ?? DefaultKRadarMinHeight; }
             set { lock (_lock) { _config.KRadarMinHeight = Math.Max(0.001, Math.Min(0.05, value)); SaveConfig(); } }
         }
 
