@@ -26,7 +26,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
     private readonly IRoiConfigurationService? _roiConfigurationService;
     private readonly AppConfigurationService? _appConfigurationService;
 
-    // F.02 — Smart Micro-Throttling: stato precedente delle regioni
+    // Smart Micro-Throttling: stato precedente delle regioni
     private List<(Rect Roi, Rect Bounds, string TranslatedText)>? _lastRegionsState = null;
 
     private readonly List<TranslationOverlayItem> _fullScreenLensItems = new();
@@ -432,8 +432,6 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
 
     public ObservableCollection<TranslationOverlayItem> Items { get; } = new();
 
-    // Multi-monitor aware overlay helpers are now in App.Services.Display.DipConverter.
-
     private string _subtitleDisplayText = string.Empty;
     private TranslationOverlayItem? _subtitleItem;
     private List<(string OriginalText, string TranslatedText)>? _subtitleTexts = null;  // Lista completa di (testo originale, testo tradotto)
@@ -551,7 +549,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
         var regionsList = regions.ToList();
         logger.WriteLine("TranslationOverlayViewModel", $"SetRegions chiamato con {regionsList.Count} regioni");
 
-        // F.02 — Smart Micro-Throttling: Verifica se lo stato è cambiato
+        // Smart Micro-Throttling: Verifica se lo stato è cambiato
         var currentState = regionsList
             .Select(r => (Roi: r.Roi, Bounds: r.Bounds, TranslatedText: r.TranslatedText))
             .OrderBy(x => x.Roi.Top)
@@ -736,7 +734,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
     
 
     /// <summary>
-    /// F.02 — Smart Micro-Throttling: Verifica se due stati di regioni sono identici
+    /// Smart Micro-Throttling: Verifica se due stati di regioni sono identici
     /// Confronta Rect di ROI e Bounds (con tolleranza di 0.1px) e stringhe translatedText
     /// </summary>
     private static bool AreRegionsIdentical(
