@@ -417,12 +417,11 @@ namespace Solraro.App
 
             if (animate)
             {
-                var durationMs = ResizeAnimationMs;
-                var widthAnim = new System.Windows.Media.Animation.DoubleAnimation(Width, targetWidth, TimeSpan.FromMilliseconds(durationMs))
+                var widthAnim = new System.Windows.Media.Animation.DoubleAnimation(Width, targetWidth, TimeSpan.FromMilliseconds(ResizeAnimationMs))
                 {
                     EasingFunction = new System.Windows.Media.Animation.QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut }
                 };
-                var heightAnim = new System.Windows.Media.Animation.DoubleAnimation(Height, targetHeight, TimeSpan.FromMilliseconds(durationMs))
+                var heightAnim = new System.Windows.Media.Animation.DoubleAnimation(Height, targetHeight, TimeSpan.FromMilliseconds(ResizeAnimationMs))
                 {
                     EasingFunction = new System.Windows.Media.Animation.QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut }
                 };

@@ -1012,7 +1012,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
             
             // Crea un'unica etichetta fissa sopra il ROI
             // Il testo verrà cambiato dall'esterno quando necessario
-            var newItem = new TranslationOverlayItem(
+            SubtitleItem = new TranslationOverlayItem(
                 currentText,
                 bounds, // bounds
                 roiDip, // roi (in DIP relativi al monitor, deve matchare GetSubtitleRoiDip)
@@ -1021,7 +1021,6 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
                 posW: width,  // Larghezza = sempre la larghezza del ROI
                 posH: 1000d, // Altezza grande per evitare overlap verticale tra righe consecutive; WrapPanel limitato a SubtitleMaxWidth fa il wrap
                 autoWidth: true);
-            SubtitleItem = newItem;
         }
         else
         {
