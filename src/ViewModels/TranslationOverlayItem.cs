@@ -24,7 +24,7 @@ public sealed class TranslationOverlayItem
     /// <summary>
     /// When both posLeft and posTop are given, they are used as is. Otherwise the
     /// label is centred on the ROI and placed above it, or below if it doesn't fit. With
-    /// autoWidth and a posW, the width is exactly posW.
+    /// forceExactWidth and a posW, the width is exactly posW.
     /// </summary>
     public TranslationOverlayItem(
         string text,
@@ -34,27 +34,27 @@ public sealed class TranslationOverlayItem
         double? posTop = null,
         double? posW = null,
         double? posH = null,
-        bool autoWidth = false,
+        bool forceExactWidth = false,
         double? preferredWidth = null,
         double? preferredHeight = null,
         double? fixedFontSizePx = null,
         string? displayText = null,
-        string? borderColorHex = null,
+        string? foregroundColorHex = null,
         bool isAlert = false)
     {
         Text = text;
         _displayText = displayText ?? text;
         Bounds = bounds;
         _roi = roi;
-        _forceExactWidth = autoWidth;
+        _forceExactWidth = forceExactWidth;
         _explicitWidth = preferredWidth;
         _explicitHeight = preferredHeight;
-        _lensForeground = string.IsNullOrWhiteSpace(borderColorHex) ? "#00FF00" : borderColorHex;
+        _lensForeground = string.IsNullOrWhiteSpace(foregroundColorHex) ? "#00FF00" : foregroundColorHex;
         _isAlert = isAlert;
 
         _fontSize = fixedFontSizePx ?? 14;
 
-        if (autoWidth && posW is not null)
+        if (forceExactWidth && posW is not null)
         {
             _calculatedWidth = posW.Value;
         }

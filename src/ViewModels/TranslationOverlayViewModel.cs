@@ -617,7 +617,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
                     posTop,
                     posW,
                     posH,
-                    autoWidth: true,
+                    forceExactWidth: true,
                     preferredWidth: posW,   // Usa Bounds.Width come in WinForms
                     preferredHeight: posH,  // Usa Bounds.Height come in WinForms
                     fixedFontSizePx: posFontSize,
@@ -749,17 +749,17 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
         for (int i = 0; i < oldState.Count; i++)
         {
             var old = oldState[i];
-            var new_ = newState[i];
+            var current = newState[i];
 
             // Check Rect con tolleranza; le etichette sono posizionate dai Bounds, quindi anche
             // testo spostato nello stesso ROI è un cambio
-            if (Moved(old.Roi, new_.Roi) || Moved(old.Bounds, new_.Bounds))
+            if (Moved(old.Roi, current.Roi) || Moved(old.Bounds, current.Bounds))
             {
                 return false;
             }
 
             // Check testo tradotto
-            if (old.TranslatedText != new_.TranslatedText)
+            if (old.TranslatedText != current.TranslatedText)
             {
                 return false;
             }
@@ -1020,7 +1020,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
                 posTop: posY,
                 posW: width,  // Larghezza = sempre la larghezza del ROI
                 posH: 1000d, // Altezza grande per evitare overlap verticale tra righe consecutive; WrapPanel limitato a SubtitleMaxWidth fa il wrap
-                autoWidth: true);
+                forceExactWidth: true);
         }
         else
         {
@@ -1072,7 +1072,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
                     posTop: posY,
                     posW: width,
                     posH: 1000d,
-                    autoWidth: true);
+                    forceExactWidth: true);
             }
         }
     }
@@ -1135,10 +1135,10 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
 
                         var labelText = region.DisplayText ?? region.TranslatedText ?? string.Empty;
                         var labelFontSizePx = ScreenPxFontSizeToDip(region.FontSize, region.Bounds);
-                        // The border is gold for alert regions. Otherwise it is orange when the
+                        // The text is gold for alert regions. Otherwise it is orange when the
                         // configured engine is the online Google one and green for any other
                         // engine.
-                        var labelBorderColor = region.IsAlert
+                        var labelForeground = region.IsAlert
                             ? "#FFFFD700"
                             : (isOnlineGoogle ? "#FF8C00" : "#00FF00");
 
@@ -1150,12 +1150,12 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
                             posTop: posY,
                             posW: width,
                             posH: height,
-                            autoWidth: true,
+                            forceExactWidth: true,
                             preferredWidth: width,
                             preferredHeight: height,
                             fixedFontSizePx: labelFontSizePx,
                             displayText: labelText,
-                            borderColorHex: labelBorderColor,
+                            foregroundColorHex: labelForeground,
                             isAlert: region.IsAlert);
                         
                         // The item is tracked as a full-screen lens label before it is added to
