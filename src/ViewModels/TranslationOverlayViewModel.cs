@@ -26,7 +26,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
     private readonly IRoiConfigurationService? _roiConfigurationService;
     private readonly AppConfigurationService? _appConfigurationService;
 
-    // F.02 — Smart Micro-Throttling: stato precedente delle regioni
+    // Smart Micro-Throttling: stato precedente delle regioni
     private List<(Rect Roi, Rect Bounds, string TranslatedText)>? _lastRegionsState = null;
 
     private readonly List<TranslationOverlayItem> _fullScreenLensItems = new();
@@ -432,8 +432,6 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
 
     public ObservableCollection<TranslationOverlayItem> Items { get; } = new();
 
-    // Multi-monitor aware overlay helpers are now in App.Services.Display.DipConverter.
-
     private string _subtitleDisplayText = string.Empty;
     private TranslationOverlayItem? _subtitleItem;
     private List<(string OriginalText, string TranslatedText)>? _subtitleTexts = null;  // Lista completa di (testo originale, testo tradotto)
@@ -551,7 +549,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
         var regionsList = regions.ToList();
         logger.WriteLine("TranslationOverlayViewModel", $"SetRegions chiamato con {regionsList.Count} regioni");
 
-        // F.02 — Smart Micro-Throttling: Verifica se lo stato è cambiato
+        // Smart Micro-Throttling: Verifica se lo stato è cambiato
         var currentState = regionsList
             .Select(r => (Roi: r.Roi, Bounds: r.Bounds, TranslatedText: r.TranslatedText))
             .OrderBy(x => x.Roi.Top)
@@ -619,7 +617,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
                     posTop,
                     posW,
                     posH,
-                    autoWidth: true,
+                    forceExactWidth: true,
                     preferredWidth: posW,   // Usa Bounds.Width come in WinForms
                     preferredHeight: posH,  // Usa Bounds.Height come in WinForms
                     fixedFontSizePx: posFontSize,
@@ -736,7 +734,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
     
 
     /// <summary>
-    /// F.02 — Smart Micro-Throttling: Verifica se due stati di regioni sono identici
+    /// Smart Micro-Throttling: Verifica se due stati di regioni sono identici
     /// Confronta Rect di ROI e Bounds (con tolleranza di 0.1px) e stringhe translatedText
     /// </summary>
     private static bool AreRegionsIdentical(
@@ -751,17 +749,17 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
         for (int i = 0; i < oldState.Count; i++)
         {
             var old = oldState[i];
-            var new_ = newState[i];
+            var current = newState[i];
 
             // Check Rect con tolleranza; le etichette sono posizionate dai Bounds, quindi anche
             // testo spostato nello stesso ROI è un cambio
-            if (Moved(old.Roi, new_.Roi) || Moved(old.Bounds, new_.Bounds))
+            if (Moved(old.Roi, current.Roi) || Moved(old.Bounds, current.Bounds))
             {
                 return false;
             }
 
             // Check testo tradotto
-            if (old.TranslatedText != new_.TranslatedText)
+            if (old.TranslatedText != current.TranslatedText)
             {
                 return false;
             }
@@ -1014,7 +1012,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
             
             // Crea un'unica etichetta fissa sopra il ROI
             // Il testo verrà cambiato dall'esterno quando necessario
-            var newItem = new TranslationOverlayItem(
+            SubtitleItem = new TranslationOverlayItem(
                 currentText,
                 bounds, // bounds
                 roiDip, // roi (in DIP relativi al monitor, deve matchare GetSubtitleRoiDip)
@@ -1022,8 +1020,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
                 posTop: posY,
                 posW: width,  // Larghezza = sempre la larghezza del ROI
                 posH: 1000d, // Altezza grande per evitare overlap verticale tra righe consecutive; WrapPanel limitato a SubtitleMaxWidth fa il wrap
-                autoWidth: true);
-            SubtitleItem = newItem;
+                forceExactWidth: true);
         }
         else
         {
@@ -1075,7 +1072,7 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
                     posTop: posY,
                     posW: width,
                     posH: 1000d,
-                    autoWidth: true);
+                    forceExactWidth: true);
             }
         }
     }
@@ -1138,10 +1135,10 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
 
                         var labelText = region.DisplayText ?? region.TranslatedText ?? string.Empty;
                         var labelFontSizePx = ScreenPxFontSizeToDip(region.FontSize, region.Bounds);
-                        // The border is gold for alert regions. Otherwise it is orange when the
+                        // The text is gold for alert regions. Otherwise it is orange when the
                         // configured engine is the online Google one and green for any other
                         // engine.
-                        var labelBorderColor = region.IsAlert
+                        var labelForeground = region.IsAlert
                             ? "#FFFFD700"
                             : (isOnlineGoogle ? "#FF8C00" : "#00FF00");
 
@@ -1153,12 +1150,12 @@ public sealed class TranslationOverlayViewModel : ViewModelBase
                             posTop: posY,
                             posW: width,
                             posH: height,
-                            autoWidth: true,
+                            forceExactWidth: true,
                             preferredWidth: width,
                             preferredHeight: height,
                             fixedFontSizePx: labelFontSizePx,
                             displayText: labelText,
-                            borderColorHex: labelBorderColor,
+                            foregroundColorHex: labelForeground,
                             isAlert: region.IsAlert);
                         
                         // The item is tracked as a full-screen lens label before it is added to
