@@ -38,7 +38,7 @@ namespace Solraro.App.Windows.Roi
         /// empty, is shown as online.
         /// </summary>
         private static string EngineToDisplay(string engine) =>
-            string.Equals(engine, "Marian", StringComparison.OrdinalIgnoreCase)
+            string.Equals(engine, AppConfigurationService.TranslationEngineMarian, StringComparison.OrdinalIgnoreCase)
                 ? EngineDisplayOffline : EngineDisplayOnline;
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace Solraro.App.Windows.Roi
         /// </summary>
         private static string DisplayToEngine(string display) =>
             string.Equals(display, EngineDisplayOffline, StringComparison.OrdinalIgnoreCase)
-                ? "Marian" : "Google";
+                ? AppConfigurationService.TranslationEngineMarian : AppConfigurationService.TranslationEngineGoogle;
 
         public bool IsCapturingHotkey => _captureTarget != HotkeyCaptureTarget.None;
 
@@ -157,7 +157,7 @@ namespace Solraro.App.Windows.Roi
                     Roi = lensRoiRect,
                     IsVoiceRoi = false,
                     IsLensRoi = true,
-                    TranslationEngine = EngineToDisplay(_appConfigurationService?.LensVerticalTranslationEngine ?? "Marian"),
+                    TranslationEngine = EngineToDisplay(_appConfigurationService?.LensVerticalTranslationEngine ?? AppConfigurationService.TranslationEngineMarian),
                     EngineItems = engineItems,
                     HotkeyDisplayText = GetHotkeyDisplayText(HotkeyCaptureTarget.VerticalLens)
                 });
@@ -171,7 +171,7 @@ namespace Solraro.App.Windows.Roi
                     Roi = lensHorizontalRoiRect,
                     IsVoiceRoi = false,
                     IsLensHorizontalRoi = true,
-                    TranslationEngine = EngineToDisplay(_appConfigurationService?.LensHorizontalTranslationEngine ?? "Marian"),
+                    TranslationEngine = EngineToDisplay(_appConfigurationService?.LensHorizontalTranslationEngine ?? AppConfigurationService.TranslationEngineMarian),
                     EngineItems = engineItems,
                     HotkeyDisplayText = GetHotkeyDisplayText(HotkeyCaptureTarget.HorizontalLens)
                 });
@@ -184,7 +184,7 @@ namespace Solraro.App.Windows.Roi
                     Roi = voiceRoi.GetValueOrDefault(),
                     VoiceRoiDefined = voiceRoi.HasValue,
                     IsVoiceRoi = true,
-                    TranslationEngine = EngineToDisplay(_appConfigurationService?.VoiceTranslationEngine ?? "Google"),
+                    TranslationEngine = EngineToDisplay(_appConfigurationService?.VoiceTranslationEngine ?? AppConfigurationService.TranslationEngineGoogle),
                     EngineItems = engineItems,
                     HotkeyDisplayText = GetHotkeyDisplayText(HotkeyCaptureTarget.Voice)
                 });
