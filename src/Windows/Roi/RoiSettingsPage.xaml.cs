@@ -253,14 +253,14 @@ namespace Solraro.App.Windows.Roi
             // The defaults are Ctrl+F1, Ctrl+F2 and Ctrl+F3 for vertical lens, horizontal lens and
             // voice.
             const string defaultModifier = "Ctrl";
-            var (defaultModifier2, defaultKey) = target switch
+            var (resetModifier, defaultKey) = target switch
             {
                 HotkeyCaptureTarget.VerticalLens => (defaultModifier, "F1"),
                 HotkeyCaptureTarget.HorizontalLens => (defaultModifier, "F2"),
                 HotkeyCaptureTarget.Voice => (defaultModifier, "F3"),
                 _ => (string.Empty, string.Empty)
             };
-            ResetHotkey(target, defaultModifier2, defaultKey);
+            ResetHotkey(target, resetModifier, defaultKey);
         }
 
         private void StartHotkeyCapture(HotkeyCaptureTarget target, RoiViewModel vm)
