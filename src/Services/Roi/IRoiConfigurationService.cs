@@ -34,7 +34,7 @@ public interface IRoiConfigurationService
     Rect GetDefaultLensRoi();
     /// <summary>Persistierter neutraler Lens-ROI (ohne Session-Override).</summary>
     void SetLensRoi(Rect? roi);
-    /// <summary>Änderung (Präzisionsansicht); wird nicht in s_lensRois schreiben. Anwendung: LensRoi = Override ?? stored.</summary>
+    /// <summary>Änderung (Präzisionsansicht); wird nicht in _lensRoi schreiben. Anwendung: LensRoi = Override ?? stored.</summary>
     void SetSessionLensRoiOverride(Rect? roi);
     void ClearSessionLensRoiOverride();
     bool HasLensRoi { get; }
@@ -52,7 +52,7 @@ public interface IRoiConfigurationService
     void ClearSessionLensHorizontalRoiOverride();
     bool HasLensHorizontalRoi { get; }
     event EventHandler? LensHorizontalRoiChanged;
-    /// <summary>Lädt RoiPresetsByMonitor[monitorId] in _rois, _voiceRoi, _lensRois; feuert RoisChanged, VoiceRoiChanged, LensRoiChanged.</summary>
+    /// <summary>Lädt Monitors[monitorId] in _rois, _voiceRoi, _lensRoi; feuert RoisChanged, VoiceRoiChanged, LensRoiChanged.</summary>
     void LoadRoiPresetsForMonitor(string monitorId);
 
     /// <summary>Aktueller Monitor key (z. B. "corsair27"); kann null sein.</summary>
