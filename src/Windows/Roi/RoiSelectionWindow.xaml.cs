@@ -230,8 +230,6 @@ namespace Solraro.App.Windows.Roi
             {
                 Rect existingRoi = _existingRois[i];
                 Rect roiRect = ScreenRectPxToCanvasDip(existingRoi);
-                double xPercent = roiRect.Left;
-                double yPercent = roiRect.Top;
 
                 // Colori diversi per ROI voice vs Gestione Custom
                 Color borderColor, fillColor;
@@ -266,8 +264,8 @@ namespace Solraro.App.Windows.Roi
                     IsHitTestVisible = false
                 };
 
-                Canvas.SetLeft(existingRect, xPercent);
-                Canvas.SetTop(existingRect, yPercent);
+                Canvas.SetLeft(existingRect, roiRect.Left);
+                Canvas.SetTop(existingRect, roiRect.Top);
 
                 canvas.Children.Add(existingRect);
                 _existingRoiRectangles.Add(existingRect);
