@@ -250,8 +250,7 @@ public partial class AdvancedSettingsPage : UserControl
     {
         // If the text can't be parsed, the current setting is kept. The box is then rewritten from
         // the service, so invalid input like "abc" reverts to the previous value.
-        var v = ParseDoubleOrFallback(LensYXAlignKTextBox.Text, _configService.LensYGroupParagraphsXAlignK);
-        _configService.LensYGroupParagraphsXAlignK = v;
+        _configService.LensYGroupParagraphsXAlignK = ParseDoubleOrFallback(LensYXAlignKTextBox.Text, _configService.LensYGroupParagraphsXAlignK);
         // The text is reread from the service after the write. Any value the setter normalizes is
         // therefore the one shown, formatted with two decimals in the invariant culture.
         LensYXAlignKTextBox.Text = _configService.LensYGroupParagraphsXAlignK.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
@@ -274,8 +273,7 @@ public partial class AdvancedSettingsPage : UserControl
 
     private void CommitLensYColLeftK()
     {
-        var v = ParseDoubleOrFallback(LensYColLeftKTextBox.Text, _configService.LensYColumnLeftToleranceK);
-        _configService.LensYColumnLeftToleranceK = v;
+        _configService.LensYColumnLeftToleranceK = ParseDoubleOrFallback(LensYColLeftKTextBox.Text, _configService.LensYColumnLeftToleranceK);
         LensYColLeftKTextBox.Text = _configService.LensYColumnLeftToleranceK.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
     }
 
@@ -293,8 +291,7 @@ public partial class AdvancedSettingsPage : UserControl
     {
         if (_configService == null)
             return;
-        var v = ParseDoubleOrFallback(LensYGapTextBox.Text, _configService.LensYGroupGapK);
-        _configService.LensYGroupGapK = v;
+        _configService.LensYGroupGapK = ParseDoubleOrFallback(LensYGapTextBox.Text, _configService.LensYGroupGapK);
         LensYGapTextBox.Text = _configService.LensYGroupGapK.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
     }
 
@@ -317,8 +314,7 @@ public partial class AdvancedSettingsPage : UserControl
     {
         if (_configService == null)
             return;
-        var v = ParseDoubleOrFallback(LensUppercaseRatioTextBox.Text, _configService.LensYUppercaseRatioThreshold);
-        _configService.LensYUppercaseRatioThreshold = v;
+        _configService.LensYUppercaseRatioThreshold = ParseDoubleOrFallback(LensUppercaseRatioTextBox.Text, _configService.LensYUppercaseRatioThreshold);
         LensUppercaseRatioTextBox.Text = _configService.LensYUppercaseRatioThreshold.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
     }
 
@@ -341,8 +337,7 @@ public partial class AdvancedSettingsPage : UserControl
     {
         if (_configService == null)
             return;
-        var v = ParseDoubleOrFallback(LensYHeightKTextBox.Text, _configService.LensYHeightK);
-        _configService.LensYHeightK = v;
+        _configService.LensYHeightK = ParseDoubleOrFallback(LensYHeightKTextBox.Text, _configService.LensYHeightK);
         LensYHeightKTextBox.Text = _configService.LensYHeightK.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
     }
 
@@ -365,8 +360,7 @@ public partial class AdvancedSettingsPage : UserControl
     {
         if (_configService == null)
             return;
-        var v = ParseDoubleOrFallback(LensYWidthRatioTextBox.Text, _configService.LensYWidthRatioK);
-        _configService.LensYWidthRatioK = v;
+        _configService.LensYWidthRatioK = ParseDoubleOrFallback(LensYWidthRatioTextBox.Text, _configService.LensYWidthRatioK);
         LensYWidthRatioTextBox.Text = _configService.LensYWidthRatioK.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
     }
 
