@@ -474,9 +474,9 @@ namespace Solraro.App.Windows.Roi
             // Relies on contiguous enum values. For example Key.F5 minus Key.F1 is 4, which gives
             // "F5". The numpad, digit and letter ranges work the same way, e.g. Key.D7 gives "7".
             if (key >= System.Windows.Input.Key.F1 && key <= System.Windows.Input.Key.F12)
-                return $"F{(int)(key - System.Windows.Input.Key.F1) + 1}";
+                return $"F{key - System.Windows.Input.Key.F1 + 1}";
             if (key >= System.Windows.Input.Key.NumPad0 && key <= System.Windows.Input.Key.NumPad9)
-                return $"NUMPAD{(int)(key - System.Windows.Input.Key.NumPad0)}";
+                return $"NUMPAD{key - System.Windows.Input.Key.NumPad0}";
             if (key >= System.Windows.Input.Key.D0 && key <= System.Windows.Input.Key.D9)
                 return ((char)('0' + ((int)key - (int)System.Windows.Input.Key.D0))).ToString();
             if (key >= System.Windows.Input.Key.A && key <= System.Windows.Input.Key.Z)
