@@ -38,7 +38,7 @@ namespace Solraro.App.Windows.Roi
         /// empty, is shown as online.
         /// </summary>
         private static string EngineToDisplay(string engine) =>
-            string.Equals(engine, "Marian", StringComparison.OrdinalIgnoreCase)
+            string.Equals(engine, AppConfigurationService.TranslationEngineMarian, StringComparison.OrdinalIgnoreCase)
                 ? EngineDisplayOffline : EngineDisplayOnline;
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace Solraro.App.Windows.Roi
         /// </summary>
         private static string DisplayToEngine(string display) =>
             string.Equals(display, EngineDisplayOffline, StringComparison.OrdinalIgnoreCase)
-                ? "Marian" : "Google";
+                ? AppConfigurationService.TranslationEngineMarian : AppConfigurationService.TranslationEngineGoogle;
 
         public bool IsCapturingHotkey => _captureTarget != HotkeyCaptureTarget.None;
 
@@ -157,7 +157,7 @@ namespace Solraro.App.Windows.Roi
                     Roi = lensRoiRect,
                     IsVoiceRoi = false,
                     IsLensRoi = true,
-                    TranslationEngine = EngineToDisplay(_appConfigurationService?.LensVerticalTranslationEngine ?? "Marian"),
+                    TranslationEngine = EngineToDisplay(_appConfigurationService?.LensVerticalTranslationEngine ?? AppConfigurationService.TranslationEngineMarian),
                     EngineItems = engineItems,
                     HotkeyDisplayText = GetHotkeyDisplayText(HotkeyCaptureTarget.VerticalLens)
                 });
@@ -171,7 +171,7 @@ namespace Solraro.App.Windows.Roi
                     Roi = lensHorizontalRoiRect,
                     IsVoiceRoi = false,
                     IsLensHorizontalRoi = true,
-                    TranslationEngine = EngineToDisplay(_appConfigurationService?.LensHorizontalTranslationEngine ?? "Marian"),
+                    TranslationEngine = EngineToDisplay(_appConfigurationService?.LensHorizontalTranslationEngine ?? AppConfigurationService.TranslationEngineMarian),
                     EngineItems = engineItems,
                     HotkeyDisplayText = GetHotkeyDisplayText(HotkeyCaptureTarget.HorizontalLens)
                 });
@@ -184,7 +184,7 @@ namespace Solraro.App.Windows.Roi
                     Roi = voiceRoi.GetValueOrDefault(),
                     VoiceRoiDefined = voiceRoi.HasValue,
                     IsVoiceRoi = true,
-                    TranslationEngine = EngineToDisplay(_appConfigurationService?.VoiceTranslationEngine ?? "Google"),
+                    TranslationEngine = EngineToDisplay(_appConfigurationService?.VoiceTranslationEngine ?? AppConfigurationService.TranslationEngineGoogle),
                     EngineItems = engineItems,
                     HotkeyDisplayText = GetHotkeyDisplayText(HotkeyCaptureTarget.Voice)
                 });
@@ -253,14 +253,14 @@ namespace Solraro.App.Windows.Roi
             // The defaults are Ctrl+F1, Ctrl+F2 and Ctrl+F3 for vertical lens, horizontal lens and
             // voice.
             const string defaultModifier = "Ctrl";
-            var (defaultModifier2, defaultKey) = target switch
+            var (resetModifier, defaultKey) = target switch
             {
                 HotkeyCaptureTarget.VerticalLens => (defaultModifier, "F1"),
                 HotkeyCaptureTarget.HorizontalLens => (defaultModifier, "F2"),
                 HotkeyCaptureTarget.Voice => (defaultModifier, "F3"),
                 _ => (string.Empty, string.Empty)
             };
-            ResetHotkey(target, defaultModifier2, defaultKey);
+            ResetHotkey(target, resetModifier, defaultKey);
         }
 
         private void StartHotkeyCapture(HotkeyCaptureTarget target, RoiViewModel vm)
@@ -474,9 +474,9 @@ namespace Solraro.App.Windows.Roi
             // Relies on contiguous enum values. For example Key.F5 minus Key.F1 is 4, which gives
             // "F5". The numpad, digit and letter ranges work the same way, e.g. Key.D7 gives "7".
             if (key >= System.Windows.Input.Key.F1 && key <= System.Windows.Input.Key.F12)
-                return $"F{(int)(key - System.Windows.Input.Key.F1) + 1}";
+                return $"F{key - System.Windows.Input.Key.F1 + 1}";
             if (key >= System.Windows.Input.Key.NumPad0 && key <= System.Windows.Input.Key.NumPad9)
-                return $"NUMPAD{(int)(key - System.Windows.Input.Key.NumPad0)}";
+                return $"NUMPAD{key - System.Windows.Input.Key.NumPad0}";
             if (key >= System.Windows.Input.Key.D0 && key <= System.Windows.Input.Key.D9)
                 return ((char)('0' + ((int)key - (int)System.Windows.Input.Key.D0))).ToString();
             if (key >= System.Windows.Input.Key.A && key <= System.Windows.Input.Key.Z)
