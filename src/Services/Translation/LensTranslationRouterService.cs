@@ -167,10 +167,10 @@ namespace Solraro.App.Services.Translation
         {
             if (IsMarianEngineSelected || IsOnlineFallbackActiveForThisRouter)
             {
-                IReadOnlyList<string> mariaTranslations = await TranslateRealBatchAsync(texts, cancellationToken).ConfigureAwait(false);
+                IReadOnlyList<string> marianTranslations = await TranslateRealBatchAsync(texts, cancellationToken).ConfigureAwait(false);
                 // Offline results are reported as successful, so callers do not switch engines
                 // again.
-                return new GoogleTranslateBatchResult(mariaTranslations, true, false);
+                return new GoogleTranslateBatchResult(marianTranslations, true, false);
             }
 
             if (_googleService is GoogleTranslateService googleService)
