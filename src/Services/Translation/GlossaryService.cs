@@ -225,7 +225,7 @@ namespace Solraro.App.Services.Translation
                 {
                     var rawEscaped = EscapeForLog(text);
                     var rawClean = SanitizeForLog(text);
-                    var cleanEscaped = SanitizeForLog(result);
+                    var resultClean = SanitizeForLog(result);
                     var codes = GetCharCodes(text, maxLength: 20);
 
                     var hasPropMatchSingular = false;
@@ -244,7 +244,7 @@ namespace Solraro.App.Services.Translation
                     }
 
                     _logger.WriteLine("GlossaryService", $"[Glossary] bergamot_post in_raw=\"{rawEscaped}\" (len={text.Length}) codes={codes}");
-                    _logger.WriteLine("GlossaryService", $"[Glossary] bergamot_post in_clean=\"{rawClean}\" out=\"{cleanEscaped}\" changed={changed.ToString().ToLowerInvariant()}");
+                    _logger.WriteLine("GlossaryService", $"[Glossary] bergamot_post in_clean=\"{rawClean}\" out=\"{resultClean}\" changed={changed.ToString().ToLowerInvariant()}");
                     _logger.WriteLine("GlossaryService", $"[Glossary] matchcheck prop={hasPropMatchSingular.ToString().ToLowerInvariant()} props={hasPropMatchPlural.ToString().ToLowerInvariant()} usingWordBoundary=true ignoreCase=true");
                 }
 
