@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using BergamotTranslatorSharp;
 using Solraro.App.Services.Logging;
-using SolraroGlossary = Solraro.App.Services.Translation.GlossaryService;
 
 namespace Solraro.App.Services.Translation
 {
@@ -23,7 +22,7 @@ namespace Solraro.App.Services.Translation
         private BlockingService? _translator;
         private string? _configPath;
         private bool _initialized;
-        private readonly SolraroGlossary _glossaryService;
+        private readonly GlossaryService _glossaryService;
 
         private static string GetDefaultModelsPath()
         {
@@ -41,7 +40,7 @@ namespace Solraro.App.Services.Translation
             _logger = FileLogger.Instance;
             _modelPath = modelPath ?? GetDefaultModelsPath();
             _bootstrapper = new FirefoxModelBootstrapper(_modelPath);
-            _glossaryService = new SolraroGlossary();
+            _glossaryService = new GlossaryService();
             _initialized = false;
         }
 
