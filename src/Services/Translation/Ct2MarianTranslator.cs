@@ -366,8 +366,7 @@ namespace Solraro.App.Services.Translation
 
                         var response = ReadLine(_stdout);
                         sw.Stop();
-                        var respLen = response?.Length ?? 0;
-                        Log($"[SolraroMarianTiming] T7 TranslateSingle: scanId={scanId}; outputLen={respLen}; elapsedRoundtrip={sw.ElapsedMilliseconds}ms");
+                        Log($"[SolraroMarianTiming] T7 TranslateSingle: scanId={scanId}; outputLen={response?.Length ?? 0}; elapsedRoundtrip={sw.ElapsedMilliseconds}ms");
                         Log($"tempo elaborazione marian: {sw.ElapsedMilliseconds}ms");
                         Log("marian output raw: \"" + response + "\"");
 

@@ -310,8 +310,7 @@ gemm-precision: {gemmPrecision}
                         _logger.WriteLine($"bergamot input: \"{preprocessedText}\"");
                         var translated = _translator.Translate(preprocessedText);
                         sw.Stop();
-                        var tempo = sw.ElapsedMilliseconds;
-                        _logger.WriteLine($"tempo elaborazione bergamot: {tempo}ms");
+                        _logger.WriteLine($"tempo elaborazione bergamot: {sw.ElapsedMilliseconds}ms");
                         _logger.WriteLine($"bergamot output: \"{translated}\"");
                         // A null engine result falls back to the preprocessed text, so glossary
                         // post-processing still runs.
@@ -367,11 +366,9 @@ gemm-precision: {gemmPrecision}
                                 _logger.WriteLine($"bergamot input: \"{preprocessedText}\"");
                                 var translated = _translator.Translate(preprocessedText);
                                 sw.Stop();
-                                var tempo = sw.ElapsedMilliseconds;
-                                _logger.WriteLine($"tempo elaborazione bergamot: {tempo}ms");
+                                _logger.WriteLine($"tempo elaborazione bergamot: {sw.ElapsedMilliseconds}ms");
                                 _logger.WriteLine($"bergamot output: \"{translated}\"");
-                                var finalTx = _glossaryService.ApplyPost(translated ?? preprocessedText);
-                                translatedTexts.Add(finalTx);
+                                translatedTexts.Add(_glossaryService.ApplyPost(translated ?? preprocessedText));
                             }
                             catch (Exception)
                             {
