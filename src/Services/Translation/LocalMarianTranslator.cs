@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using BergamotTranslatorSharp;
 using Solraro.App.Services.Logging;
-using SolraroGlossary = Solraro.App.Services.Translation.GlossaryService;
 
 namespace Solraro.App.Services.Translation
 {
@@ -23,7 +22,7 @@ namespace Solraro.App.Services.Translation
         private BlockingService? _translator;
         private string? _configPath;
         private bool _initialized;
-        private readonly SolraroGlossary _glossaryService;
+        private readonly GlossaryService _glossaryService;
 
         private static string GetDefaultModelsPath()
         {
@@ -41,7 +40,7 @@ namespace Solraro.App.Services.Translation
             _logger = FileLogger.Instance;
             _modelPath = modelPath ?? GetDefaultModelsPath();
             _bootstrapper = new FirefoxModelBootstrapper(_modelPath);
-            _glossaryService = new SolraroGlossary();
+            _glossaryService = new GlossaryService();
             _initialized = false;
         }
 
@@ -311,8 +310,7 @@ gemm-precision: {gemmPrecision}
                         _logger.WriteLine($"bergamot input: \"{preprocessedText}\"");
                         var translated = _translator.Translate(preprocessedText);
                         sw.Stop();
-                        var tempo = sw.ElapsedMilliseconds;
-                        _logger.WriteLine($"tempo elaborazione bergamot: {tempo}ms");
+                        _logger.WriteLine($"tempo elaborazione bergamot: {sw.ElapsedMilliseconds}ms");
                         _logger.WriteLine($"bergamot output: \"{translated}\"");
                         // A null engine result falls back to the preprocessed text, so glossary
                         // post-processing still runs.
@@ -368,11 +366,9 @@ gemm-precision: {gemmPrecision}
                                 _logger.WriteLine($"bergamot input: \"{preprocessedText}\"");
                                 var translated = _translator.Translate(preprocessedText);
                                 sw.Stop();
-                                var tempo = sw.ElapsedMilliseconds;
-                                _logger.WriteLine($"tempo elaborazione bergamot: {tempo}ms");
+                                _logger.WriteLine($"tempo elaborazione bergamot: {sw.ElapsedMilliseconds}ms");
                                 _logger.WriteLine($"bergamot output: \"{translated}\"");
-                                var finalTx = _glossaryService.ApplyPost(translated ?? preprocessedText);
-                                translatedTexts.Add(finalTx);
+                                translatedTexts.Add(_glossaryService.ApplyPost(translated ?? preprocessedText));
                             }
                             catch (Exception)
                             {
