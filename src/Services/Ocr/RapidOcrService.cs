@@ -103,7 +103,7 @@ namespace Solraro.App.Services.Ocr
             // instead of throwing, so callers need no separate failure path.
             if (_initializationFailed || _engine is null)
             {
-                return new OcrScanResult(Array.Empty<OcrRegion>(), 1.5);
+                return new OcrScanResult(Array.Empty<OcrRegion>(), OcrPreprocessScale.DefaultFactor);
             }
 
             return await Task.Run<OcrScanResult>(() =>
@@ -191,7 +191,7 @@ namespace Solraro.App.Services.Ocr
         {
             if (_initializationFailed || _engine is null)
             {
-                return new OcrScanResult(Array.Empty<OcrRegion>(), 1.5);
+                return new OcrScanResult(Array.Empty<OcrRegion>(), OcrPreprocessScale.DefaultFactor);
             }
 
             return await Task.Run<OcrScanResult>(() =>
@@ -409,7 +409,7 @@ namespace Solraro.App.Services.Ocr
                 FileLogger.Instance.WriteLine(
                     "RapidOcrService",
                     $"OCR preprocess CONFLITTO: pavimento applicato (short→{scaleResult.ResultShortSide:F0}px), " +
-                    $"lato lungo {scaleResult.ResultLongSide:F0}px > {1980d} — " +
+                    $"lato lungo {scaleResult.ResultLongSide:F0}px > {OcrPreprocessScale.SafeMaxLongSide} — " +
                     "detection farà downscale lieve sul lato lungo.");
             }
         }
