@@ -163,7 +163,7 @@ public class TextRegionGrouper
     /// This scores how column-like a row looks. Wide gaps relative to the average box width, low
     /// ink density and any gap over 47.5 each add points, up to 6. Rows of 0 or 1 region score 0.
     /// </summary>
-    public (int Score, double AvgSpaceRatio, double Density, bool HasGapRule1) CalculateRowScore(IReadOnlyList<OcrRegion> row, bool hasVerticalAlignment = false)
+    public (int Score, double AvgSpaceRatio, double Density, bool HasWideGap) CalculateRowScore(IReadOnlyList<OcrRegion> row, bool hasVerticalAlignment = false)
     {
         if (row.Count <= 1)
         {
@@ -192,7 +192,7 @@ public class TextRegionGrouper
         var density = totalSpan > 0 ? totalWidth / totalSpan : 0.0;
 
         double avgSpaceRatio = 0;
-        bool hasGapRule1 = false;
+        bool hasWideGap = false;
         
         if (sortedRow.Count > 1)
         {
@@ -207,7 +207,7 @@ public class TextRegionGrouper
 
                 if (gap > 47.5) 
                 {
-                    hasGapRule1 = true;
+                    hasWideGap = true;
                 }
             }
             avgSpaceRatio = totalSpaceRatio / (sortedRow.Count - 1);
@@ -233,7 +233,7 @@ public class TextRegionGrouper
             score += 1;
         }
 
-        if (hasGapRule1)
+        if (hasWideGap)
         {
             score += 1;
         }
@@ -243,7 +243,7 @@ public class TextRegionGrouper
             score += 1;
         }
 
-        return (score, avgSpaceRatio, density, hasGapRule1);
+        return (score, avgSpaceRatio, density, hasWideGap);
     }
 
     /// <summary>
@@ -303,12 +303,12 @@ public class TextRegionGrouper
 
         if (score <= 1)
         {
-            var excluded = new List<OcrRegion>();
+            var allRegions = new List<OcrRegion>();
             foreach (var cluster in clusters)
             {
-                excluded.AddRange(cluster);
+                allRegions.AddRange(cluster);
             }
-            return new[] { excluded };
+            return new[] { allRegions };
         }
         else if (score >= 3)
         {
@@ -472,10 +472,10 @@ public class TextRegionGrouper
             var minTop = row.Min(r => r.Bounds.Top);
             var maxRight = row.Max(r => r.Bounds.Right);
             var maxBottom = row.Max(r => r.Bounds.Bottom);
-            var baseline = new Rect(minLeft, minTop, maxRight - minLeft, maxBottom - minTop);
-            rowRects.Add(baseline);
+            var rowRect = new Rect(minLeft, minTop, maxRight - minLeft, maxBottom - minTop);
+            rowRects.Add(rowRect);
 
-            var signals = AnalyzeRowSignals(row, baseline);
+            var signals = AnalyzeRowSignals(row, rowRect);
             rowSignals.Add(signals);
         }
 
@@ -500,11 +500,11 @@ public class TextRegionGrouper
             var gapY = currRect.Top - prevRect.Bottom;
             // Overlapping rows give a negative gap, which is clamped to 0 so they pass the gap
             // test.
-            double gapYRaw = Math.Max(0, gapY); 
+            double clampedGapY = Math.Max(0, gapY); 
             // The gap threshold scales with the median row height. Example: a median of 20 with
             // the default K of 0.3 allows gaps up to 6.
             var thresholdGap = medianRowHeight * LensYGapFactorK;
-            bool mergeByGap = gapYRaw <= thresholdGap;
+            bool mergeByGap = clampedGapY <= thresholdGap;
             
             double leftDelta = 0;
             double heightRef = 0;
@@ -537,7 +537,7 @@ public class TextRegionGrouper
 
             // An all-caps row followed by a lowercase row is treated as a heading over body text
             // and blocks the standard merge. A wraparound can still merge them.
-            bool mergeByUppercaseProtection = prevSignals.UppercaseCategory == UppercaseFlag.Upper && currSignals.UppercaseCategory == UppercaseFlag.Lower;
+            bool blockedByUppercaseProtection = prevSignals.UppercaseCategory == UppercaseFlag.Upper && currSignals.UppercaseCategory == UppercaseFlag.Lower;
 
             var textA = string.Join(" ", prevRow.Select(r => r.Text.Trim()).Where(t => !string.IsNullOrWhiteSpace(t)));
             var textB = string.Join(" ", currentRow.Select(r => r.Text.Trim()).Where(t => !string.IsNullOrWhiteSpace(t)));
@@ -557,7 +557,7 @@ public class TextRegionGrouper
             // follows the local text size.
             var refH = (prevRect.Height + currRect.Height) / 2.0;
             var softThreshold = refH * 1.5;
-            var isGapSoftInWraparound = gapYRaw <= softThreshold;
+            var isGapSoftInWraparound = clampedGapY <= softThreshold;
             
             // A lowercase start after a row without closing punctuation is read as a wrapped
             // sentence. It overrides every standard check, including the uppercase protection, as
@@ -568,32 +568,32 @@ public class TextRegionGrouper
                 isWraparound = true;
             }
 
-            var standardMerge = mergeByGap && mergeByXAlign && mergeByHeight && mergeByWidthRatio && !mergeByUppercaseProtection;
+            var standardMerge = mergeByGap && mergeByXAlign && mergeByHeight && mergeByWidthRatio && !blockedByUppercaseProtection;
             var shouldMerge = standardMerge || isWraparound;
 
             if (textA.Contains("True Heart") && textB.Contains("Weapon-Fan"))
             {
                 var mergeDecision = shouldMerge ? "MERGE" : "SPLIT";
-                var debugLine = $"{medianRowHeight:F1} | {LensYGapFactorK:F2} | {thresholdGap:F1} | {gapYRaw:F1} | {mergeDecision}";
+                var debugLine = $"{medianRowHeight:F1} | {LensYGapFactorK:F2} | {thresholdGap:F1} | {clampedGapY:F1} | {mergeDecision}";
                 logger.WriteLine("TextRegionGrouper", debugLine);
             }
-            var xAlignStatus = mergeByGap ? "PASS" : "FAIL";
-            var protectionStatus = mergeByUppercaseProtection ? "FAIL (UPPER->LOWER)" : "PASS";
+            var gapStatus = mergeByGap ? "PASS" : "FAIL";
+            var protectionStatus = blockedByUppercaseProtection ? "FAIL (UPPER->LOWER)" : "PASS";
             var heightStatus = mergeByHeight ? "PASS" : "FAIL";
             var widthStatus = (!isFirstRow || mergeByWidthRatio) ? "PASS" : "FAIL";
-            var xAlignDetail = mergeByXAlign ? "PASS" : "FAIL";
+            var xAlignStatus = mergeByXAlign ? "PASS" : "FAIL";
 
-            var debugInfo2 = new string[9];
-            debugInfo2[0] = $"[MERGE DEBUG] RigaA: \"{textA}\" | RigaB: \"{textB}\"";
-            debugInfo2[1] = $"  currRect.Bottom = {prevRect.Bottom:F2} | nextRect.Top = {currRect.Top:F2}";
-            debugInfo2[2] = $"  gapY = {gapYRaw:F2} | soglia = {thresholdGap:F2}  → {xAlignStatus}";
-            debugInfo2[3] = $"  ratioA = {prevSignals.UppercaseRatio:F2} flagA = {prevSignals.UppercaseCategory}";
-            debugInfo2[4] = $"  ratioB = {currSignals.UppercaseRatio:F2} flagB = {currSignals.UppercaseCategory}  → {protectionStatus}";
-            debugInfo2[5] = $"  heightDiff = {Math.Abs(prevSignals.Height - currSignals.Height):F2} | soglia K_height = {LensYHeightK:F2}  → {heightStatus}";
-            debugInfo2[6] = $"  widthRatio = {(currSignals.Width > 0 ? prevSignals.Width / currSignals.Width : 1.0):F2} | soglia K_width = {LensYWidthRatioK:F2} | isFirstRow = {isFirstRow}  → {widthStatus}";
-            debugInfo2[7] = $"  xAlign: leftDelta={leftDelta:F2} heightRef={heightRef:F2} K={LensYGroupParagraphsXAlignK:F2} soglia={thresholdXAlign:F2}  → {xAlignDetail}";
-            debugInfo2[8] = "  DECISIONE FINALE: " + (shouldMerge ? "MERGE" : "NO MERGE");
-            foreach (var dbg in debugInfo2) logger.WriteLine("TextRegionGrouper", dbg);
+            var mergeDebugLines = new string[9];
+            mergeDebugLines[0] = $"[MERGE DEBUG] RigaA: \"{textA}\" | RigaB: \"{textB}\"";
+            mergeDebugLines[1] = $"  currRect.Bottom = {prevRect.Bottom:F2} | nextRect.Top = {currRect.Top:F2}";
+            mergeDebugLines[2] = $"  gapY = {clampedGapY:F2} | soglia = {thresholdGap:F2}  → {gapStatus}";
+            mergeDebugLines[3] = $"  ratioA = {prevSignals.UppercaseRatio:F2} flagA = {prevSignals.UppercaseCategory}";
+            mergeDebugLines[4] = $"  ratioB = {currSignals.UppercaseRatio:F2} flagB = {currSignals.UppercaseCategory}  → {protectionStatus}";
+            mergeDebugLines[5] = $"  heightDiff = {Math.Abs(prevSignals.Height - currSignals.Height):F2} | soglia K_height = {LensYHeightK:F2}  → {heightStatus}";
+            mergeDebugLines[6] = $"  widthRatio = {(currSignals.Width > 0 ? prevSignals.Width / currSignals.Width : 1.0):F2} | soglia K_width = {LensYWidthRatioK:F2} | isFirstRow = {isFirstRow}  → {widthStatus}";
+            mergeDebugLines[7] = $"  xAlign: leftDelta={leftDelta:F2} heightRef={heightRef:F2} K={LensYGroupParagraphsXAlignK:F2} soglia={thresholdXAlign:F2}  → {xAlignStatus}";
+            mergeDebugLines[8] = "  DECISIONE FINALE: " + (shouldMerge ? "MERGE" : "NO MERGE");
+            foreach (var dbg in mergeDebugLines) logger.WriteLine("TextRegionGrouper", dbg);
 
             if (isWraparound)
             {
