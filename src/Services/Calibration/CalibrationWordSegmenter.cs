@@ -67,11 +67,10 @@ public static class CalibrationWordSegmenter
             if (h < MinLineHeight || w < MinLineWidth)
                 continue;
 
-            int pad = PaddingPx;
-            int cropLeft = Math.Max(0, left - pad);
-            int cropTop = Math.Max(0, top - pad);
-            int cropW = Math.Min(imgW - cropLeft, w + 2 * pad);
-            int cropH = Math.Min(imgH - cropTop, h + 2 * pad);
+            int cropLeft = Math.Max(0, left - PaddingPx);
+            int cropTop = Math.Max(0, top - PaddingPx);
+            int cropW = Math.Min(imgW - cropLeft, w + 2 * PaddingPx);
+            int cropH = Math.Min(imgH - cropTop, h + 2 * PaddingPx);
             if (cropW <= 0 || cropH <= 0) continue;
 
             using var crop = new Mat(mat, new OpenCvSharp.Rect(cropLeft, cropTop, cropW, cropH));

@@ -297,8 +297,7 @@ public class TextRegionGrouper
         // vertical-alignment bonus.
         if (score < 0)
         {
-            var scoreResult = CalculateRowScore(row, false);
-            score = scoreResult.Item1;
+            score = CalculateRowScore(row, false).Score;
         }
 
         if (score <= 1)
