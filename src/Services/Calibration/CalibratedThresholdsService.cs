@@ -52,7 +52,7 @@ public class CalibratedThresholdsService
 
     private void LogCurrentThresholds(FileLogger logger)
     {
-        var usareTextScale = _profile?.TextScaleRefPx ?? 0;
+        var textScaleRefPx = _profile?.TextScaleRefPx ?? 0;
         var verticalTol = VerticalTolerance;
         var horizontalGap = HorizontalGapTolerance;
         var paragraphGap = VerticalParagraphGap;
@@ -60,7 +60,7 @@ public class CalibratedThresholdsService
         var lensLargeGap = LensLargeGapThreshold;
         var lensVertical = LensVerticalTolerance;
 
-        logger.WriteLine("Calibration", $"usareTextScaleRefPx={(_profile != null ? usareTextScale.ToString("F2") : "default")} | verticalTolPx={verticalTol:F1} | horizontalGapPx={horizontalGap:F1} | paragraphGapPx={paragraphGap:F1} | alignmentTolPx={alignmentTol:F1} | lensLargeGapPx={lensLargeGap:F1} | lensVerticalPx={lensVertical:F1}");
+        logger.WriteLine("Calibration", $"usareTextScaleRefPx={(_profile != null ? textScaleRefPx.ToString("F2") : "default")} | verticalTolPx={verticalTol:F1} | horizontalGapPx={horizontalGap:F1} | paragraphGapPx={paragraphGap:F1} | alignmentTolPx={alignmentTol:F1} | lensLargeGapPx={lensLargeGap:F1} | lensVerticalPx={lensVertical:F1}");
     }
 
     /// <summary>

@@ -81,9 +81,9 @@ public static class CalibrationWordSegmenter
             wordBoxes.AddRange(segmentsInCrop);
             // This is the padded crop height, not a median of word heights; every segment in a
             // line shares that height.
-            double medianH = cropH;
+            double lineHeight = cropH;
             double medianGapX = MedianGapX(segmentsInCrop);
-            perLineDebug.Add($"[CalibrationSegment] line numWordBoxes={segmentsInCrop.Count} medianWordHeight={medianH:F1} medianGapX={medianGapX:F1}");
+            perLineDebug.Add($"[CalibrationSegment] line numWordBoxes={segmentsInCrop.Count} medianWordHeight={lineHeight:F1} medianGapX={medianGapX:F1}");
             debugLog?.Invoke(perLineDebug[^1]);
         }
 
@@ -204,10 +204,10 @@ public static class CalibrationWordSegmenter
         int segStart = 0;
         foreach (var (vStart, vEnd) in longValleys)
         {
-            int gapWhite = vStart - segStart;
+            int segmentWidth = vStart - segStart;
             // Ink runs narrower than 8 columns between valleys are dropped, as is a short tail
             // after the last valley.
-            if (vStart > segStart && gapWhite >= MinSegmentWidth)
+            if (vStart > segStart && segmentWidth >= MinSegmentWidth)
                 segments.Add((segStart, vStart - 1));
             segStart = vEnd + 1;
         }
@@ -257,7 +257,7 @@ public static class CalibrationWordSegmenter
     private static double MedianGapX(IReadOnlyList<Rect> boxes)
     {
         if (boxes.Count < 2) return 0;
-        var lefts = new List<double>();
+        var gaps = new List<double>();
         var sorted = boxes.OrderBy(b => b.Top).ThenBy(b => b.Left).ToList();
         for (int i = 0; i < sorted.Count - 1; i++)
         {
@@ -266,11 +266,11 @@ public static class CalibrationWordSegmenter
             // right; overlapping boxes give negative gaps, which still enter the median.
             if (sorted[i + 1].Top != sorted[i].Top) continue;
             double gap = sorted[i + 1].Left - sorted[i].Right;
-            lefts.Add(gap);
+            gaps.Add(gap);
         }
-        if (lefts.Count == 0) return 0;
-        lefts.Sort();
-        return MedianOfSorted(lefts);
+        if (gaps.Count == 0) return 0;
+        gaps.Sort();
+        return MedianOfSorted(gaps);
     }
 
     private static double MedianOfSorted(List<double> sorted)

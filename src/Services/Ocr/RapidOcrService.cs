@@ -137,25 +137,25 @@ namespace Solraro.App.Services.Ocr
                     // The diagnostic dump is sorted top-to-bottom then left-to-right so it reads
                     // like the screen; the checks mirror the filter below in the same order, and
                     // each row reports only the first check that fails.
-                    foreach (var r2 in raw.OrderBy(r => r.Bounds.Top).ThenBy(r => r.Bounds.Left))
+                    foreach (var region in raw.OrderBy(r => r.Bounds.Top).ThenBy(r => r.Bounds.Left))
                     {
                         // Width and height are divided by preprocessScale just as the filter does,
                         // so the pixel values shown match what the filter compares.
-                        int w  = (int)Math.Round(r2.Bounds.Width  / preprocessScale);
-                        int h  = (int)Math.Round(r2.Bounds.Height / preprocessScale);
+                        int w  = (int)Math.Round(region.Bounds.Width  / preprocessScale);
+                        int h  = (int)Math.Round(region.Bounds.Height / preprocessScale);
                         string pass;
-                        if (string.IsNullOrWhiteSpace(r2.Text))     pass = "✗ vuoto";
-                        else if (r2.Confidence < subtitleMinConfidence) pass = $"✗ conf {r2.Confidence:F3}<{subtitleMinConfidence:F2}";
+                        if (string.IsNullOrWhiteSpace(region.Text))     pass = "✗ vuoto";
+                        else if (region.Confidence < subtitleMinConfidence) pass = $"✗ conf {region.Confidence:F3}<{subtitleMinConfidence:F2}";
                         else if (w < SubtitleMinBoxWidth)           pass = $"✗ W {w}px<{SubtitleMinBoxWidth}";
                         else if (h < SubtitleMinBoxHeight)          pass = $"✗ H {h}px<{SubtitleMinBoxHeight}";
-                        else if (r2.Text.Trim().Length < SubtitleMinTextLength) pass = $"✗ len<{SubtitleMinTextLength}";
+                        else if (region.Text.Trim().Length < SubtitleMinTextLength) pass = $"✗ len<{SubtitleMinTextLength}";
                         else pass = "✓ PASSA";
 
-                        string showText = r2.Text.Replace("\r", "").Replace("\n", "↵");
+                        string showText = region.Text.Replace("\r", "").Replace("\n", "↵");
                         // Long texts are cut to 42 characters plus an ellipsis so each row stays
                         // on one line of the dump.
                         if (showText.Length > 45) showText = showText.Substring(0, 42) + "...";
-                        sb.Append($"    conf={r2.Confidence:F3} W={w,4}  {pass,-24}  \"{showText}\"\n");
+                        sb.Append($"    conf={region.Confidence:F3} W={w,4}  {pass,-24}  \"{showText}\"\n");
                     }
                     SubtitleDiagnostics.Write(sb.ToString());
                 }
