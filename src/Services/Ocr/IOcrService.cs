@@ -4,12 +4,12 @@ using System.Threading.Tasks;
 namespace Solraro.App.Services.Ocr;
 
 /// <summary>
-/// Abstraktion für das OCR-Subsystem zur Texterkennung auf Bildässen.
+/// Abstraktion für das OCR-Subsystem zur Texterkennung auf Bildausschnitten.
 /// </summary>
 public interface IOcrService
 {
     /// <summary>
-    /// Führt OCR auf einem Subtitle-ROI einmalig durch. Überspringt durchh vollständige Inferenz, falls das Bild dem vorangegangenen Bild entspricht.
+    /// Führt OCR auf einem Subtitle-ROI einmalig durch. Überspringt die vollständige Inferenz, falls das Bild dem vorangegangenen Bild entspricht.
     /// </summary>
     /// <param name="bitmap">Rohes Bitmap des ROI.</param>
     /// <param name="cancellationToken">Cancellation Token für OCR-Abbruch.</param>
