@@ -53,14 +53,8 @@ public class CalibratedThresholdsService
     private void LogCurrentThresholds(FileLogger logger)
     {
         var textScaleRefPx = _profile?.TextScaleRefPx ?? 0;
-        var verticalTol = VerticalTolerance;
-        var horizontalGap = HorizontalGapTolerance;
-        var paragraphGap = VerticalParagraphGap;
-        var alignmentTol = HorizontalAlignmentTolerance;
-        var lensLargeGap = LensLargeGapThreshold;
-        var lensVertical = LensVerticalTolerance;
 
-        logger.WriteLine("Calibration", $"usareTextScaleRefPx={(_profile != null ? textScaleRefPx.ToString("F2") : "default")} | verticalTolPx={verticalTol:F1} | horizontalGapPx={horizontalGap:F1} | paragraphGapPx={paragraphGap:F1} | alignmentTolPx={alignmentTol:F1} | lensLargeGapPx={lensLargeGap:F1} | lensVerticalPx={lensVertical:F1}");
+        logger.WriteLine("Calibration", $"usareTextScaleRefPx={(_profile != null ? textScaleRefPx.ToString("F2") : "default")} | verticalTolPx={VerticalTolerance:F1} | horizontalGapPx={HorizontalGapTolerance:F1} | paragraphGapPx={VerticalParagraphGap:F1} | alignmentTolPx={HorizontalAlignmentTolerance:F1} | lensLargeGapPx={LensLargeGapThreshold:F1} | lensVerticalPx={LensVerticalTolerance:F1}");
     }
 
     /// <summary>

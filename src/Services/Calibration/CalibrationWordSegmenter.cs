@@ -233,15 +233,13 @@ public static class CalibrationWordSegmenter
             }
         }
 
-        double segY0 = 0;
-        double segH = H;
         var result = new List<Rect>();
         foreach (var (x0, x1) in segments)
         {
             int sw = x1 - x0 + 1;
             // Boxes span the full crop height and are shifted back into image coordinates by the
             // crop offset.
-            result.Add(new Rect(offsetX + x0, offsetY + segY0, sw, segH - segY0));
+            result.Add(new Rect(offsetX + x0, offsetY, sw, H));
         }
 
         return result;

@@ -474,8 +474,7 @@ public class TextRegionGrouper
             var rowRect = new Rect(minLeft, minTop, maxRight - minLeft, maxBottom - minTop);
             rowRects.Add(rowRect);
 
-            var signals = AnalyzeRowSignals(row, rowRect);
-            rowSignals.Add(signals);
+            rowSignals.Add(AnalyzeRowSignals(row, rowRect));
         }
 
         var paragraphGroups = new List<List<IReadOnlyList<OcrRegion>>>();
