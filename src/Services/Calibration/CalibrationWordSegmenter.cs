@@ -67,11 +67,10 @@ public static class CalibrationWordSegmenter
             if (h < MinLineHeight || w < MinLineWidth)
                 continue;
 
-            int pad = PaddingPx;
-            int cropLeft = Math.Max(0, left - pad);
-            int cropTop = Math.Max(0, top - pad);
-            int cropW = Math.Min(imgW - cropLeft, w + 2 * pad);
-            int cropH = Math.Min(imgH - cropTop, h + 2 * pad);
+            int cropLeft = Math.Max(0, left - PaddingPx);
+            int cropTop = Math.Max(0, top - PaddingPx);
+            int cropW = Math.Min(imgW - cropLeft, w + 2 * PaddingPx);
+            int cropH = Math.Min(imgH - cropTop, h + 2 * PaddingPx);
             if (cropW <= 0 || cropH <= 0) continue;
 
             using var crop = new Mat(mat, new OpenCvSharp.Rect(cropLeft, cropTop, cropW, cropH));
@@ -82,9 +81,9 @@ public static class CalibrationWordSegmenter
             wordBoxes.AddRange(segmentsInCrop);
             // This is the padded crop height, not a median of word heights; every segment in a
             // line shares that height.
-            double medianH = cropH;
+            double lineHeight = cropH;
             double medianGapX = MedianGapX(segmentsInCrop);
-            perLineDebug.Add($"[CalibrationSegment] line numWordBoxes={segmentsInCrop.Count} medianWordHeight={medianH:F1} medianGapX={medianGapX:F1}");
+            perLineDebug.Add($"[CalibrationSegment] line numWordBoxes={segmentsInCrop.Count} medianWordHeight={lineHeight:F1} medianGapX={medianGapX:F1}");
             debugLog?.Invoke(perLineDebug[^1]);
         }
 
@@ -205,10 +204,10 @@ public static class CalibrationWordSegmenter
         int segStart = 0;
         foreach (var (vStart, vEnd) in longValleys)
         {
-            int gapWhite = vStart - segStart;
+            int segmentWidth = vStart - segStart;
             // Ink runs narrower than 8 columns between valleys are dropped, as is a short tail
             // after the last valley.
-            if (vStart > segStart && gapWhite >= MinSegmentWidth)
+            if (vStart > segStart && segmentWidth >= MinSegmentWidth)
                 segments.Add((segStart, vStart - 1));
             segStart = vEnd + 1;
         }
@@ -234,15 +233,13 @@ public static class CalibrationWordSegmenter
             }
         }
 
-        double segY0 = 0;
-        double segH = H;
         var result = new List<Rect>();
         foreach (var (x0, x1) in segments)
         {
             int sw = x1 - x0 + 1;
             // Boxes span the full crop height and are shifted back into image coordinates by the
             // crop offset.
-            result.Add(new Rect(offsetX + x0, offsetY + segY0, sw, segH - segY0));
+            result.Add(new Rect(offsetX + x0, offsetY, sw, H));
         }
 
         return result;
@@ -258,7 +255,7 @@ public static class CalibrationWordSegmenter
     private static double MedianGapX(IReadOnlyList<Rect> boxes)
     {
         if (boxes.Count < 2) return 0;
-        var lefts = new List<double>();
+        var gaps = new List<double>();
         var sorted = boxes.OrderBy(b => b.Top).ThenBy(b => b.Left).ToList();
         for (int i = 0; i < sorted.Count - 1; i++)
         {
@@ -267,11 +264,11 @@ public static class CalibrationWordSegmenter
             // right; overlapping boxes give negative gaps, which still enter the median.
             if (sorted[i + 1].Top != sorted[i].Top) continue;
             double gap = sorted[i + 1].Left - sorted[i].Right;
-            lefts.Add(gap);
+            gaps.Add(gap);
         }
-        if (lefts.Count == 0) return 0;
-        lefts.Sort();
-        return MedianOfSorted(lefts);
+        if (gaps.Count == 0) return 0;
+        gaps.Sort();
+        return MedianOfSorted(gaps);
     }
 
     private static double MedianOfSorted(List<double> sorted)
