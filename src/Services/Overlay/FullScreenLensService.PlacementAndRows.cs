@@ -79,7 +79,7 @@ public sealed partial class FullScreenLensService : IDisposable
         {
             Rect labelRectBase = new Rect(groupLeft, groupTop, groupWidth, groupHeight);
 
-            // §6.4.2.3 Font scale factor — calcolato sulle PAROLE (non sui bounds)
+            // Font scale factor — calcolato sulle PAROLE (non sui bounds)
             double medianWordHeight = CalculateMedianWordHeight(unit.OriginalGroup, unit.OriginalRegions);
             // Font scale is 0.85 of the median word height, clamped to 12..28. A median of 20
             // gives 17, a median of 10 gives 8.5 and is raised to 12, and a median of 40 gives 34
@@ -142,7 +142,7 @@ public sealed partial class FullScreenLensService : IDisposable
             // Calcola bounding box unito delle parole (Uni)
             Rect labelRectBase = new Rect(groupLeft, groupTop, groupWidth, groupHeight);
 
-            // §6.4.2.3 Font scale factor — calcolato sulle PAROLE (non sui bounds)
+            // Font scale factor — calcolato sulle PAROLE (non sui bounds)
             double medianWordHeight = CalculateMedianWordHeight(unit.OriginalGroup, unit.OriginalRegions);
             double scaleFactorLens = Math.Max(12.0, Math.Min(28.0, 0.85 * medianWordHeight));
 

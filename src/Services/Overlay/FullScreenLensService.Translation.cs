@@ -41,7 +41,7 @@ namespace Solraro.App.Services.Overlay
                 return false;
             }
 
-            // (CORREZIONE #5) Confronto relativo dell'altezza.
+            // Confronto relativo dell'altezza.
             double heightA = a.Bounds.Height;
             double heightB = b.Bounds.Height;
             double maxHeight = Math.Max(heightA, heightB);
@@ -55,7 +55,7 @@ namespace Solraro.App.Services.Overlay
                 return false;
             }
 
-            // (CORREZIONE #7) Tolleranza sovrapposizione configurabile.
+            // Tolleranza sovrapposizione configurabile.
             double horizontalSeparation = b.Bounds.Left - a.Bounds.Right;
             double overlapTol = _configService?.RelativeHorizontalGapOverlapTolerance ?? 10.0;
             // A negative separation means the boxes overlap horizontally. Overlaps up to
@@ -126,7 +126,7 @@ namespace Solraro.App.Services.Overlay
             Rectangle screenBounds = _screenBoundsProvider.GetBounds();
             Rect fullScreenRoi = new Rect(0, 0, screenBounds.Width, screenBounds.Height);
 
-            // (CORREZIONE #1056) Pre-compute global list of OCR regions to actively verify overlap collisions during label positioning
+            // Pre-compute global list of OCR regions to actively verify overlap collisions during label positioning
             List<OcrRegion> allOcrRegions = new List<OcrRegion>();
             foreach (var item in groupsWithInfo)
             {
