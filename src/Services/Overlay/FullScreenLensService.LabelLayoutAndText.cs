@@ -363,7 +363,7 @@ namespace Solraro.App.Services.Overlay
             double medianWordHeight = CalculateMedianWordHeight(originalGroup, originalRegions);
             // The font is the median word height times fontFactorJ, clamped to 8..28 px. Example:
             // 15 px words with factor 1.2 give 18 px.
-            double fontPx = Math.Max(8.0, Math.Min(28.0, medianWordHeight * fontFactorJ));
+            double fontPx = Math.Max(LensFontMinPx, Math.Min(LensFontMaxPx, medianWordHeight * fontFactorJ));
 
             // 2. Pre-measure text (ensure it fits within graphical limits)
             string[] displayLines = string.IsNullOrEmpty(displayText) 
@@ -372,15 +372,15 @@ namespace Solraro.App.Services.Overlay
             int numLines = displayLines.Length;
             if (numLines == 0) numLines = 1;
 
-            double lineHeight = fontPx * 1.2;
+            double lineHeight = fontPx * LensLineHeightFactor;
             double requiredHeight = numLines * lineHeight;
             
             double maxLineWidth = displayLines.Length > 0
                 ? displayLines.Max(line => EstimateTextWidth(line, fontPx))
                 : 0.0;
 
-            double paddingH = fontPx * 0.6;
-            double paddingV = fontPx * 0.35;
+            double paddingH = fontPx * LensPadFactorX;
+            double paddingV = fontPx * LensPadFactorY;
 
             // 3. Expand physical overlay rect (read-only extension) - no Hug snapping
             double finalWidth = Math.Max(absWidth, maxLineWidth + (2.0 * paddingH));

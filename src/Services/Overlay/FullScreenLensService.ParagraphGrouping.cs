@@ -109,7 +109,7 @@ namespace Solraro.App.Services.Overlay
                 ? sorted[sorted.Count / 2]
                 : (sorted[sorted.Count / 2 - 1] + sorted[sorted.Count / 2]) / 2.0;
             // Outlier filter: accept heights in [0.4×m, 2.0×m] where m = global median
-            var filtered = heights.Where(h => h >= LensHeightFilterMin * globalMedian && h <= 2.0 * globalMedian).ToList();
+            var filtered = heights.Where(h => h >= LensHeightFilterMin * globalMedian && h <= LensHeightFilterMax * globalMedian).ToList();
             // The filter cannot come back empty while the median itself is a height or lies
             // between two, but this keeps a value if the bounds change.
             if (filtered.Count == 0)
@@ -128,8 +128,8 @@ namespace Solraro.App.Services.Overlay
         private static List<List<Ocr.OcrRegion>> GroupByYOnly(
             IReadOnlyList<Ocr.OcrRegion> regions,
             double H,
-            double k = 1.2,
-            double overlapMinFactor = 0.3)
+            double k = LensGapYFactorKDefault,
+            double overlapMinFactor = LensOverlapXMinFactorDefault)
         {
             if (regions == null || regions.Count == 0)
                 return new List<List<Ocr.OcrRegion>>();

@@ -176,21 +176,21 @@ public sealed partial class FullScreenLensService : IDisposable
             // Groups under 8 px tall or with fewer than 3 characters after whitespace collapsing
             // are dropped before translation; both thresholds also appear in the debug log rule
             // names.
-            if (boxH < 8)
+            if (boxH < LensMinBoxHeight)
             {
                 if (OcrDiscardDebugLogging.IsEnabled)
                 {
                     var cl = r.Text.Replace("\r", " ").Replace("\n", " ");
-                    logger.WriteLine(nameof(FullScreenLensService), $"[OcrDiscardDebug] rule=boxHeight_lt_{8d:F0} text=\"{cl}\" conf={r.Confidence:F3} bboxH={boxH:F1} normLen={norm.Length}");
+                    logger.WriteLine(nameof(FullScreenLensService), $"[OcrDiscardDebug] rule=boxHeight_lt_{LensMinBoxHeight:F0} text=\"{cl}\" conf={r.Confidence:F3} bboxH={boxH:F1} normLen={norm.Length}");
                 }
                 continue;
             }
-            if (norm.Length < 3)
+            if (norm.Length < LensMinTextLength)
             {
                 if (OcrDiscardDebugLogging.IsEnabled)
                 {
                     var cl = r.Text.Replace("\r", " ").Replace("\n", " ");
-                    logger.WriteLine(nameof(FullScreenLensService), $"[OcrDiscardDebug] rule=textLength_lt_{3} text=\"{cl}\" conf={r.Confidence:F3} bboxH={boxH:F1} normLen={norm.Length}");
+                    logger.WriteLine(nameof(FullScreenLensService), $"[OcrDiscardDebug] rule=textLength_lt_{LensMinTextLength} text=\"{cl}\" conf={r.Confidence:F3} bboxH={boxH:F1} normLen={norm.Length}");
                 }
                 continue;
             }

@@ -307,7 +307,7 @@ public sealed partial class FullScreenLensService : IDisposable
 
         double iou = area / (smallArea + largeArea - area);
         double containment = area / Math.Min(smallArea, largeArea);
-        return iou >= 0.5 || containment >= 0.6;
+        return iou >= OverlapIouThreshold || containment >= OverlapMinAreaThreshold;
     }
 
     /// <summary>

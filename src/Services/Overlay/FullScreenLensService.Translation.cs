@@ -69,7 +69,7 @@ namespace Solraro.App.Services.Overlay
             // Normalizzazione del gap orizzontale dipendente dall'altezza (glifo).
             // Formula: maxAcceptableGap = HorizontalGapFactor * FontHeight
             double fontHeight = heightA;
-            double maxAcceptableGap = (_configService?.RelativeHorizontalGapFactor ?? 1.0) * fontHeight;
+            double maxAcceptableGap = (_configService?.RelativeHorizontalGapFactor ?? HorizontalGapHeightFactor) * fontHeight;
             
             // Enforce an absolute cap so that large text glyphs don't merge distant column streams (fixing right-alignment reading order)
             double capPx = _configService?.RelativeHorizontalGapCapPx ?? 32.0;
