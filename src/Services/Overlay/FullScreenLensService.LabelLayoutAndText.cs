@@ -147,10 +147,10 @@ namespace Solraro.App.Services.Overlay
                 // row's height is more than TranslationScaleBreakK times the other's, in either
                 // direction.
                 double gap = rowNext.Top - rowCurrent.Bottom;
-                double curH = rowNext.MedianHeight > 0 ? rowNext.MedianHeight : rowNext.Bottom - rowNext.Top;
-                double prevH = rowCurrent.MedianHeight > 0 ? rowCurrent.MedianHeight : rowCurrent.Bottom - rowCurrent.Top;
-                bool differentScale = curH > TranslationScaleBreakK * prevH || prevH > TranslationScaleBreakK * curH;
-                if (gap > curH || differentScale)
+                double nextH = rowNext.MedianHeight > 0 ? rowNext.MedianHeight : rowNext.Bottom - rowNext.Top;
+                double currentH = rowCurrent.MedianHeight > 0 ? rowCurrent.MedianHeight : rowCurrent.Bottom - rowCurrent.Top;
+                bool differentScale = nextH > TranslationScaleBreakK * currentH || currentH > TranslationScaleBreakK * nextH;
+                if (gap > nextH || differentScale)
                 {
                     ranges.Add((start, i));
                     start = i + 1;
@@ -438,13 +438,13 @@ namespace Solraro.App.Services.Overlay
             int originalRowCount)
         {
             double labelLeft = labelRectBase.Left;
-            double superOgWidth = labelRectBase.Width;
+            double baseWidth = labelRectBase.Width;
             
             double textPadding = padding;
             // The text box is the base width minus padding on both sides. The returned rect then
             // adds padding outward on every edge, so it is 2 × padding larger than the base in
             // each dimension.
-            double labelSuperOgWidth = superOgWidth - (textPadding * 2);
+            double baseTextWidth = baseWidth - (textPadding * 2);
             
             double capRight = roiRect.Right;
             if (hasCollision)
@@ -457,9 +457,9 @@ namespace Solraro.App.Services.Overlay
             double textWidth = MeasureRequiredWidth(text, fontSize);
             
             // If it fits at our target size, return immediately without shrinking the font
-            if (textWidth <= labelSuperOgWidth)
+            if (textWidth <= baseTextWidth)
             {
-                return (new Rect(labelLeft - textPadding, labelRectBase.Top - padding, superOgWidth + (textPadding * 2), labelRectBase.Height + (padding * 2)), fontSize, text);
+                return (new Rect(labelLeft - textPadding, labelRectBase.Top - padding, baseWidth + (textPadding * 2), labelRectBase.Height + (padding * 2)), fontSize, text);
             }
             
             // The box may widen only up to capRight, which is the ROI's right edge or the
@@ -490,9 +490,9 @@ namespace Solraro.App.Services.Overlay
                     width = MeasureRequiredWidth(renderText, fs);
                 }
 
-                if (width <= labelSuperOgWidth)
+                if (width <= baseTextWidth)
                 {
-                    return (new Rect(labelLeft - textPadding, labelRectBase.Top - padding, superOgWidth + (textPadding * 2), labelRectBase.Height + (padding * 2)), fs, renderText);
+                    return (new Rect(labelLeft - textPadding, labelRectBase.Top - padding, baseWidth + (textPadding * 2), labelRectBase.Height + (padding * 2)), fs, renderText);
                 }
                 
                 finalLabelWidth = Math.Min(labelLeft + width + (textPadding * 2), capRight) - (labelLeft - textPadding);
@@ -708,9 +708,9 @@ namespace Solraro.App.Services.Overlay
                 return preprocessed;
             }
 
-            if (RegexNoSegmentPattern1.IsMatch(preprocessed) ||
-                RegexNoSegmentPattern2.IsMatch(preprocessed) ||
-                RegexNoSegmentPattern3.IsMatch(preprocessed))
+            if (RegexNoSegmentFraction.IsMatch(preprocessed) ||
+                RegexNoSegmentStatName.IsMatch(preprocessed) ||
+                RegexNoSegmentModifier.IsMatch(preprocessed))
             {
                 return preprocessed;
             }

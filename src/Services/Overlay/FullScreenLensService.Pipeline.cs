@@ -106,9 +106,9 @@ public sealed partial class FullScreenLensService : IDisposable
         }
         else
         {
-            var ungroupedGroups = GroupHorizontalRegionsWithMapping(qualityFilteredInitial);
+            var horizontalGroups = GroupHorizontalRegionsWithMapping(qualityFilteredInitial);
 
-            var groupsAsRows = ungroupedGroups.Select(r => (IReadOnlyList<OcrRegion>)new List<OcrRegion> { r.Item1 }.AsReadOnly()).ToList();
+            var groupsAsRows = horizontalGroups.Select(r => (IReadOnlyList<OcrRegion>)new List<OcrRegion> { r.Item1 }.AsReadOnly()).ToList();
             var horizontalGrouper = new TextRegionGrouper(_configService);
             var yFirstGroups =
                 GroupParagraphsByYPerColumn(
@@ -122,7 +122,7 @@ public sealed partial class FullScreenLensService : IDisposable
             // round to the same one-decimal values share one entry and the later row's originals
             // win.
             var rowToOriginalMap = new Dictionary<string, IReadOnlyList<OcrRegion>>();
-            foreach (var (groupedRegion, originalRegions) in ungroupedGroups)
+            foreach (var (groupedRegion, originalRegions) in horizontalGroups)
             {
                 // For example a row at Left 12.34, Top 80.05 gets the key "12.3_80.1" under the
                 // current culture's number format.

@@ -224,7 +224,7 @@ public sealed partial class FullScreenLensService : IDisposable
             guardKeys.Add((gl, gt, gr, gb));
         }
 
-        double? minRBG = null;
+        double? nearestBlockingLeft = null;
         foreach (OcrRegion word in allOcrRegions)
         {
             double wl = roi.Left + word.Bounds.Left;
@@ -249,15 +249,15 @@ public sealed partial class FullScreenLensService : IDisposable
 
             if (normalizedOverlap < 0.5) continue;
 
-            if (!minRBG.HasValue || wl < minRBG.Value)
-                minRBG = wl;
+            if (!nearestBlockingLeft.HasValue || wl < nearestBlockingLeft.Value)
+                nearestBlockingLeft = wl;
         }
 
-        if (!minRBG.HasValue)
+        if (!nearestBlockingLeft.HasValue)
             return (0.0, false);
 
         // For example, the nearest blocking word at x = 300 gives a cap of 296.
-        return (minRBG.Value - 4.0, true);
+        return (nearestBlockingLeft.Value - 4.0, true);
     }
 
     /// <summary>Unisce le regioni OCR delle tre fonti in ordine di priorità (F1, F2, F3),
@@ -299,14 +299,14 @@ public sealed partial class FullScreenLensService : IDisposable
         if (intersection.IsEmpty) return false;
 
         double area = intersection.Width * intersection.Height;
-        double smallArea = a.Width * a.Height;
-        double largeArea = b.Width * b.Height;
+        double areaA = a.Width * a.Height;
+        double areaB = b.Width * b.Height;
         // Zero-area boxes never count as overlapping, which also keeps the divisions below away
         // from zero.
-        if (smallArea <= 0 || largeArea <= 0) return false;
+        if (areaA <= 0 || areaB <= 0) return false;
 
-        double iou = area / (smallArea + largeArea - area);
-        double containment = area / Math.Min(smallArea, largeArea);
+        double iou = area / (areaA + areaB - area);
+        double containment = area / Math.Min(areaA, areaB);
         return iou >= OverlapIouThreshold || containment >= OverlapMinAreaThreshold;
     }
 

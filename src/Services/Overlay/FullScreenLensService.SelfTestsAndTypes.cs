@@ -358,17 +358,17 @@ public sealed partial class FullScreenLensService : IDisposable
         IReadOnlyList<OcrRegion> OriginalRegions);
 
     // No-segment patterns
-    private static readonly Regex RegexNoSegmentPattern1 = new(@"\d+/\d+", RegexOptions.Compiled);
+    private static readonly Regex RegexNoSegmentFraction = new(@"\d+/\d+", RegexOptions.Compiled);
     /// <summary>
     /// Word boundaries stop matches inside longer words, so "HPX" does not count, while "HP:" and
     /// "HP|" still do.
     /// </summary>
-    private static readonly Regex RegexNoSegmentPattern2 = new(@"\b(HP|MP|LV)\b", RegexOptions.Compiled); // HP/MP/LV
+    private static readonly Regex RegexNoSegmentStatName = new(@"\b(HP|MP|LV)\b", RegexOptions.Compiled); // HP/MP/LV
     /// <summary>
     /// "-\d+" also matches hyphenated ranges and negative numbers, so any digit after a hyphen
     /// counts as UI-style text.
     /// </summary>
-    private static readonly Regex RegexNoSegmentPattern3 = new(@"%|x\d+|\+\d+|-\d+", RegexOptions.Compiled); // % / xN / +N / -N
+    private static readonly Regex RegexNoSegmentModifier = new(@"%|x\d+|\+\d+|-\d+", RegexOptions.Compiled); // % / xN / +N / -N
     /// <summary>
     /// The second alternative catches a mark at the very end of the text, where no whitespace
     /// follows.

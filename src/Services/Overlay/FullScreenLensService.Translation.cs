@@ -192,15 +192,15 @@ namespace Solraro.App.Services.Overlay
                     // example, a 20 px median gives 17 px, and a 40 px median is clamped to 28.
                     double baseFontSize = Math.Max(12.0, Math.Min(28.0, 0.85 * medianWordHeight));
 
-                    Rect measuredTextSize = new Rect(left, top, width, height);
+                    Rect currentGroupBounds = new Rect(left, top, width, height);
 
                     IReadOnlyList<OcrRegion> wordsForGeo = (originalRegions == null || originalRegions.Count <= 0)
                         ? originalGroup.SelectMany((IReadOnlyList<OcrRegion> row) => row).ToList()
                         : originalRegions;
                         
                     (double currentCollisionCap, bool isColliding)
-                        = CalculateCollisionCap(groupBox, allOcrRegions, measuredTextSize, fullScreenRoi, wordsForGeo, screenOffsetY);
-                    int maxRowCharCount = screenBounds.Width;
+                        = CalculateCollisionCap(groupBox, allOcrRegions, currentGroupBounds, fullScreenRoi, wordsForGeo, screenOffsetY);
+                    int viewportRight = screenBounds.Width;
                     bool originalHasMultipleRows = originalRowCount > 1;
 
                     (Rect newGroupBox, double newBaseFontSize, string _) =
@@ -208,7 +208,7 @@ namespace Solraro.App.Services.Overlay
                             translated,
                             groupBox,
                             fullScreenRoi,
-                            maxRowCharCount,
+                            viewportRight,
                             baseFontSize,
                             4.0,
                             isColliding,
