@@ -265,10 +265,10 @@ public sealed class SubtitleSentinel : IDisposable
                     // Only the part after the already-confirmed prefix is new. For example, with
                     // prefix "Hello there." and split "Hello there. How are you?", the new segment
                     // is "How are you?".
-                    string? nSeg = ExtractNewSegmentAfterPrefix(sentenceSplit, _voiceConfirmedPrefix);
+                    string? newSegment = ExtractNewSegmentAfterPrefix(sentenceSplit, _voiceConfirmedPrefix);
                     var completedNorm = NormalizeForComparison(sentenceSplit);
 
-                    if (string.IsNullOrWhiteSpace(nSeg))
+                    if (string.IsNullOrWhiteSpace(newSegment))
                     {
                         LogVoiceDiag(
                             processedText,
@@ -279,14 +279,14 @@ public sealed class SubtitleSentinel : IDisposable
                             translatedText: null,
                             logger,
                             cutPoint: _voiceConfirmedPrefix,
-                            segmentNew: nSeg,
+                            segmentNew: newSegment,
                             cutPointAction: $"unchanged cut=\"{TruncateForLog(_voiceConfirmedPrefix, 80)}\"");
                     }
-                    else if (!IsAlreadyConfirmed(nSeg) && completedNorm != _lastConfirmedSegmentNormalized)
+                    else if (!IsAlreadyConfirmed(newSegment) && completedNorm != _lastConfirmedSegmentNormalized)
                     {
                         logger.WriteLine("SubtitleSentinel",
-                            $"SENT_SPLIT completedFull='{sentenceSplit}' newSegment='{nSeg}' remaining='{splitRemaining}' idx={splitIndex} char='{normalizedText[splitIndex]}' cut=\"{_voiceConfirmedPrefix}\"");
-                        _textInConstruction = nSeg;
+                            $"SENT_SPLIT completedFull='{sentenceSplit}' newSegment='{newSegment}' remaining='{splitRemaining}' idx={splitIndex} char='{normalizedText[splitIndex]}' cut=\"{_voiceConfirmedPrefix}\"");
+                        _textInConstruction = newSegment;
                         await ConfirmCurrentConstructionAsync(
                             voiceRoi.Value,
                             ocrResults,
@@ -295,7 +295,7 @@ public sealed class SubtitleSentinel : IDisposable
                             frameGeneration,
                             "SentenceSplit",
                             processedText,
-                            nSeg).ConfigureAwait(false);
+                            newSegment).ConfigureAwait(false);
 
                         if (IsFrameGenerationStale(frameGeneration))
                         {
@@ -308,7 +308,7 @@ public sealed class SubtitleSentinel : IDisposable
                         // frame is not confirmed a second time.
                         _lastConfirmedSegmentNormalized = completedNorm;
                     }
-                    else if (IsAlreadyConfirmed(nSeg))
+                    else if (IsAlreadyConfirmed(newSegment))
                     {
                         LogVoiceDiag(
                             processedText,
@@ -319,7 +319,7 @@ public sealed class SubtitleSentinel : IDisposable
                             translatedText: null,
                             logger,
                             cutPoint: _voiceConfirmedPrefix,
-                            segmentNew: nSeg,
+                            segmentNew: newSegment,
                             cutPointAction: "unchanged");
                     }
 
@@ -712,16 +712,16 @@ public sealed class SubtitleSentinel : IDisposable
                 subtitleBounds.Height);
 
         List<(string Original, string Translated)> phraseList;
-        int construction;
+        int constructionIndex;
         lock (_confirmedPhrasesLock)
         {
             phraseList = _confirmedPhrases.Select(t => (t.Original, t.Translated)).ToList();
             if (!string.IsNullOrWhiteSpace(constructionText))
                 phraseList.Add((constructionText, constructionText));
             // The index of the last phrase, or 0 when the list is empty.
-            construction = phraseList.Count > 0 ? phraseList.Count - 1 : 0;
+            constructionIndex = phraseList.Count > 0 ? phraseList.Count - 1 : 0;
         }
-        SubtitleUpdated?.Invoke(this, new SubtitleUpdateEventArgs(phraseList, construction, subtitleBounds, voiceRoi));
+        SubtitleUpdated?.Invoke(this, new SubtitleUpdateEventArgs(phraseList, constructionIndex, subtitleBounds, voiceRoi));
     }
 
     private void ResetDialogState(Rect voiceRoi, string reason)
