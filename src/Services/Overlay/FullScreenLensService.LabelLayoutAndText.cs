@@ -314,8 +314,7 @@ namespace Solraro.App.Services.Overlay
             if (string.IsNullOrEmpty(token) || token.Length > 20) return false;
             // The whole token must be bracketed with at least one character inside, and at most 20
             // characters in total.
-            bool hasBracket = Regex.IsMatch(token, @"^\[.+\]$");
-            return hasBracket;
+            return Regex.IsMatch(token, @"^\[.+\]$");
         }
 
         // Measure the required width for the display text (handles multiline)
@@ -440,11 +439,10 @@ namespace Solraro.App.Services.Overlay
             double labelLeft = labelRectBase.Left;
             double baseWidth = labelRectBase.Width;
             
-            double textPadding = padding;
             // The text box is the base width minus padding on both sides. The returned rect then
             // adds padding outward on every edge, so it is 2 × padding larger than the base in
             // each dimension.
-            double baseTextWidth = baseWidth - (textPadding * 2);
+            double baseTextWidth = baseWidth - (padding * 2);
             
             double capRight = roiRect.Right;
             if (hasCollision)
@@ -459,16 +457,16 @@ namespace Solraro.App.Services.Overlay
             // If it fits at our target size, return immediately without shrinking the font
             if (textWidth <= baseTextWidth)
             {
-                return (new Rect(labelLeft - textPadding, labelRectBase.Top - padding, baseWidth + (textPadding * 2), labelRectBase.Height + (padding * 2)), fontSize, text);
+                return (new Rect(labelLeft - padding, labelRectBase.Top - padding, baseWidth + (padding * 2), labelRectBase.Height + (padding * 2)), fontSize, text);
             }
             
             // The box may widen only up to capRight, which is the ROI's right edge or the
             // collision cap if that is smaller. viewportRight is not used in this calculation.
-            double finalLabelWidth = Math.Min(labelLeft + textWidth + (textPadding * 2), capRight) - (labelLeft - textPadding);
+            double finalLabelWidth = Math.Min(labelLeft + textWidth + (padding * 2), capRight) - (labelLeft - padding);
 
-            if (textWidth <= finalLabelWidth - (textPadding * 2))
+            if (textWidth <= finalLabelWidth - (padding * 2))
             {
-                return (new Rect(labelLeft - textPadding, labelRectBase.Top - padding, finalLabelWidth, labelRectBase.Height + (padding * 2)), fontSize, text);
+                return (new Rect(labelLeft - padding, labelRectBase.Top - padding, finalLabelWidth, labelRectBase.Height + (padding * 2)), fontSize, text);
             }
             
             // Only a merged, single-line label is rewrapped, into as many lines as the group had
@@ -492,15 +490,15 @@ namespace Solraro.App.Services.Overlay
 
                 if (width <= baseTextWidth)
                 {
-                    return (new Rect(labelLeft - textPadding, labelRectBase.Top - padding, baseWidth + (textPadding * 2), labelRectBase.Height + (padding * 2)), fs, renderText);
+                    return (new Rect(labelLeft - padding, labelRectBase.Top - padding, baseWidth + (padding * 2), labelRectBase.Height + (padding * 2)), fs, renderText);
                 }
                 
-                finalLabelWidth = Math.Min(labelLeft + width + (textPadding * 2), capRight) - (labelLeft - textPadding);
-                double availableWidthInBox = finalLabelWidth - (textPadding * 2);
+                finalLabelWidth = Math.Min(labelLeft + width + (padding * 2), capRight) - (labelLeft - padding);
+                double availableWidthInBox = finalLabelWidth - (padding * 2);
 
                 if (width <= availableWidthInBox)
                 {
-                    return (new Rect(labelLeft - textPadding, labelRectBase.Top - padding, finalLabelWidth, labelRectBase.Height + (padding * 2)), fs, renderText);
+                    return (new Rect(labelLeft - padding, labelRectBase.Top - padding, finalLabelWidth, labelRectBase.Height + (padding * 2)), fs, renderText);
                 }
             }
             
@@ -517,8 +515,8 @@ namespace Solraro.App.Services.Overlay
             
             // This is the last resort: 12 px, and the width is clamped to capRight even though the
             // text may overflow the box.
-            finalLabelWidth = Math.Min(labelLeft + textWidth + (textPadding * 2), capRight) - (labelLeft - textPadding);
-            return (new Rect(labelLeft - textPadding, labelRectBase.Top - padding, finalLabelWidth, labelRectBase.Height + (padding * 2)), fontSize, renderText);
+            finalLabelWidth = Math.Min(labelLeft + textWidth + (padding * 2), capRight) - (labelLeft - padding);
+            return (new Rect(labelLeft - padding, labelRectBase.Top - padding, finalLabelWidth, labelRectBase.Height + (padding * 2)), fontSize, renderText);
         }
 
         // Human-readability preprocess for OCR/web overlay before sending to translator.

@@ -364,24 +364,22 @@ namespace Solraro.App.Services.Overlay
 
             var logger = FileLogger.Instance;
             var swBergamot = Stopwatch.StartNew();
-            string inputText = combined;
             var translated = string.Empty;
             
             try
             {
-                logger.WriteLine("bergamot input: \"" + inputText + "\"");
+                logger.WriteLine("bergamot input: \"" + combined + "\"");
                 
                 string sourceLang = _configService.SourceLanguage;
                 string targetLang = _configService.TargetLanguage;
                 translated = await _translationService.TranslateAsync(
-                    inputText,
+                    combined,
                     sourceLang,
                     targetLang,
                     cancellationToken).ConfigureAwait(false);
                     
                 swBergamot.Stop();
-                long elapsedMs = swBergamot.ElapsedMilliseconds;
-                logger.WriteLine($"tempo elaborazione bergamot: {elapsedMs}ms");
+                logger.WriteLine($"tempo elaborazione bergamot: {swBergamot.ElapsedMilliseconds}ms");
                 
                 logger.WriteLine("bergamot output: \"" + translated + "\"");
             }
@@ -456,17 +454,16 @@ namespace Solraro.App.Services.Overlay
                 string batchText = string.Join("\n", markedTexts);
 
                 var swBatch = Stopwatch.StartNew();
-                string inputText = batchText;
                 string translated;
                 
                 try
                 {
-                    logger.WriteLine("bergamot input: \"" + inputText + "\"");
+                    logger.WriteLine("bergamot input: \"" + batchText + "\"");
                     
                     string sourceLang = _configService.SourceLanguage;
                     string targetLang = _configService.TargetLanguage;
                     translated = await _translationService.TranslateAsync(
-                        inputText,
+                        batchText,
                         sourceLang,
                         targetLang,
                         cancellationToken).ConfigureAwait(false);

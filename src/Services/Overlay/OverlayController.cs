@@ -78,18 +78,15 @@ public sealed class OverlayController : IDisposable
                 cfg);
             // Subscribers see this controller as the sender, not the SubtitleSentinel.
             _subtitleSentinel.SubtitleUpdated += (_, e) => SubtitleUpdated?.Invoke(this, e);
-            // This check can never throw, because the same argument was already checked at the
-            // start of the constructor.
-            var resolvedAppConfiguration = appConfigurationService ?? throw new ArgumentNullException(nameof(appConfigurationService));
             _fullScreenLensService = new FullScreenLensService(
                 captureService,
                 ocrService,
                 lensResolved,
                 roiConfigurationService,
-                resolvedAppConfiguration,
+                cfg,
                 screenBounds,
-                resolvedAppConfiguration.FullScreenLensTopCropPercent,
-                resolvedAppConfiguration.FullScreenLensBottomCropPercent,
+                cfg.FullScreenLensTopCropPercent,
+                cfg.FullScreenLensBottomCropPercent,
                 lensHideOverlayForCapture,
                 lensShowOverlayAfterCapture,
                 lensPrepareOverlayExcludeFromCapture,
@@ -110,10 +107,10 @@ public sealed class OverlayController : IDisposable
                 ocrService,
                 horizontalLensResolved,
                 roiConfigurationService,
-                resolvedAppConfiguration,
+                cfg,
                 screenBounds,
-                resolvedAppConfiguration.FullScreenLensTopCropPercent,
-                resolvedAppConfiguration.FullScreenLensBottomCropPercent,
+                cfg.FullScreenLensTopCropPercent,
+                cfg.FullScreenLensBottomCropPercent,
                 lensHideOverlayForCapture,
                 lensShowOverlayAfterCapture,
                 lensPrepareOverlayExcludeFromCapture,
