@@ -39,7 +39,7 @@ public sealed partial class FullScreenLensService : IDisposable
             Bounds: screenBounds,
             Roi: roi,
             FontSize: 11.0,
-            DisplayText: "⚠ Testo fuori lente — allarga con Ctrl +",
+            DisplayText: LensEdgeClipGate.AlertDisplayText,
             IsAlert: true));
     }
 
