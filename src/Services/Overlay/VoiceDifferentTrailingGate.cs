@@ -9,7 +9,7 @@ namespace Solraro.App.Services.Overlay;
 internal static class VoiceDifferentTrailingGate
 {
     /// <summary>
-    /// Plano B quando o frame de captura mudou: prefixo capturado pode ter drift,
+    /// Quando o frame de captura mudou: prefixo capturado pode ter drift,
     /// então compara o trecho capturado com o último texto já confirmado no overlay.
     /// </summary>
     internal static string ResolveTrailingSegment(
