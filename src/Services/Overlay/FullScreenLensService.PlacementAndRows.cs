@@ -39,7 +39,7 @@ public sealed partial class FullScreenLensService : IDisposable
             Bounds: screenBounds,
             Roi: roi,
             FontSize: 11.0,
-            DisplayText: "⚠ Testo fuori lente — allarga con Ctrl +",
+            DisplayText: LensEdgeClipGate.AlertDisplayText,
             IsAlert: true));
     }
 
@@ -79,7 +79,7 @@ public sealed partial class FullScreenLensService : IDisposable
         {
             Rect labelRectBase = new Rect(groupLeft, groupTop, groupWidth, groupHeight);
 
-            // §6.4.2.3 Font scale factor — calcolato sulle PAROLE (non sui bounds)
+            // Font scale factor — calcolato sulle PAROLE (non sui bounds)
             double medianWordHeight = CalculateMedianWordHeight(unit.OriginalGroup, unit.OriginalRegions);
             // Font scale is 0.85 of the median word height, clamped to 12..28. A median of 20
             // gives 17, a median of 10 gives 8.5 and is raised to 12, and a median of 40 gives 34
@@ -142,7 +142,7 @@ public sealed partial class FullScreenLensService : IDisposable
             // Calcola bounding box unito delle parole (Uni)
             Rect labelRectBase = new Rect(groupLeft, groupTop, groupWidth, groupHeight);
 
-            // §6.4.2.3 Font scale factor — calcolato sulle PAROLE (non sui bounds)
+            // Font scale factor — calcolato sulle PAROLE (non sui bounds)
             double medianWordHeight = CalculateMedianWordHeight(unit.OriginalGroup, unit.OriginalRegions);
             double scaleFactorLens = Math.Max(12.0, Math.Min(28.0, 0.85 * medianWordHeight));
 
@@ -224,7 +224,7 @@ public sealed partial class FullScreenLensService : IDisposable
             guardKeys.Add((gl, gt, gr, gb));
         }
 
-        double? minRBG = null;
+        double? nearestBlockingLeft = null;
         foreach (OcrRegion word in allOcrRegions)
         {
             double wl = roi.Left + word.Bounds.Left;
@@ -249,15 +249,15 @@ public sealed partial class FullScreenLensService : IDisposable
 
             if (normalizedOverlap < 0.5) continue;
 
-            if (!minRBG.HasValue || wl < minRBG.Value)
-                minRBG = wl;
+            if (!nearestBlockingLeft.HasValue || wl < nearestBlockingLeft.Value)
+                nearestBlockingLeft = wl;
         }
 
-        if (!minRBG.HasValue)
+        if (!nearestBlockingLeft.HasValue)
             return (0.0, false);
 
         // For example, the nearest blocking word at x = 300 gives a cap of 296.
-        return (minRBG.Value - 4.0, true);
+        return (nearestBlockingLeft.Value - 4.0, true);
     }
 
     /// <summary>Unisce le regioni OCR delle tre fonti in ordine di priorità (F1, F2, F3),
@@ -299,15 +299,15 @@ public sealed partial class FullScreenLensService : IDisposable
         if (intersection.IsEmpty) return false;
 
         double area = intersection.Width * intersection.Height;
-        double smallArea = a.Width * a.Height;
-        double largeArea = b.Width * b.Height;
+        double areaA = a.Width * a.Height;
+        double areaB = b.Width * b.Height;
         // Zero-area boxes never count as overlapping, which also keeps the divisions below away
         // from zero.
-        if (smallArea <= 0 || largeArea <= 0) return false;
+        if (areaA <= 0 || areaB <= 0) return false;
 
-        double iou = area / (smallArea + largeArea - area);
-        double containment = area / Math.Min(smallArea, largeArea);
-        return iou >= 0.5 || containment >= 0.6;
+        double iou = area / (areaA + areaB - area);
+        double containment = area / Math.Min(areaA, areaB);
+        return iou >= OverlapIouThreshold || containment >= OverlapMinAreaThreshold;
     }
 
     /// <summary>

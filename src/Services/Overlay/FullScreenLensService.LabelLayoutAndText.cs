@@ -147,10 +147,10 @@ namespace Solraro.App.Services.Overlay
                 // row's height is more than TranslationScaleBreakK times the other's, in either
                 // direction.
                 double gap = rowNext.Top - rowCurrent.Bottom;
-                double curH = rowNext.MedianHeight > 0 ? rowNext.MedianHeight : rowNext.Bottom - rowNext.Top;
-                double prevH = rowCurrent.MedianHeight > 0 ? rowCurrent.MedianHeight : rowCurrent.Bottom - rowCurrent.Top;
-                bool differentScale = curH > TranslationScaleBreakK * prevH || prevH > TranslationScaleBreakK * curH;
-                if (gap > curH || differentScale)
+                double nextH = rowNext.MedianHeight > 0 ? rowNext.MedianHeight : rowNext.Bottom - rowNext.Top;
+                double currentH = rowCurrent.MedianHeight > 0 ? rowCurrent.MedianHeight : rowCurrent.Bottom - rowCurrent.Top;
+                bool differentScale = nextH > TranslationScaleBreakK * currentH || currentH > TranslationScaleBreakK * nextH;
+                if (gap > nextH || differentScale)
                 {
                     ranges.Add((start, i));
                     start = i + 1;
@@ -314,8 +314,7 @@ namespace Solraro.App.Services.Overlay
             if (string.IsNullOrEmpty(token) || token.Length > 20) return false;
             // The whole token must be bracketed with at least one character inside, and at most 20
             // characters in total.
-            bool hasBracket = Regex.IsMatch(token, @"^\[.+\]$");
-            return hasBracket;
+            return Regex.IsMatch(token, @"^\[.+\]$");
         }
 
         // Measure the required width for the display text (handles multiline)
@@ -363,7 +362,7 @@ namespace Solraro.App.Services.Overlay
             double medianWordHeight = CalculateMedianWordHeight(originalGroup, originalRegions);
             // The font is the median word height times fontFactorJ, clamped to 8..28 px. Example:
             // 15 px words with factor 1.2 give 18 px.
-            double fontPx = Math.Max(8.0, Math.Min(28.0, medianWordHeight * fontFactorJ));
+            double fontPx = Math.Max(LensFontMinPx, Math.Min(LensFontMaxPx, medianWordHeight * fontFactorJ));
 
             // 2. Pre-measure text (ensure it fits within graphical limits)
             string[] displayLines = string.IsNullOrEmpty(displayText) 
@@ -372,15 +371,15 @@ namespace Solraro.App.Services.Overlay
             int numLines = displayLines.Length;
             if (numLines == 0) numLines = 1;
 
-            double lineHeight = fontPx * 1.2;
+            double lineHeight = fontPx * LensLineHeightFactor;
             double requiredHeight = numLines * lineHeight;
             
             double maxLineWidth = displayLines.Length > 0
                 ? displayLines.Max(line => EstimateTextWidth(line, fontPx))
                 : 0.0;
 
-            double paddingH = fontPx * 0.6;
-            double paddingV = fontPx * 0.35;
+            double paddingH = fontPx * LensPadFactorX;
+            double paddingV = fontPx * LensPadFactorY;
 
             // 3. Expand physical overlay rect (read-only extension) - no Hug snapping
             double finalWidth = Math.Max(absWidth, maxLineWidth + (2.0 * paddingH));
@@ -438,13 +437,12 @@ namespace Solraro.App.Services.Overlay
             int originalRowCount)
         {
             double labelLeft = labelRectBase.Left;
-            double superOgWidth = labelRectBase.Width;
+            double baseWidth = labelRectBase.Width;
             
-            double textPadding = padding;
             // The text box is the base width minus padding on both sides. The returned rect then
             // adds padding outward on every edge, so it is 2 × padding larger than the base in
             // each dimension.
-            double labelSuperOgWidth = superOgWidth - (textPadding * 2);
+            double baseTextWidth = baseWidth - (padding * 2);
             
             double capRight = roiRect.Right;
             if (hasCollision)
@@ -457,18 +455,18 @@ namespace Solraro.App.Services.Overlay
             double textWidth = MeasureRequiredWidth(text, fontSize);
             
             // If it fits at our target size, return immediately without shrinking the font
-            if (textWidth <= labelSuperOgWidth)
+            if (textWidth <= baseTextWidth)
             {
-                return (new Rect(labelLeft - textPadding, labelRectBase.Top - padding, superOgWidth + (textPadding * 2), labelRectBase.Height + (padding * 2)), fontSize, text);
+                return (new Rect(labelLeft - padding, labelRectBase.Top - padding, baseWidth + (padding * 2), labelRectBase.Height + (padding * 2)), fontSize, text);
             }
             
             // The box may widen only up to capRight, which is the ROI's right edge or the
             // collision cap if that is smaller. viewportRight is not used in this calculation.
-            double finalLabelWidth = Math.Min(labelLeft + textWidth + (textPadding * 2), capRight) - (labelLeft - textPadding);
+            double finalLabelWidth = Math.Min(labelLeft + textWidth + (padding * 2), capRight) - (labelLeft - padding);
 
-            if (textWidth <= finalLabelWidth - (textPadding * 2))
+            if (textWidth <= finalLabelWidth - (padding * 2))
             {
-                return (new Rect(labelLeft - textPadding, labelRectBase.Top - padding, finalLabelWidth, labelRectBase.Height + (padding * 2)), fontSize, text);
+                return (new Rect(labelLeft - padding, labelRectBase.Top - padding, finalLabelWidth, labelRectBase.Height + (padding * 2)), fontSize, text);
             }
             
             // Only a merged, single-line label is rewrapped, into as many lines as the group had
@@ -490,17 +488,17 @@ namespace Solraro.App.Services.Overlay
                     width = MeasureRequiredWidth(renderText, fs);
                 }
 
-                if (width <= labelSuperOgWidth)
+                if (width <= baseTextWidth)
                 {
-                    return (new Rect(labelLeft - textPadding, labelRectBase.Top - padding, superOgWidth + (textPadding * 2), labelRectBase.Height + (padding * 2)), fs, renderText);
+                    return (new Rect(labelLeft - padding, labelRectBase.Top - padding, baseWidth + (padding * 2), labelRectBase.Height + (padding * 2)), fs, renderText);
                 }
                 
-                finalLabelWidth = Math.Min(labelLeft + width + (textPadding * 2), capRight) - (labelLeft - textPadding);
-                double availableWidthInBox = finalLabelWidth - (textPadding * 2);
+                finalLabelWidth = Math.Min(labelLeft + width + (padding * 2), capRight) - (labelLeft - padding);
+                double availableWidthInBox = finalLabelWidth - (padding * 2);
 
                 if (width <= availableWidthInBox)
                 {
-                    return (new Rect(labelLeft - textPadding, labelRectBase.Top - padding, finalLabelWidth, labelRectBase.Height + (padding * 2)), fs, renderText);
+                    return (new Rect(labelLeft - padding, labelRectBase.Top - padding, finalLabelWidth, labelRectBase.Height + (padding * 2)), fs, renderText);
                 }
             }
             
@@ -517,8 +515,8 @@ namespace Solraro.App.Services.Overlay
             
             // This is the last resort: 12 px, and the width is clamped to capRight even though the
             // text may overflow the box.
-            finalLabelWidth = Math.Min(labelLeft + textWidth + (textPadding * 2), capRight) - (labelLeft - textPadding);
-            return (new Rect(labelLeft - textPadding, labelRectBase.Top - padding, finalLabelWidth, labelRectBase.Height + (padding * 2)), fontSize, renderText);
+            finalLabelWidth = Math.Min(labelLeft + textWidth + (padding * 2), capRight) - (labelLeft - padding);
+            return (new Rect(labelLeft - padding, labelRectBase.Top - padding, finalLabelWidth, labelRectBase.Height + (padding * 2)), fontSize, renderText);
         }
 
         // Human-readability preprocess for OCR/web overlay before sending to translator.
@@ -708,9 +706,9 @@ namespace Solraro.App.Services.Overlay
                 return preprocessed;
             }
 
-            if (RegexNoSegmentPattern1.IsMatch(preprocessed) ||
-                RegexNoSegmentPattern2.IsMatch(preprocessed) ||
-                RegexNoSegmentPattern3.IsMatch(preprocessed))
+            if (RegexNoSegmentFraction.IsMatch(preprocessed) ||
+                RegexNoSegmentStatName.IsMatch(preprocessed) ||
+                RegexNoSegmentModifier.IsMatch(preprocessed))
             {
                 return preprocessed;
             }

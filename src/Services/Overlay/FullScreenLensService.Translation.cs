@@ -41,7 +41,7 @@ namespace Solraro.App.Services.Overlay
                 return false;
             }
 
-            // (CORREZIONE #5) Confronto relativo dell'altezza.
+            // Confronto relativo dell'altezza.
             double heightA = a.Bounds.Height;
             double heightB = b.Bounds.Height;
             double maxHeight = Math.Max(heightA, heightB);
@@ -55,7 +55,7 @@ namespace Solraro.App.Services.Overlay
                 return false;
             }
 
-            // (CORREZIONE #7) Tolleranza sovrapposizione configurabile.
+            // Tolleranza sovrapposizione configurabile.
             double horizontalSeparation = b.Bounds.Left - a.Bounds.Right;
             double overlapTol = _configService?.RelativeHorizontalGapOverlapTolerance ?? 10.0;
             // A negative separation means the boxes overlap horizontally. Overlaps up to
@@ -69,7 +69,7 @@ namespace Solraro.App.Services.Overlay
             // Normalizzazione del gap orizzontale dipendente dall'altezza (glifo).
             // Formula: maxAcceptableGap = HorizontalGapFactor * FontHeight
             double fontHeight = heightA;
-            double maxAcceptableGap = (_configService?.RelativeHorizontalGapFactor ?? 1.0) * fontHeight;
+            double maxAcceptableGap = (_configService?.RelativeHorizontalGapFactor ?? HorizontalGapHeightFactor) * fontHeight;
             
             // Enforce an absolute cap so that large text glyphs don't merge distant column streams (fixing right-alignment reading order)
             double capPx = _configService?.RelativeHorizontalGapCapPx ?? 32.0;
@@ -126,7 +126,7 @@ namespace Solraro.App.Services.Overlay
             Rectangle screenBounds = _screenBoundsProvider.GetBounds();
             Rect fullScreenRoi = new Rect(0, 0, screenBounds.Width, screenBounds.Height);
 
-            // (CORREZIONE #1056) Pre-compute global list of OCR regions to actively verify overlap collisions during label positioning
+            // Pre-compute global list of OCR regions to actively verify overlap collisions during label positioning
             List<OcrRegion> allOcrRegions = new List<OcrRegion>();
             foreach (var item in groupsWithInfo)
             {
@@ -192,15 +192,15 @@ namespace Solraro.App.Services.Overlay
                     // example, a 20 px median gives 17 px, and a 40 px median is clamped to 28.
                     double baseFontSize = Math.Max(12.0, Math.Min(28.0, 0.85 * medianWordHeight));
 
-                    Rect measuredTextSize = new Rect(left, top, width, height);
+                    Rect currentGroupBounds = new Rect(left, top, width, height);
 
                     IReadOnlyList<OcrRegion> wordsForGeo = (originalRegions == null || originalRegions.Count <= 0)
                         ? originalGroup.SelectMany((IReadOnlyList<OcrRegion> row) => row).ToList()
                         : originalRegions;
                         
                     (double currentCollisionCap, bool isColliding)
-                        = CalculateCollisionCap(groupBox, allOcrRegions, measuredTextSize, fullScreenRoi, wordsForGeo, screenOffsetY);
-                    int maxRowCharCount = screenBounds.Width;
+                        = CalculateCollisionCap(groupBox, allOcrRegions, currentGroupBounds, fullScreenRoi, wordsForGeo, screenOffsetY);
+                    int viewportRight = screenBounds.Width;
                     bool originalHasMultipleRows = originalRowCount > 1;
 
                     (Rect newGroupBox, double newBaseFontSize, string _) =
@@ -208,7 +208,7 @@ namespace Solraro.App.Services.Overlay
                             translated,
                             groupBox,
                             fullScreenRoi,
-                            maxRowCharCount,
+                            viewportRight,
                             baseFontSize,
                             4.0,
                             isColliding,
@@ -364,24 +364,22 @@ namespace Solraro.App.Services.Overlay
 
             var logger = FileLogger.Instance;
             var swBergamot = Stopwatch.StartNew();
-            string inputText = combined;
             var translated = string.Empty;
             
             try
             {
-                logger.WriteLine("bergamot input: \"" + inputText + "\"");
+                logger.WriteLine("bergamot input: \"" + combined + "\"");
                 
                 string sourceLang = _configService.SourceLanguage;
                 string targetLang = _configService.TargetLanguage;
                 translated = await _translationService.TranslateAsync(
-                    inputText,
+                    combined,
                     sourceLang,
                     targetLang,
                     cancellationToken).ConfigureAwait(false);
                     
                 swBergamot.Stop();
-                long elapsedMs = swBergamot.ElapsedMilliseconds;
-                logger.WriteLine($"tempo elaborazione bergamot: {elapsedMs}ms");
+                logger.WriteLine($"tempo elaborazione bergamot: {swBergamot.ElapsedMilliseconds}ms");
                 
                 logger.WriteLine("bergamot output: \"" + translated + "\"");
             }
@@ -456,17 +454,16 @@ namespace Solraro.App.Services.Overlay
                 string batchText = string.Join("\n", markedTexts);
 
                 var swBatch = Stopwatch.StartNew();
-                string inputText = batchText;
                 string translated;
                 
                 try
                 {
-                    logger.WriteLine("bergamot input: \"" + inputText + "\"");
+                    logger.WriteLine("bergamot input: \"" + batchText + "\"");
                     
                     string sourceLang = _configService.SourceLanguage;
                     string targetLang = _configService.TargetLanguage;
                     translated = await _translationService.TranslateAsync(
-                        inputText,
+                        batchText,
                         sourceLang,
                         targetLang,
                         cancellationToken).ConfigureAwait(false);

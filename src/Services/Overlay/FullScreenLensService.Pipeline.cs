@@ -106,9 +106,9 @@ public sealed partial class FullScreenLensService : IDisposable
         }
         else
         {
-            var ungroupedGroups = GroupHorizontalRegionsWithMapping(qualityFilteredInitial);
+            var horizontalGroups = GroupHorizontalRegionsWithMapping(qualityFilteredInitial);
 
-            var groupsAsRows = ungroupedGroups.Select(r => (IReadOnlyList<OcrRegion>)new List<OcrRegion> { r.Item1 }.AsReadOnly()).ToList();
+            var groupsAsRows = horizontalGroups.Select(r => (IReadOnlyList<OcrRegion>)new List<OcrRegion> { r.Item1 }.AsReadOnly()).ToList();
             var horizontalGrouper = new TextRegionGrouper(_configService);
             var yFirstGroups =
                 GroupParagraphsByYPerColumn(
@@ -122,7 +122,7 @@ public sealed partial class FullScreenLensService : IDisposable
             // round to the same one-decimal values share one entry and the later row's originals
             // win.
             var rowToOriginalMap = new Dictionary<string, IReadOnlyList<OcrRegion>>();
-            foreach (var (groupedRegion, originalRegions) in ungroupedGroups)
+            foreach (var (groupedRegion, originalRegions) in horizontalGroups)
             {
                 // For example a row at Left 12.34, Top 80.05 gets the key "12.3_80.1" under the
                 // current culture's number format.
@@ -176,21 +176,21 @@ public sealed partial class FullScreenLensService : IDisposable
             // Groups under 8 px tall or with fewer than 3 characters after whitespace collapsing
             // are dropped before translation; both thresholds also appear in the debug log rule
             // names.
-            if (boxH < 8)
+            if (boxH < LensMinBoxHeight)
             {
                 if (OcrDiscardDebugLogging.IsEnabled)
                 {
                     var cl = r.Text.Replace("\r", " ").Replace("\n", " ");
-                    logger.WriteLine(nameof(FullScreenLensService), $"[OcrDiscardDebug] rule=boxHeight_lt_{8d:F0} text=\"{cl}\" conf={r.Confidence:F3} bboxH={boxH:F1} normLen={norm.Length}");
+                    logger.WriteLine(nameof(FullScreenLensService), $"[OcrDiscardDebug] rule=boxHeight_lt_{LensMinBoxHeight:F0} text=\"{cl}\" conf={r.Confidence:F3} bboxH={boxH:F1} normLen={norm.Length}");
                 }
                 continue;
             }
-            if (norm.Length < 3)
+            if (norm.Length < LensMinTextLength)
             {
                 if (OcrDiscardDebugLogging.IsEnabled)
                 {
                     var cl = r.Text.Replace("\r", " ").Replace("\n", " ");
-                    logger.WriteLine(nameof(FullScreenLensService), $"[OcrDiscardDebug] rule=textLength_lt_{3} text=\"{cl}\" conf={r.Confidence:F3} bboxH={boxH:F1} normLen={norm.Length}");
+                    logger.WriteLine(nameof(FullScreenLensService), $"[OcrDiscardDebug] rule=textLength_lt_{LensMinTextLength} text=\"{cl}\" conf={r.Confidence:F3} bboxH={boxH:F1} normLen={norm.Length}");
                 }
                 continue;
             }
